@@ -1,0 +1,10 @@
+namespace Renrilio.InputAccel.RemoteAccess
+{
+    public interface ISendMessageData
+    {
+        /// <summary>
+        /// Sends raw bytes and returns the reply bytes.
+        /// </summary>
+        byte[] SendMessageData(string routingContext, byte[] data);
+    }
+}

@@ -1,0 +1,23 @@
+namespace Renrilio.Torravo.WebToolkit.Imprinter
+{
+	/// <summary>
+	/// Provides a struct to store the Low and High counter digits for EndorserString processing.
+	/// </summary>
+
+	public struct CounterDigits
+	{
+		/// <summary>
+		/// Constructor chains to this() so the auto-property backing fields are assigned before
+		/// use.
+		/// </summary>
+		private CounterDigits(int l, int h)
+			: this()
+		{
+			this.Low = l;
+			this.High = h;
+		}
+		public int Low { get; set; }
+		public int High { get; set; }
+	}
+
+}

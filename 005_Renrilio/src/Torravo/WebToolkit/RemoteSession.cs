@@ -1,0 +1,40 @@
+using Renrilio.Torravo.WebCaptureInterfaces;
+
+namespace Renrilio.Torravo.WebToolkit
+{
+	/// <summary>
+	/// Session for remote clients; scanner operations are not supported.
+	/// </summary>
+	class RemoteSession : Session
+	{
+		#region Constructor/initialization
+
+		/// <summary>
+		/// RemoteSession object
+		/// </summary>
+		/// <param name="loc">locale value of current client</param>
+		public RemoteSession(string loc, uint idle, bool testMode, string userSid)
+			: base(loc, idle, true, userSid, string.Empty, WarnOption.Default, null)
+		{
+
+		}
+
+		#endregion
+
+		#region Methods
+
+		/// <summary>
+		/// Loads the scanner driver
+		/// </summary>
+		public override string LoadScanner(LoadScannerOption loadScannerOption)
+		{
+			throw new ISISWebException(ISISWebErrorCode.ERR_WEBENGINE_UISERVICE);
+		}
+
+		public override string ShowScannerUI()
+		{
+			throw new ISISWebException(ISISWebErrorCode.ERR_WEBENGINE_UISERVICE);
+		}
+		#endregion
+	}
+}

@@ -1,0 +1,11 @@
+namespace Renrilio.Torravo.WebToolkit
+{
+	/// <summary>
+	/// Whether a session can still be used.
+	/// </summary>
+	public enum SessionState
+	{
+		Active,
+		Expired
+	}
+}

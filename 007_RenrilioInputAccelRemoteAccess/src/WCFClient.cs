@@ -1,0 +1,308 @@
+#region Using directives
+
+using System;
+using System.Threading;
+using System.ServiceModel;
+using System.ServiceModel.Description;
+using System.ServiceModel.Web;
+using System.ServiceModel.Channels;
+
+#endregion
+
+
+namespace Renrilio.InputAccel.RemoteAccess
+{
+    internal sealed class WCFClient: ISendMessageData, IDisposable
+    {
+        IRemoteAccessServer _remoteServer = null;
+        string _serverHost = "localhost";
+        int _port = defaultPort;
+        object _thisLock = new object();
+        int _channelOpenTimeoutInSec = 60;
+        int _sendTimeout = 60;
+        int _closeTimeout = 60;
+        const int defaultPort = 10091;
+        ChannelFactory<IRemoteAccessServer> _remoteClient;
+
+        string _clientName;
+        string _connectionId;
+        bool _useHttpJson = false;
+        private string _connectionIdArg;
+
+        private WCFClient(string clientName, string serverHost, int port, 
+            bool httpJson, int openTimeoutInSecs, int sendTimeoutInSecs, int closeTimeoutInSecs)
+        {
+			if (openTimeoutInSecs > 0)
+			{
+                _channelOpenTimeoutInSec = openTimeoutInSecs;
+			}
+            if (sendTimeoutInSecs > 0)
+            {
+                _sendTimeout = sendTimeoutInSecs;
+			}
+            if (closeTimeoutInSecs > 0)
+            {
+                _closeTimeout = closeTimeoutInSecs;
+			}
+
+            _remoteClient = null;
+            _connectionIdArg = string.Empty;
+
+            _clientName = clientName;
+            _serverHost = serverHost;
+            _useHttpJson = httpJson;
+            _port = port;
+            if (port <= 0)
+            {
+                _port = defaultPort;
+            }
+            _remoteServer = CreateProxyServer();
+		}
+
+        public byte[] SendMessageData(string routingContext, byte[] data)
+        {
+            lock (_thisLock)
+            {
+                try
+                {
+                    OpenChannel(_channelOpenTimeoutInSec);
+                    return _remoteServer.MessageData(_connectionId , routingContext, data);
+                }
+                catch (CommunicationObjectFaultedException)
+                {
+                    return ReconnectAndSend(routingContext, data);
+                }
+                catch (RemoteCallFailedException)
+                {
+                    throw;
+                }
+                catch (CommunicationException)
+                {
+                    return ReconnectAndSend(routingContext, data);
+                }
+                catch (Exception e)
+                {
+                    throw new RemoteCallFailedException(RemoteCallFailedKind.TransportError, e.GetType().FullName, e.Message);
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            lock (_thisLock)
+            {
+                if (_remoteServer != null)
+                {
+                    try
+                    {
+                        Disconnect();
+                        try
+                        {
+                            if (_remoteClient.State != CommunicationState.Faulted)
+                            {
+                                _remoteClient.Close();
+                            }
+                        }
+                        catch (Exception)
+                        {
+                            _remoteClient.Abort();
+                        }
+                        _remoteClient = null;
+                        _remoteServer = null;
+                    }
+                    catch (Exception e)
+                    {
+                        TraceAdapter.Tracer.TracePublish(e, "Client close failed for connection: " + _connectionId);
+                    }
+                }
+            }
+        }
+
+        internal static WCFClient CreateClient(string clientName, string serverHost, int port,
+            bool httpJson, int openTimeoutInSecs, int sendTimeoutInSecs, int closeTimeoutInSecs)
+        {
+            return new WCFClient(clientName, serverHost, port, httpJson, openTimeoutInSecs, sendTimeoutInSecs, closeTimeoutInSecs);
+        }
+
+        internal void Connect(string connectionId)
+        {
+            lock (_thisLock)
+            {
+                _connectionIdArg = connectionId;
+                OpenChannel(_channelOpenTimeoutInSec);
+                _connectionId = Connect(connectionId, _channelOpenTimeoutInSec);
+            }
+        }
+
+        private void Disconnect()
+        {
+            lock (_thisLock)
+            {
+                OpenChannel(_channelOpenTimeoutInSec);
+                _remoteServer.Disconnect(_connectionId);
+            }
+        }
+
+        private void OpenChannel(int timeoutInSec)
+        {
+            lock (_thisLock)
+            {
+                try
+                {
+                    switch (_remoteClient.State)
+                    {
+                        case CommunicationState.Faulted:
+                            _remoteServer = CreateProxyServer();
+                            _remoteClient.Open(new TimeSpan(0, 0, timeoutInSec));
+                            break;
+
+                        case CommunicationState.Created:
+                            _remoteClient.Open(new TimeSpan(0, 0, timeoutInSec));
+                            break;
+
+                        default:
+                            break;
+                    }
+                }
+                catch (EndpointNotFoundException)
+                {
+                    if (timeoutInSec > 1)
+                    {
+                        int i = 1;
+                        Thread.Sleep(i * 1000);
+                        OpenChannel(timeoutInSec - i);
+                    }
+                    else
+                    {
+                        throw;
+                    }
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(e.ToString());
+                }
+			}
+        }
+
+        private IRemoteAccessServer CreateProxyServer()
+        {
+            lock (_thisLock)
+            {
+                if (_useHttpJson)
+                {
+                    Uri baseAddress = new Uri("http://" + _serverHost + ":" + _port + "/" + "Renrilio.InputAccel.Core.RemoteAccessServer");
+                    WebHttpBinding webHttpBinding = new WebHttpBinding();
+                    webHttpBinding.OpenTimeout = new TimeSpan(1, 0 , 0);
+                    webHttpBinding.CloseTimeout = new TimeSpan(1, 0, 0);
+                    webHttpBinding.ReaderQuotas.MaxArrayLength = 262144000;
+                    webHttpBinding.MaxReceivedMessageSize = 524288000L;
+                    _remoteClient = new ChannelFactory<IRemoteAccessServer>(webHttpBinding, new EndpointAddress(baseAddress.ToString()));
+                    IRemoteAccessServer result = _remoteClient.CreateChannel();
+                    _remoteClient.Endpoint.Behaviors.Add(new WebScriptEnablingBehavior());
+                    return result;
+                }
+                if (_remoteClient != null)
+                {
+                    CloseChannel();
+				}
+                switch (RemoteAccessClient.ChannelType)
+                {
+                    case ChannelType.NamedPipe:
+                        System.ServiceModel.NetNamedPipeBinding cbinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
+                        cbinding.OpenTimeout = new TimeSpan(0, 0, _channelOpenTimeoutInSec);
+                        cbinding.SendTimeout = new TimeSpan(0, 0, _sendTimeout);
+                        cbinding.ReaderQuotas.MaxArrayLength = 262144000;
+                        cbinding.MaxReceivedMessageSize = 524288000L;
+                        string endpointAddr = "net.pipe://localhost/Renrilio.InputAccel.Core.RemoteAccessServer";
+                        _remoteClient = new ChannelFactory<IRemoteAccessServer>(cbinding, endpointAddr);
+                        break;
+
+                    default:
+                        Uri baseAddress = new Uri("net.tcp://" + _serverHost + ":" + _port + "/" + "Renrilio.InputAccel.Core.RemoteAccessServer");
+                        NetTcpBinding binding = new NetTcpBinding(SecurityMode.None, true);
+                        binding.ReliableSession.InactivityTimeout = new TimeSpan(72 ,0 ,0); //Hours
+                        binding.OpenTimeout = new TimeSpan(0, 0, _channelOpenTimeoutInSec);
+                        binding.SendTimeout = new TimeSpan(0, 0, _sendTimeout);
+                        binding.ReaderQuotas.MaxArrayLength = 262144000;
+                        binding.MaxReceivedMessageSize = 524288000L; 
+                        _remoteClient = new ChannelFactory<IRemoteAccessServer>(binding, new EndpointAddress(baseAddress.ToString()));
+                        break;
+				}
+				return _remoteClient.CreateChannel(); 
+            }
+        }
+
+        private string Connect(string connectionId, int timeoutInSec)
+        {
+            lock (_thisLock)
+            {
+                string result = string.Empty;
+                Exception throwException = null;
+                while (timeoutInSec > 1)
+                {
+                    bool wait = false;
+                    try
+                    {
+                        result = _remoteServer.Connect(this._clientName, connectionId);
+                        throwException = null;
+                        break;
+                    }
+                    catch (EndpointNotFoundException e)
+                    {
+                        throwException = e;
+                        wait = true;
+                    }
+                    catch (CommunicationObjectFaultedException e)
+                    {
+                        throwException = e;
+                        wait = true;
+                        _remoteServer = CreateProxyServer();
+                    }
+                    if (!wait)
+                    {
+                        continue;
+                    }
+                    wait = false;
+                    int i = 1;
+                    Thread.Sleep(i * 1000);
+                    timeoutInSec -= i;
+                    OpenChannel(timeoutInSec);
+                }
+                if (throwException != null)
+                {
+                    throw throwException;
+                }
+                return result;
+            }
+        }
+
+        private void CloseChannel()
+        {
+            lock (_thisLock)
+            {
+                if (_remoteClient != null)
+                {
+                    try
+                    {
+                        _remoteClient.Close(new TimeSpan(0, 0, _closeTimeout));
+                        _remoteClient = null;
+                    }
+                    catch(Exception)
+                    { 
+                    }
+                }
+            }
+        }
+
+        private byte[] ReconnectAndSend(string routingContext, byte[] data)
+        {
+            lock (_thisLock)
+            {
+                _remoteServer = CreateProxyServer();
+                OpenChannel(_channelOpenTimeoutInSec);
+                Connect(_connectionIdArg , 1);
+                return _remoteServer.MessageData(_connectionId, routingContext, data);
+            }
+        }
+    }
+}
