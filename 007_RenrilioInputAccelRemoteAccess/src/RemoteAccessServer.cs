@@ -25,7 +25,7 @@ namespace Renrilio.InputAccel.RemoteAccess
         }
 
         public static RemoteAccessServer CreateServer(
-            IRemoteMessageReceiver remoteMessageReceiver, int serverPort, bool httpJson)
+            IRemoteMessageReceiver remoteMessageReceiver, int serverPort, bool httpJson, string uri = null)
         {
             bool called = true;
             lock (typeof(RemoteAccessServer))
@@ -39,7 +39,7 @@ namespace Renrilio.InputAccel.RemoteAccess
             }
             Assert(!called, "Only one instance of RemoveAccessServer may be created.");
             _remoteAccessServer._remoteAccessEndPoint = RemoteAccessEndPoint.CreateServerEndPoint(
-                remoteMessageReceiver, serverPort, remoteMessageReceiver.GetKnownTypes(), _remoteAccessServer, httpJson);
+                remoteMessageReceiver, serverPort, remoteMessageReceiver.GetKnownTypes(), _remoteAccessServer, httpJson, uri);
             return _remoteAccessServer;
         }
 

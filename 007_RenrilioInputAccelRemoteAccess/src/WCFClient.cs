@@ -28,10 +28,12 @@ namespace Renrilio.InputAccel.RemoteAccess
         string _connectionId;
         bool _useHttpJson = false;
         private string _connectionIdArg;
+        private string _uri;
 
         private WCFClient(string clientName, string serverHost, int port, 
-            bool httpJson, int openTimeoutInSecs, int sendTimeoutInSecs, int closeTimeoutInSecs)
+            bool httpJson, int openTimeoutInSecs, int sendTimeoutInSecs, int closeTimeoutInSecs, string uri)
         {
+            _uri = uri;
 			if (openTimeoutInSecs > 0)
 			{
                 _channelOpenTimeoutInSec = openTimeoutInSecs;
@@ -119,9 +121,9 @@ namespace Renrilio.InputAccel.RemoteAccess
         }
 
         internal static WCFClient CreateClient(string clientName, string serverHost, int port,
-            bool httpJson, int openTimeoutInSecs, int sendTimeoutInSecs, int closeTimeoutInSecs)
+            bool httpJson, int openTimeoutInSecs, int sendTimeoutInSecs, int closeTimeoutInSecs, string uri = null)
         {
-            return new WCFClient(clientName, serverHost, port, httpJson, openTimeoutInSecs, sendTimeoutInSecs, closeTimeoutInSecs);
+            return new WCFClient(clientName, serverHost, port, httpJson, openTimeoutInSecs, sendTimeoutInSecs, closeTimeoutInSecs, uri);
         }
 
         internal void Connect(string connectionId)
@@ -208,19 +210,26 @@ namespace Renrilio.InputAccel.RemoteAccess
                 switch (RemoteAccessClient.ChannelType)
                 {
                     case ChannelType.NamedPipe:
+                        if (RemoteAccessEndPoint.IsMono)
+                        {
+                            goto default;
+                        }
                         System.ServiceModel.NetNamedPipeBinding cbinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
                         cbinding.OpenTimeout = new TimeSpan(0, 0, _channelOpenTimeoutInSec);
                         cbinding.SendTimeout = new TimeSpan(0, 0, _sendTimeout);
                         cbinding.ReaderQuotas.MaxArrayLength = 262144000;
                         cbinding.MaxReceivedMessageSize = 524288000L;
-                        string endpointAddr = "net.pipe://localhost/Renrilio.InputAccel.Core.RemoteAccessServer";
+                        string endpointAddr = _uri ?? "net.pipe://localhost/Renrilio.InputAccel.Core.RemoteAccessServer";
                         _remoteClient = new ChannelFactory<IRemoteAccessServer>(cbinding, endpointAddr);
                         break;
 
                     default:
-                        Uri baseAddress = new Uri("net.tcp://" + _serverHost + ":" + _port + "/" + "Renrilio.InputAccel.Core.RemoteAccessServer");
+                        Uri baseAddress = new Uri(RemoteAccessEndPoint.TcpAddress(_serverHost, _port, _uri));
                         NetTcpBinding binding = new NetTcpBinding(SecurityMode.None, true);
-                        binding.ReliableSession.InactivityTimeout = new TimeSpan(72 ,0 ,0); //Hours
+                        if (binding.ReliableSession != null) // Mono's NetTcpBinding has no reliable session
+                        {
+                            binding.ReliableSession.InactivityTimeout = new TimeSpan(72 ,0 ,0); //Hours
+                        }
                         binding.OpenTimeout = new TimeSpan(0, 0, _channelOpenTimeoutInSec);
                         binding.SendTimeout = new TimeSpan(0, 0, _sendTimeout);
                         binding.ReaderQuotas.MaxArrayLength = 262144000;

@@ -1,0 +1,56 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using Renrilio.InputAccel.RemoteAccess;
+using Xunit;
+
+namespace Renrilio.Tests
+{
+    public class RemoteAccessTests
+    {
+        private sealed class Receiver : IRemoteMessageReceiver
+        {
+            public Type[] GetKnownTypes() { return new Type[0]; }
+            public void OnClientConnect(string connectionId, string clientName) { }
+            public void OnClientDisconnect(string connectionId) { }
+            public object OnCallRemote(string connectionId, string routingInfo, int methodId, params object[] methodParams)
+            {
+                if (methodId == 2)
+                {
+                    throw new InvalidOperationException("no such job");
+                }
+                return (string)methodParams[0] + methodId;
+            }
+        }
+
+        internal static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void CallGoesThroughTheServerAndFailuresComeBackAsRemoteCallFailed()
+        {
+            int port = FreePort();
+            string uri = "net.pipe://localhost/Renrilio.InputAccel.Core.RemoteAccessServer1_test";
+            RemoteAccessServer.ChannelType = ChannelType.NamedPipe;
+            RemoteAccessClient.ChannelType = ChannelType.NamedPipe;
+            using (RemoteAccessServer server = RemoteAccessServer.CreateServer(new Receiver(), port, false, uri))
+            {
+                server.StartServer();
+                using (IRemoteAccessClient client = RemoteAccessClient.LaunchAndConnect(uri, "/bin/true", "host.exe", port,
+                    new Type[0], "test", "/tmp", 0, 0, 10, 10, 10, true, null))
+                {
+                    Assert.Equal("call1", client.CallRemote(null, 1, "call"));
+                    RemoteCallFailedException e = Assert.Throws<RemoteCallFailedException>(() => client.CallRemote(null, 2, "x"));
+                    Assert.Equal(RemoteCallFailedKind.CallExecutionError, e.RemoteCallFailedKind);
+                    Assert.Equal("no such job", e.TargetExceptionMessage);
+                }
+            }
+        }
+    }
+}
