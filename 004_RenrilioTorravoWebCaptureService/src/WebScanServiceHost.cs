@@ -960,7 +960,7 @@ namespace Renrilio.Torravo.WebCaptureService
             }
             catch (Renrilio.InputAccel.RemoteAccess.RemoteCallFailedException re)
             {
-                result = GetErrorResult<T>(-25, ISISWebException.GetErrorDescription(ISISWebErrorCode.BadResponse), re);
+                result = GetErrorResult<T>(-25, ISISWebException.GetErrorDescription(ISISWebErrorCode.WebToolkitCrash), re);
             }
             catch (ISISWebException isisWeb)
             {
@@ -983,19 +983,19 @@ namespace Renrilio.Torravo.WebCaptureService
             string ret;
             switch (fileType)
             {
-                case FileType.FILE_JPG:
+                case FileType.Jpeg:
                     ret = "image/jpeg";
                     break;
-                case FileType.FILE_PNG:
+                case FileType.Png:
                     ret = "image/png";
                     break;
-                case FileType.FILE_TIF:
+                case FileType.Tiff:
                     ret = "image/tiff";
                     break;
-                case FileType.FILE_PDF:
+                case FileType.Pdf:
                     ret = "application/pdf";
                     break;
-                case FileType.FILE_JP2:
+                case FileType.Jpeg2000:
                     ret = "image/jp2";
                     break;
                 default:
@@ -1100,7 +1100,7 @@ namespace Renrilio.Torravo.WebCaptureService
         {
             // Remote requests only. The dictionary is written through TryAdd or the indexer, so a
             // concurrent add for the same session leaves the last model written.
-            if (AuthenticationManager.CheckIfRemoteRequest() && loadScannerResult.StatusCode == TaskStatus.Complete && loadScannerResult.Status == 0)
+            if (AuthenticationManager.CheckIfRemoteRequest() && loadScannerResult.StatusCode == TaskStatus.Completed && loadScannerResult.Status == 0)
             {
                 if (!_busyScanners.ContainsKey(loadScannerResult.SessionID))
                 {
@@ -1144,7 +1144,7 @@ namespace Renrilio.Torravo.WebCaptureService
         /// </summary>
         private void filterBusyScanners(ScannerListV2Result scannerListResult)
         {
-            if (AuthenticationManager.CheckIfRemoteRequest() && scannerListResult.StatusCode == TaskStatus.Complete && scannerListResult.Status == 0)
+            if (AuthenticationManager.CheckIfRemoteRequest() && scannerListResult.StatusCode == TaskStatus.Completed && scannerListResult.Status == 0)
             {
                 scannerListResult.Scanners = scannerListResult.Scanners
                                            .Where(scanner => {
@@ -1161,7 +1161,7 @@ namespace Renrilio.Torravo.WebCaptureService
         /// </summary>
         private void filterBusyScanners(ScannerListResult scannerListResult)
         {
-            if (AuthenticationManager.CheckIfRemoteRequest() && scannerListResult.StatusCode == TaskStatus.Complete && scannerListResult.Status == 0)
+            if (AuthenticationManager.CheckIfRemoteRequest() && scannerListResult.StatusCode == TaskStatus.Completed && scannerListResult.Status == 0)
             {
                 scannerListResult.ConnectedDevices = scannerListResult.ConnectedDevices
                                                                       .Where(scanner => !_busyScanners.Values.Contains(scanner))

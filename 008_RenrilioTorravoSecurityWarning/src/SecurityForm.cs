@@ -240,10 +240,8 @@ namespace Renrilio.Torravo.SecurityWarning
             {
                 message.Select(indexOfAppName, application.Length);
                 message.SelectionColor = Color.Red;
-                using (Font highLight = new Font(message.SelectionFont, FontStyle.Bold))
-                {
-                    message.SelectionFont = highLight;
-                }
+                // Mono's RichTextBox keeps the Font object itself, so it must stay undisposed.
+                message.SelectionFont = new Font(message.SelectionFont, FontStyle.Bold);
             }
 
             // Set the rectangle to be effect to message box 

@@ -19,7 +19,9 @@ namespace Renrilio.Torravo.WebToolkit
         [EnumMember]
 		Pdf =			0x00100000	,
         [EnumMember]
-		Png =			0x00130000	
+		Png =			0x00130000	,
+        [EnumMember]
+		NotSupported =	-1
 	}
 
     [DataContract]
@@ -52,7 +54,9 @@ namespace Renrilio.Torravo.WebToolkit
         [EnumMember]
 		Lzw			=	5,
         [EnumMember]
-		G4			=	4
+		G4			=	4,
+        [EnumMember]
+		G3			=	3
 	}
 	
 	/// <summary>

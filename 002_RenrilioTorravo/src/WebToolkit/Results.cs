@@ -1,8 +1,6 @@
 using System;
 using System.Reflection;
 using System.Runtime.Serialization;
-using PixTools.PixCore;
-using PixTools.PixIp;
 
 namespace Renrilio.Torravo.WebToolkit
 {

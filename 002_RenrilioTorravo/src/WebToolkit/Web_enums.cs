@@ -55,7 +55,9 @@ namespace Renrilio.Torravo.WebToolkit
         [EnumMember]
         Cancelled,
         [EnumMember]
-        Error
+        Error,
+        [EnumMember]
+        Undefined
     };
 	
 	[DataContract]

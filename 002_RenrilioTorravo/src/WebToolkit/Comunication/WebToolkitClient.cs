@@ -2,7 +2,6 @@ using Renrilio.InputAccel.RemoteAccess;
 using System;
 using System.Diagnostics;
 using System.IO;
-using PixTools;
 
 namespace Renrilio.Torravo.WebToolkit.Comunication
 {

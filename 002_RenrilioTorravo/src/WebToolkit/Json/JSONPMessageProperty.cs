@@ -1,4 +1,3 @@
-using PixTools;
 using Renrilio.Torravo.WebToolkit.Comunication;
 using System.ServiceModel;
 using System.ServiceModel.Channels;

@@ -12,13 +12,13 @@ namespace Renrilio.Torravo.WebToolkit
     {
       switch (color)
       {
-        case PixColorFormat.BlackWhite0 :
+        case PixColorFormat.BlackWhite :
           return PixTools.ColorFormat.BlackWhite0;
 
-        case PixColorFormat.Gray4White0 :
+        case PixColorFormat.Gray4 :
           return PixTools.ColorFormat.Gray4White0;
 
-        case PixColorFormat.Gray8White0 :
+        case PixColorFormat.Gray8 :
           return PixTools.ColorFormat.Gray8White0;
 
         case PixColorFormat.Rgb :
@@ -45,25 +45,25 @@ namespace Renrilio.Torravo.WebToolkit
         {
           if ((format.Photometric == PixPhotometric.MinIsBlack) || (format.Photometric == PixPhotometric.MinIsWhite))
           {
-            return PixColorFormat.BlackWhite0;
+            return PixColorFormat.BlackWhite;
           }
         }
         if (format.BitsPerSample == 4)
         {
           if ((format.Photometric == PixPhotometric.MinIsBlack) || (format.Photometric == PixPhotometric.MinIsWhite))
           {
-            return PixColorFormat.Gray4White0;
+            return PixColorFormat.Gray4;
           }
         }
         if (format.BitsPerSample == 8)
         {
           if ((format.Photometric == PixPhotometric.MinIsBlack) || (format.Photometric == PixPhotometric.MinIsWhite))
           {
-            return PixColorFormat.Gray8White0;
+            return PixColorFormat.Gray8;
           }
         }
       }
-      return PixColorFormat.Empty;
+      return PixColorFormat.Unknown;
     }
 
     /// <summary>

@@ -23,7 +23,7 @@ namespace Renrilio.Torravo.WebToolkit
         /// </summary>
         /// <param name="dialogInformation">Dialog information</param>
         public DialogShownException(DialogInformation dialogInformation)
-            : base(ISISWebErrorCode.ERR_WEBENGINE_INVALID)
+            : base(ISISWebErrorCode.DialogHasBeenShown)
         {
             _dialogInformation = dialogInformation;
         }

@@ -244,11 +244,11 @@ namespace Renrilio.Torravo.WebToolkit
       catch (ArgumentException/*ignored*/)
       {
         // When imageID is null
-        throw new ISISWebException(ISISWebErrorCode.ImageIDNotFound);
+        throw new ISISWebException(ISISWebErrorCode.InvalidArgument);
       }
       catch (System.Collections.Generic.KeyNotFoundException/*ignored*/)
       {
-        throw new ISISWebException(ISISWebErrorCode.ImageIDNotFound);
+        throw new ISISWebException(ISISWebErrorCode.InvalidArgument);
       }
     }
 
@@ -270,11 +270,11 @@ namespace Renrilio.Torravo.WebToolkit
       }
       catch (ArgumentException/*ignored*/)
       {
-        throw new ISISWebException(ISISWebErrorCode.ImageIDNotFound);
+        throw new ISISWebException(ISISWebErrorCode.InvalidArgument);
       }
       catch (System.Collections.Generic.KeyNotFoundException/*ignored*/)
       {
-        throw new ISISWebException(ISISWebErrorCode.ImageIDNotFound);
+        throw new ISISWebException(ISISWebErrorCode.InvalidArgument);
       }
     }
 

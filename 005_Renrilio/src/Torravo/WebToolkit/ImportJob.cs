@@ -76,7 +76,7 @@ namespace Renrilio.Torravo.WebToolkit
 
 			// A clone is complete at once, because its pages and original file were copied rather
 			// than imported.
-			job.Status = TaskStatus.Executed;
+			job.Status = TaskStatus.Completed;
 
 			return job;
 		}
@@ -109,9 +109,9 @@ namespace Renrilio.Torravo.WebToolkit
 			finally
 			{
 				// set on finishing only if it did not work already
-				if (this.Status == TaskStatus.Executing)
+				if (this.Status == TaskStatus.InProgress)
 				{
-					this.Status = TaskStatus.Exceptional;
+					this.Status = TaskStatus.Error;
 				}
 
 
@@ -199,7 +199,7 @@ namespace Renrilio.Torravo.WebToolkit
 			if (fileName == null)
 			{
 				WebToolkitTracer.TraceEvent(System.Diagnostics.TraceEventType.Error, 1, "ImportPages: Filename for decoded data is null");
-				throw new ISISWebException(ISISWebErrorCode.OtherWebError);
+				throw new ISISWebException(ISISWebErrorCode.UnknownError);
 			}
 
 			// prepare global PixToolsNet import settings
@@ -239,7 +239,7 @@ namespace Renrilio.Torravo.WebToolkit
 				this.SplitPages(fileName);
 			}
 
-			this.Status = TaskStatus.Executed;
+			this.Status = TaskStatus.Completed;
 		}
 
 	
@@ -263,7 +263,7 @@ namespace Renrilio.Torravo.WebToolkit
 				WebToolkitTracer.TraceEvent(TraceEventType.Error, 1, exception.Message); 
 				// Any open failure is reported as an invalid import format. The real message goes
 				// only to the trace.
-				throw new ISISWebException(ISISWebErrorCode.InvalidImportFileFormat);
+				throw new ISISWebException(ISISWebErrorCode.UnsupportedFileType);
 			}
 
 			// split file to images
@@ -395,7 +395,7 @@ namespace Renrilio.Torravo.WebToolkit
 			// supports only base64 encoding
 			if (!"base64".Equals(encodingType, StringComparison.InvariantCulture))
 			{
-				throw new ISISWebException(ISISWebErrorCode.InvalidBase64Encoding);
+				throw new ISISWebException(ISISWebErrorCode.UnsupportedEncoding);
 			}
 
 			// decode base64 file

@@ -30,7 +30,7 @@ namespace Renrilio.Torravo.WebToolkit
 
         public bool IsInProgress
         {
-            get { return Status == TaskStatus.Progress; }
+            get { return Status == TaskStatus.InProgress; }
         }
 
         protected bool ValidLicense { get; set; }
@@ -53,10 +53,10 @@ namespace Renrilio.Torravo.WebToolkit
         protected Job(string session, int jobNumber)
         {
             SessionID = session;
-            Status = TaskStatus.Progress;
+            Status = TaskStatus.InProgress;
 
             JobFileType = FileType.Tiff;
-            JobImageCompression = ImageCompression.Default;
+            JobImageCompression = ImageCompression.AutoDetect;
 
             JobID = SessionHelper.CreateNewJobID(SessionID, jobNumber);
         }
@@ -146,7 +146,7 @@ namespace Renrilio.Torravo.WebToolkit
             WebToolkitTracer.TraceEvent(System.Diagnostics.TraceEventType.Information, 1, string.Format("ProcessPage: applyAnnotations={0}", applyAnnotations));
 
             if (imageNumber < 0 || imageNumber >= NumberOfProcessedImages)
-                throw new ISISWebException(ISISWebErrorCode.FileNotFound);
+                throw new ISISWebException(ISISWebErrorCode.FileReadError);
 
             imageInfo.ImageUrl = string.IsNullOrEmpty(imageID)
                                  ? Common.GetInternalFilename(SessionID, JobID, imageNumber, false,
@@ -272,7 +272,7 @@ namespace Renrilio.Torravo.WebToolkit
 
                 if (fileType != JobFileType ||
                     (imageCompression != JobImageCompression &&
-                     JobImageCompression != ImageCompression.Default))
+                     JobImageCompression != ImageCompression.AutoDetect))
                 {
                     imageInfo.ModifiedImage = true;
                 }
@@ -290,7 +290,7 @@ namespace Renrilio.Torravo.WebToolkit
 
                     if (img.ColorFormat != pixColorFormat)
                     {
-                        if (img.ColorFormat.SamplesPerPixel == 3 && imageCompression == ImageCompression.CITT_G4)
+                        if (img.ColorFormat.SamplesPerPixel == 3 && imageCompression == ImageCompression.G4)
                         {
                             imageCompression = ImageCompression.G3;
                         }
@@ -378,11 +378,11 @@ namespace Renrilio.Torravo.WebToolkit
             }
 
             if (imageNumber < 0 || imageNumber >= NumberOfProcessedImages)
-                throw new ISISWebException(ISISWebErrorCode.FileNotFound);
+                throw new ISISWebException(ISISWebErrorCode.FileReadError);
 
             var dir = Common.GetJobStorageDirectory(SessionID, JobID);
             if (!imageFilename.StartsWith(dir, true, null))
-                throw new ISISWebException(ISISWebErrorCode.FileNotFound);
+                throw new ISISWebException(ISISWebErrorCode.FileReadError);
 
             try
             {
@@ -432,12 +432,12 @@ namespace Renrilio.Torravo.WebToolkit
             var isisException = ex as ISISWebException;
             if (isisException != null)
             {
-                if (isisException.ErrorCode == ISISWebErrorCode.JobStopped)
-                    Status = TaskStatus.Stopped;
+                if (isisException.ErrorCode == ISISWebErrorCode.ScanCancelError)
+                    Status = TaskStatus.Cancelled;
             }
             else
             {
-                Status = TaskStatus.Failed;
+                Status = TaskStatus.Error;
             }
         }
 
@@ -451,7 +451,7 @@ namespace Renrilio.Torravo.WebToolkit
             catch (Exception e)
             {
                 WebToolkitTracer.TraceEvent(System.Diagnostics.TraceEventType.Error, 1, e.ToString());
-                throw new ISISWebException(ISISWebErrorCode.ICOWebIOError);
+                throw new ISISWebException(ISISWebErrorCode.ImageMetadataCannotBeSavedError);
             }
         }
 
@@ -789,7 +789,7 @@ namespace Renrilio.Torravo.WebToolkit
         public ImageInformation GetAnnotations(int imageNumber, string imageId)
         {
             if (imageNumber < 0 || imageNumber >= NumberOfProcessedImages)
-                throw new ISISWebException(ISISWebErrorCode.FileNotFound);
+                throw new ISISWebException(ISISWebErrorCode.FileReadError);
 
             var imageInfo = new ImageInformation { ImageUrl = imageId };
 
@@ -805,7 +805,7 @@ namespace Renrilio.Torravo.WebToolkit
             if (settings != null)
             {
                 if (imageNumber < 0 || imageNumber >= NumberOfProcessedImages)
-                    throw new ISISWebException(ISISWebErrorCode.FileNotFound);
+                    throw new ISISWebException(ISISWebErrorCode.FileReadError);
 
                 imageInfo = AnnotationManager.EditAnnotations(SessionID, JobID, imageNumber, settings, imageInfo);
             }

@@ -40,7 +40,7 @@ namespace Renrilio.Torravo.WebToolkit
                 metadata.EndorserStrings = GetEndorserStrings(endorserInformationList);
             }
             metadata.HardwareJobSeparator = image.Features.HardwareJobSeparator;
-            metadata.PageSide = image.Features.PageSide;
+            metadata.PageSide = (PixPageSide)image.Features.PageSide;
 
             return metadata;
         }
@@ -51,13 +51,13 @@ namespace Renrilio.Torravo.WebToolkit
             foreach (var pixBarcode in barcodeList)
             {
                 Barcode code = new Barcode();
-                code.Orientation = pixBarcode.Orientation;
+                code.Orientation = (PixOrientation)pixBarcode.Orientation;
                 code.PosX = pixBarcode.PosX;
                 code.PosY = pixBarcode.PosY;
                 code.Height = pixBarcode.Height;
                 code.Width = pixBarcode.Width;
                 code.Text = pixBarcode.Text;
-                code.Type = pixBarcode.Type;
+                code.Type = (PixBarcodeType)pixBarcode.Type;
 
                 barcodes.Add(code);
             }

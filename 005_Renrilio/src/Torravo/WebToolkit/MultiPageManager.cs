@@ -42,7 +42,7 @@ namespace Renrilio.Torravo.WebToolkit
 		private void HandleException(Session.MultipageAsyncState state, Exception ex)
 		{
 			session.SessionException = ex;
-			state.TaskStatus = TaskStatus.Failure;
+			state.TaskStatus = TaskStatus.Error;
 
 			WebToolkitTracer.TraceEvent(TraceEventType.Verbose, 1, ex.Message);
 		}
@@ -58,10 +58,10 @@ namespace Renrilio.Torravo.WebToolkit
 				if (idList != null)
 				{
 					GetMultipageFileThread(state);
-                    state.TaskStatus = TaskStatus.Complete;
+                    state.TaskStatus = TaskStatus.Completed;
 				}
 				else
-					HandleException(state, new ISISWebException(ISISWebErrorCode.PixInvalidInputType));
+					HandleException(state, new ISISWebException(ISISWebErrorCode.InvalidArgument));
 			}
 			catch (Exception ex)
 			{
@@ -69,8 +69,8 @@ namespace Renrilio.Torravo.WebToolkit
 			}
 			finally
 			{
-                if (state.TaskStatus == TaskStatus.Processing)
-                    state.TaskStatus = TaskStatus.Failure;
+                if (state.TaskStatus == TaskStatus.InProgress)
+                    state.TaskStatus = TaskStatus.Error;
 			}
 
 		}

@@ -14,7 +14,7 @@ namespace Renrilio.Torravo.WebToolkit
 		/// </summary>
 		/// <param name="loc">locale value of current client</param>
 		public RemoteSession(string loc, uint idle, bool testMode, string userSid)
-			: base(loc, idle, true, userSid, string.Empty, WarnOption.Default, null)
+			: base(loc, idle, true, userSid, string.Empty, WarnOption.NoDisableOption, null)
 		{
 
 		}
@@ -28,12 +28,12 @@ namespace Renrilio.Torravo.WebToolkit
 		/// </summary>
 		public override string LoadScanner(LoadScannerOption loadScannerOption)
 		{
-			throw new ISISWebException(ISISWebErrorCode.ERR_WEBENGINE_UISERVICE);
+			throw new ISISWebException(ISISWebErrorCode.MethodIsNotAllowedRemotely);
 		}
 
 		public override string ShowScannerUI()
 		{
-			throw new ISISWebException(ISISWebErrorCode.ERR_WEBENGINE_UISERVICE);
+			throw new ISISWebException(ISISWebErrorCode.MethodIsNotAllowedRemotely);
 		}
 		#endregion
 	}

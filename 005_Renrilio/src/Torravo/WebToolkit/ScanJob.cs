@@ -70,9 +70,9 @@ namespace Renrilio.Torravo.WebToolkit
                     scanDriver.Compression.Value = PixCompression.None;
             }
 
-            ImageCompression scanCompression = Common.PixCompressionToImageCompression(scanDriver.Compression.Value, ImageCompression.General);
+            ImageCompression scanCompression = Common.PixCompressionToImageCompression(scanDriver.Compression.Value, ImageCompression.AutoDetect);
 
-            if (scanCompression == ImageCompression.General)
+            if (scanCompression == ImageCompression.AutoDetect)
             {
                 try
                 {
@@ -84,7 +84,7 @@ namespace Renrilio.Torravo.WebToolkit
                 }
             }
 
-            Common.GetFileTypeAndCompression(ref fileType, ref imageCompression, FileType.TiffMulti, scanCompression);
+            Common.GetFileTypeAndCompression(ref fileType, ref imageCompression, FileType.Tiff, scanCompression);
             JobFileType = fileType;
             JobImageCompression = imageCompression;
 
@@ -101,7 +101,7 @@ namespace Renrilio.Torravo.WebToolkit
         {
             ScanJob newJob = new ScanJob(SessionID, jobNumber);
             ClonePages(newJob);
-            newJob.Status = TaskStatus.Complete;
+            newJob.Status = TaskStatus.Completed;
             return newJob;
         }
         #endregion
@@ -116,15 +116,15 @@ namespace Renrilio.Torravo.WebToolkit
             }
             catch (PixDoubleFeedException)
             {
-                SetJobStatus(new ISISWebException(ISISWebErrorCode.ScanDoubleFeed));
+                SetJobStatus(new ISISWebException(ISISWebErrorCode.DoubleFeedError));
             }
             catch (PixPaperJamException)
             {
-                SetJobStatus(new ISISWebException(ISISWebErrorCode.ScanPaperJam));
+                SetJobStatus(new ISISWebException(ISISWebErrorCode.PaperJamError));
             }
             catch (PixFeederEmptyException)
             {
-                SetJobStatus(new ISISWebException(ISISWebErrorCode.ScanFeederEmpty));
+                SetJobStatus(new ISISWebException(ISISWebErrorCode.OutOfPaperError));
             }
             catch (ISISWebException ex)
             {
@@ -137,8 +137,8 @@ namespace Renrilio.Torravo.WebToolkit
             }
             finally
             {
-                if (Status == TaskStatus.Processing)
-                    Status = TaskStatus.Failure;
+                if (Status == TaskStatus.InProgress)
+                    Status = TaskStatus.Error;
                 JobThread = null;
             }
         }
@@ -157,7 +157,7 @@ namespace Renrilio.Torravo.WebToolkit
                 }
             }
 
-            Status = TaskStatus.Processing;
+            Status = TaskStatus.InProgress;
 
             bool useScannerFeeder = scanDriver.ScanSource.Value == PixScanType.Feeder;
 
@@ -313,7 +313,7 @@ namespace Renrilio.Torravo.WebToolkit
                                 }
                                 else
                                 {
-                                    pageSide = pageSideImages.SideID;
+                                    pageSide = (PixPageSide)pageSideImages.SideID;
                                 }
                                 WebToolkitTracer.TraceEvent(TraceEventType.Information, 1,
                                                             string.Format("requestedNumberOfPages={0} pageNumber={1} pageSideID={2} isPageSideCalculated={3}",
@@ -351,7 +351,7 @@ namespace Renrilio.Torravo.WebToolkit
                         {
                             bool flagProcessedPageExists = (continuousMode || (requestedNumberOfPages > 0));
                             if (flagProcessedPageExists == true)
-                                throw new ISISWebException(ISISWebErrorCode.LicenseStickerRequired);
+                                throw new ISISWebException(ISISWebErrorCode.InvalidLicenseScanRestriction);
                         }
 
                         if (StopStatus)
@@ -362,11 +362,11 @@ namespace Renrilio.Torravo.WebToolkit
                             }
                             else
                             {
-                                throw new ISISWebException(ISISWebErrorCode.JobAbort);
+                                throw new ISISWebException(ISISWebErrorCode.ScanCancelError);
                             }
                         }
                     }
-                    Status = TaskStatus.Complete;
+                    Status = TaskStatus.Completed;
                 }
                 finally
                 {
@@ -383,7 +383,7 @@ namespace Renrilio.Torravo.WebToolkit
                         scanDriver.BarcodeDetection.Barcodes.Enable = barcodeState;
 
                     if (StopStatus)
-                        throw new ISISWebException(ISISWebErrorCode.JobAbort);
+                        throw new ISISWebException(ISISWebErrorCode.ScanCancelError);
                 }
             }
         }
@@ -392,12 +392,12 @@ namespace Renrilio.Torravo.WebToolkit
         {
             Dictionary<ColorFormat, ImageCompression> dic = new Dictionary<ColorFormat, ImageCompression>()
             {
-                { new ColorFormat(1, 1, PixPhotometric.Undefined), ImageCompression.CCITT3 },
-                { new ColorFormat(1, 1, PixPhotometric.BlackIsZero), ImageCompression.CCITT3 },
-                { new ColorFormat(1, 8, PixPhotometric.Undefined), ImageCompression.LZW },
-                { new ColorFormat(1, 8, PixPhotometric.BlackIsZero), ImageCompression.LZW },
-                { new ColorFormat(3, 8, PixPhotometric.RGB), ImageCompression.LZW},
-                { new ColorFormat(3, 8, PixPhotometric.YCbCrLuma), ImageCompression.LZW}
+                { new ColorFormat(1, 1, PixPhotometric.Undefined), ImageCompression.G3 },
+                { new ColorFormat(1, 1, PixPhotometric.BlackIsZero), ImageCompression.G3 },
+                { new ColorFormat(1, 8, PixPhotometric.Undefined), ImageCompression.Lzw },
+                { new ColorFormat(1, 8, PixPhotometric.BlackIsZero), ImageCompression.Lzw },
+                { new ColorFormat(3, 8, PixPhotometric.RGB), ImageCompression.Lzw},
+                { new ColorFormat(3, 8, PixPhotometric.YCbCrLuma), ImageCompression.Lzw}
             };
             return dic[mode];
         }
@@ -473,7 +473,7 @@ namespace Renrilio.Torravo.WebToolkit
                                                 OpenFileMode.New, new ObfuscateIO(SessionID)).Dispose();
                     }
 
-                    image.Features.PageSide = pageSideID;
+                    image.Features.PageSide = (PixTools.PixScan.PixPageSide)pageSideID;
 
                     MetaData md = MetaDataHelper.CreateImageMetaData(image, pageSide.EndorserInformationList);
                     md.SheetNumber = sheetNumber;
@@ -495,7 +495,7 @@ namespace Renrilio.Torravo.WebToolkit
         private bool SaveImage(PixImage image, string saveurl)
         {
             bool success = false;
-            ImageCompression imageCompression = ImageCompression.General;
+            ImageCompression imageCompression = ImageCompression.AutoDetect;
             try
             {
                 imageCompression = GetIdealCompression(image.ColorFormat);

@@ -52,7 +52,7 @@ namespace Renrilio.Torravo.WebToolkit
 
             var result = System.Windows.Forms.DialogResult.Cancel;
 
-            if (dontShowAgain && ((warnDisableOption != WarnOption.Disable) && (warnDisableOption != WarnOption.DisableAndHide)))
+            if (dontShowAgain && ((warnDisableOption != WarnOption.EnforceShowNoDisableOption) && (warnDisableOption != WarnOption.EnforceShowEnableDisableOption)))
             {
                 result = System.Windows.Forms.DialogResult.OK;
             }
@@ -62,7 +62,7 @@ namespace Renrilio.Torravo.WebToolkit
                 var licensedScanners = string.Join("; ", CCL.Instance.GetLicensedScanners());
                 var applicationName = CCL.Instance.ValidApplicationLicense ? CCL.Instance.ApplicationName : Resources.SecurityUIUnlicensedApplicationText;
 
-                var fFirstUse = warnDisableOption == WarnOption.DisableAndHide || warnDisableOption == WarnOption.Hide;
+                var fFirstUse = warnDisableOption == WarnOption.EnforceShowEnableDisableOption || warnDisableOption == WarnOption.EnableDisableOption;
                 logger.TraceInformation("SecurityWarning.Initialize({0}, {1}, {2}, {3})", "***", applicationName, licensedScanners, fFirstUse);
                 warn.Initialize(CCL.Instance.License, applicationName, licensedScanners, fFirstUse);
                 result = System.Windows.Forms.DialogResult.Cancel;

@@ -207,15 +207,15 @@ namespace Renrilio.Torravo.WebToolkit
       /// <param name="sessionID">sessionID to verify (can be null)</param>
       void VerifySession(string sessionID)
       {
-         // An expired session is reported as SessionExpired before the ID comparison, so a caller
+         // An expired session is reported as SessionTimedOutError before the ID comparison, so a caller
          // holding the right ID learns why it was rejected.
          if (currentSession != null && currentSession.State == SessionState.Expired)
          {
             WebToolkitTracer.TraceEvent(TraceEventType.Error, 0, "VerifySession failed for session {0}", sessionID);
-            throw new ISISWebException(ISISWebErrorCode.SessionExpired);
+            throw new ISISWebException(ISISWebErrorCode.SessionTimedOutError);
          }
 
-         // Throws InvalidSessionID when sessionID is null, when there is no session, or when the
+         // Throws SessionInvalidError when sessionID is null, when there is no session, or when the
          // ID does not match. An empty string passes this check only if the current session's ID
          // is also empty.
          if (sessionID == null
@@ -223,7 +223,7 @@ namespace Renrilio.Torravo.WebToolkit
             || currentSession.SessionID != sessionID)
          {
             WebToolkitTracer.TraceEvent(TraceEventType.Error, 0, "VerifySession failed for session {0}", sessionID);
-            throw new ISISWebException(ISISWebErrorCode.InvalidSessionID);
+            throw new ISISWebException(ISISWebErrorCode.SessionInvalidError);
          }
       }
 
@@ -271,7 +271,7 @@ namespace Renrilio.Torravo.WebToolkit
          // A missing choice item is reported as an error rather than as ChoiceKind.None. None is
          // used only when the item exists but has no values.
          if (choice == null)
-            throw new ISISWebException(ISISWebErrorCode.NullChoiceForTag);
+            throw new ISISWebException(ISISWebErrorCode.NoChoicesAvailableError);
 
          if (tagType == TagType.Integer)
          {
@@ -282,7 +282,7 @@ namespace Renrilio.Torravo.WebToolkit
                   tagChoices.ChoiceKind = ChoiceKind.None;
                else
                {
-                  tagChoices.ChoiceKind = ChoiceKind.DiscreteList;
+                  tagChoices.ChoiceKind = ChoiceKind.List;
                   tagChoices.IntegerList = new Int32[choice.Values.Count];
                   int i = 0;
                   foreach (int val in choice.Values)
@@ -307,7 +307,7 @@ namespace Renrilio.Torravo.WebToolkit
                tagChoices.ChoiceKind = ChoiceKind.None;
             else
             {
-               tagChoices.ChoiceKind = ChoiceKind.DiscreteList;
+               tagChoices.ChoiceKind = ChoiceKind.List;
                // The array is sized from Values.Count but filled from StringValues. The two
                // collections must have the same length.
                tagChoices.StringList = new string[choice.Values.Count];
@@ -326,7 +326,7 @@ namespace Renrilio.Torravo.WebToolkit
                   tagChoices.ChoiceKind = ChoiceKind.None;
                else
                {
-                  tagChoices.ChoiceKind = ChoiceKind.DiscreteList;
+                  tagChoices.ChoiceKind = ChoiceKind.List;
                   tagChoices.IntegerList = new Int32[choice.Values.Count];
                   tagChoices.RationalDenominatorList = new Int32[choice.Values.Count];
                   int i = 0;
@@ -386,7 +386,7 @@ namespace Renrilio.Torravo.WebToolkit
             }
             catch (Exception ex)
             {
-               result.StatusCode = TaskStatus.Faulted;
+               result.StatusCode = TaskStatus.Error;
                UpdateResultFromException(result, ex);
             }
 
@@ -436,7 +436,7 @@ namespace Renrilio.Torravo.WebToolkit
                // creation.
                if (currentSession != null && !closeExistingSession)
                {
-                  throw new ISISWebException(ISISWebErrorCode.SessionAlreadyExists);
+                  throw new ISISWebException(ISISWebErrorCode.SessionAlreadyOpenError);
                }
 
                if (closeExistingSession)
@@ -459,14 +459,14 @@ namespace Renrilio.Torravo.WebToolkit
 
                if (!CCL.Instance.ValidApplicationLicense)
                {
-                  // No licensed scanners gives NoLicenseForScanners. Otherwise the error is
-                  // OnlyAnnotationsAreLicensed.
+                  // No licensed scanners gives InvalidLicenseError. Otherwise the error is
+                  // LicensedOnlyForSomeScanners.
                   string[] licensedScanners = CCL.Instance.GetLicensedScanners();
                   if (licensedScanners == null || licensedScanners.Length == 0)
                   {
-                     throw new ISISWebException(ISISWebErrorCode.NoLicenseForScanners);
+                     throw new ISISWebException(ISISWebErrorCode.InvalidLicenseError);
                   }
-                  throw new ISISWebException(ISISWebErrorCode.OnlyAnnotationsAreLicensed);
+                  throw new ISISWebException(ISISWebErrorCode.LicensedOnlyForSomeScanners);
                }
             }
             catch (Exception ex)
@@ -581,7 +581,7 @@ namespace Renrilio.Torravo.WebToolkit
                StatusResult result = new StatusResult { Version = ToolkitVersion };
                result.SessionID = sessionID;
                result.TokenID = tokenID;
-               result.StatusCode = TaskStatus.Faulted;
+               result.StatusCode = TaskStatus.Error;
                UpdateResultFromException(result, ex);
                return result;
             }
@@ -612,7 +612,7 @@ namespace Renrilio.Torravo.WebToolkit
                // Only one async operation may run per session at a time.
                if (currentSession.IsAsyncOperationInProgress())
                {
-                  throw new ISISWebException(ISISWebErrorCode.AsyncTaskIsInProgress);
+                  throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
                // The model and connection are read right after the load starts. They may describe
@@ -626,7 +626,7 @@ namespace Renrilio.Torravo.WebToolkit
             }
             catch (Exception ex)
             {
-               result.StatusCode = TaskStatus.Faulted;
+               result.StatusCode = TaskStatus.Error;
                UpdateResultFromException(result, ex);
             }
 
@@ -647,7 +647,7 @@ namespace Renrilio.Torravo.WebToolkit
 
                if (currentSession.IsAsyncOperationInProgress())
                {
-                  throw new ISISWebException(ISISWebErrorCode.AsyncTaskIsInProgress);
+                  throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
                result.TokenID = currentSession.LoadScannerByName(scannerName);
@@ -658,7 +658,7 @@ namespace Renrilio.Torravo.WebToolkit
             }
             catch (Exception ex)
             {
-               result.StatusCode = TaskStatus.Faulted;
+               result.StatusCode = TaskStatus.Error;
                UpdateResultFromException(result, ex);
             }
 
@@ -688,7 +688,7 @@ namespace Renrilio.Torravo.WebToolkit
 
                if (currentSession.IsAsyncOperationInProgress())
                {
-                  throw new ISISWebException(ISISWebErrorCode.AsyncTaskIsInProgress);
+                  throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
                result.TokenID = currentSession.GetScannerList<Session.ScannerListAsyncState>();
@@ -701,7 +701,7 @@ namespace Renrilio.Torravo.WebToolkit
             }
             catch (Exception ex)
             {
-               result.StatusCode = TaskStatus.Faulted;
+               result.StatusCode = TaskStatus.Error;
                UpdateResultFromException(result, ex);
             }
 
@@ -723,7 +723,7 @@ namespace Renrilio.Torravo.WebToolkit
 
                if (currentSession.IsAsyncOperationInProgress())
                {
-                  throw new ISISWebException(ISISWebErrorCode.AsyncTaskIsInProgress);
+                  throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
                result.TokenID = currentSession.GetScannerList<Session.ScannerListV2AsyncState>();
@@ -734,7 +734,7 @@ namespace Renrilio.Torravo.WebToolkit
             }
             catch (Exception ex)
             {
-               result.StatusCode = TaskStatus.Faulted;
+               result.StatusCode = TaskStatus.Error;
                UpdateResultFromException(result, ex);
             }
 
@@ -795,7 +795,7 @@ namespace Renrilio.Torravo.WebToolkit
 
                if (currentSession.IsAsyncOperationInProgress())
                {
-                  throw new ISISWebException(ISISWebErrorCode.AsyncTaskIsInProgress);
+                  throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
                result.TokenID = currentSession.ShowScannerUI();
@@ -804,7 +804,7 @@ namespace Renrilio.Torravo.WebToolkit
             }
             catch (Exception ex)
             {
-               result.StatusCode = TaskStatus.Faulted;
+               result.StatusCode = TaskStatus.Error;
                UpdateResultFromException(result, ex);
             }
 
@@ -830,11 +830,11 @@ namespace Renrilio.Torravo.WebToolkit
             try
             {
                // This check runs before VerifySession, so with no session it fails with
-               // NullReferenceException rather than InvalidSessionID. The same order appears in
+               // NullReferenceException rather than SessionInvalidError. The same order appears in
                // the other setters and getters below.
                if (currentSession.IsAsyncOperationInProgress())
                {
-                  throw new ISISWebException(ISISWebErrorCode.AsyncTaskIsInProgress);
+                  throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
                result.SessionID = sessionID;
@@ -871,7 +871,7 @@ namespace Renrilio.Torravo.WebToolkit
             {
                if (currentSession.IsAsyncOperationInProgress())
                {
-                  throw new ISISWebException(ISISWebErrorCode.AsyncTaskIsInProgress);
+                  throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
                result.SessionID = sessionID;
@@ -908,7 +908,7 @@ namespace Renrilio.Torravo.WebToolkit
             {
                if (currentSession.IsAsyncOperationInProgress())
                {
-                  throw new ISISWebException(ISISWebErrorCode.AsyncTaskIsInProgress);
+                  throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
                result.SessionID = sessionID;
@@ -949,7 +949,7 @@ namespace Renrilio.Torravo.WebToolkit
 
             tagResult.Choices = new TagChoices
             {
-               ChoiceKind = ChoiceKind.DiscreteList,
+               ChoiceKind = ChoiceKind.List,
                IntegerList = formatsValues, 
             };
          }
@@ -979,7 +979,7 @@ namespace Renrilio.Torravo.WebToolkit
             tagResult.TagType = TagType.Integer;
             tagResult.Value = new TagValue { IntegerValue = Convert.ToInt32(currentSession.UseHardwareBarcodeDetection) };
             // Reported as an integer tag with the two choices 0 and 1.
-            tagResult.Choices = new TagChoices { ChoiceKind = ChoiceKind.DiscreteList, IntegerList = new[] { 0, 1 } };
+            tagResult.Choices = new TagChoices { ChoiceKind = ChoiceKind.List, IntegerList = new[] { 0, 1 } };
          }
          catch (Exception e)
          {
@@ -1011,7 +1011,7 @@ namespace Renrilio.Torravo.WebToolkit
             {
                if (currentSession.IsAsyncOperationInProgress())
                {
-                  throw new ISISWebException(ISISWebErrorCode.AsyncTaskIsInProgress);
+                  throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
                result.SessionID = sessionID;
@@ -1064,7 +1064,7 @@ namespace Renrilio.Torravo.WebToolkit
             {
                if (currentSession.IsAsyncOperationInProgress())
                {
-                  throw new ISISWebException(ISISWebErrorCode.AsyncTaskIsInProgress);
+                  throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
                result.SessionID = sessionID;
@@ -1082,7 +1082,7 @@ namespace Renrilio.Torravo.WebToolkit
       
       /// <summary>
       /// Maps the CLR type of the tag to a TagType, then reads the value and the choices. A tag of
-      /// any type other than Int32, String or Rational fails with UnknownTagType.
+      /// any type other than Int32, String or Rational fails with IncorrectTagTypeError.
       /// </summary>
       TagResult GetISISTag(string sessionID, Int32 tagID, Int32 index)
       {
@@ -1097,7 +1097,7 @@ namespace Renrilio.Torravo.WebToolkit
 
             Type tagType = currentSession.GetTagType(tagID);
             // Compares exact Type identity, so a derived or nullable type is not matched and ends
-            // in UnknownTagType.
+            // in IncorrectTagTypeError.
             if (tagType == typeof(Int32))
             {
                tagResult.TagType = TagType.Integer;
@@ -1113,7 +1113,7 @@ namespace Renrilio.Torravo.WebToolkit
             else
             {
                // Unknown tag type.
-               throw new ISISWebException(ISISWebErrorCode.UnknownTagType);
+               throw new ISISWebException(ISISWebErrorCode.IncorrectTagTypeError);
             }
             tagResult.Value = GetTagValue(sessionID, tagID, tagResult.TagType, index);
             tagResult.Choices = GetTagChoices(sessionID, tagID, tagResult.TagType);
@@ -1147,7 +1147,7 @@ namespace Renrilio.Torravo.WebToolkit
             {
                if (currentSession.IsAsyncOperationInProgress())
                {
-                  throw new ISISWebException(ISISWebErrorCode.AsyncTaskIsInProgress);
+                  throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
                // Tags 5940 and 5941 are handled by this class and never reach the scanner tag
@@ -1196,7 +1196,7 @@ namespace Renrilio.Torravo.WebToolkit
             // The in-progress check runs inside CreateJob, after VerifySession.
             if (currentSession.IsAsyncOperationInProgress())
             {
-               throw new ISISWebException(ISISWebErrorCode.AsyncTaskIsInProgress);
+               throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
             }
             return currentSession.CreateScanJob(numberOfPages, fileType, imageCompression);
          });
@@ -1285,7 +1285,7 @@ namespace Renrilio.Torravo.WebToolkit
       {
          // Only the job ID and the page value are used. The session argument is ignored and the
          // session is taken from the job ID.
-         return ProcessPageWrapper(job, pagenumber, false, FileType.Undefined, default(ImageCompression), default(ImageRotation), 0, 0, 0, 0, filters);
+         return ProcessPageWrapper(job, pagenumber, false, FileType.AutoDetect, default(ImageCompression), default(ImageRotation), 0, 0, 0, 0, filters);
       }
 
       /// <summary>
@@ -1360,7 +1360,7 @@ namespace Renrilio.Torravo.WebToolkit
 
             // The image was already converted by ProcessPage, so Undefined and zero sizes request
             // it as it is.
-            return currentSession.GetImageStream(imageInformation.ImageUrl, FileType.Undefined, default(ImageCompression), 0, 0, streamOnly);
+            return currentSession.GetImageStream(imageInformation.ImageUrl, FileType.AutoDetect, default(ImageCompression), 0, 0, streamOnly);
          }
       }
 
@@ -1484,11 +1484,11 @@ namespace Renrilio.Torravo.WebToolkit
       {
          switch (fileType)
          {
-            case FileType.Mtiff:
+            case FileType.Tiff:
             case FileType.Pdf:
-            // Undefined counts as multipage, so GetMultipageID accepts it, and only Mtiff, Pdf and
-            // Undefined pass that check.
-            case FileType.Undefined: // defaults to multi-page
+            // AutoDetect counts as multipage, so GetMultipageID accepts it, and only Tiff, Pdf and
+            // AutoDetect pass that check.
+            case FileType.AutoDetect: // defaults to multi-page
                return true;
             default:
                return false;
@@ -1527,7 +1527,7 @@ namespace Renrilio.Torravo.WebToolkit
          }
          catch (Exception ex)
          {
-            result.StatusCode = TaskStatus.Faulted;
+            result.StatusCode = TaskStatus.Error;
             UpdateResultFromException(result, ex);
          }
 
@@ -1548,7 +1548,7 @@ namespace Renrilio.Torravo.WebToolkit
          }
          catch (Exception ex)
          {
-            result.StatusCode = TaskStatus.Faulted;
+            result.StatusCode = TaskStatus.Error;
             UpdateResultFromException(result, ex);
          }
 
@@ -1574,7 +1574,7 @@ namespace Renrilio.Torravo.WebToolkit
          }
          catch (Exception ex)
          {
-            result.StatusCode = TaskStatus.Faulted;
+            result.StatusCode = TaskStatus.Error;
             UpdateResultFromException(result, ex);
          }
 
@@ -1598,7 +1598,7 @@ namespace Renrilio.Torravo.WebToolkit
          }
          catch (Exception ex)
          {
-            result.StatusCode = TaskStatus.Faulted;
+            result.StatusCode = TaskStatus.Error;
             UpdateResultFromException(result, ex);
          }
 
@@ -1627,7 +1627,7 @@ namespace Renrilio.Torravo.WebToolkit
          }
          catch (Exception ex)
          {
-            result.StatusCode = TaskStatus.Faulted;
+            result.StatusCode = TaskStatus.Error;
             UpdateResultFromException(result, ex);
          }
          return result;
@@ -1645,7 +1645,7 @@ namespace Renrilio.Torravo.WebToolkit
          };
 
          // Only a faulted update copies the error; its Progress is kept alongside.
-         if (result.StatusCode == TaskStatus.Faulted)
+         if (result.StatusCode == TaskStatus.Error)
             UpdateResultFromException(result, state.Error);
 
          return result;
@@ -1829,16 +1829,16 @@ namespace Renrilio.Torravo.WebToolkit
                result.SessionID = sessionID;
                VerifySession(sessionID);
                // Set to Running before any check, and replaced by Faulted if a check throws.
-               result.StatusCode = TaskStatus.Running;
+               result.StatusCode = TaskStatus.InProgress;
 
                if (currentSession.IsAsyncOperationInProgress())
                {
-                  throw new ISISWebException(ISISWebErrorCode.AsyncTaskIsInProgress);
+                  throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
                if (!IsMultipage(fileType))
                {
-                  throw new ISISWebException(ISISWebErrorCode.UndefinedFileType);
+                  throw new ISISWebException(ISISWebErrorCode.UnsupportedFileType);
                }
 
                string imageID;
@@ -1859,7 +1859,7 @@ namespace Renrilio.Torravo.WebToolkit
             }
             catch (Exception ex)
             {
-               result.StatusCode = TaskStatus.Faulted;
+               result.StatusCode = TaskStatus.Error;
                UpdateResultFromException(result, ex);
             }
 
@@ -2055,7 +2055,7 @@ namespace Renrilio.Torravo.WebToolkit
          }
          catch (Exception ex)
          {
-            result = new PrepareUpdateResult() { SessionID = sessionID, Version = ToolkitVersion, StatusCode = TaskStatus.Faulted };
+            result = new PrepareUpdateResult() { SessionID = sessionID, Version = ToolkitVersion, StatusCode = TaskStatus.Error };
             UpdateResultFromException(result, ex);
          }
 
@@ -2103,10 +2103,10 @@ namespace Renrilio.Torravo.WebToolkit
             try
             {
                // Checked before VerifySession, so with no session this fails with
-               // NullReferenceException rather than InvalidSessionID.
+               // NullReferenceException rather than SessionInvalidError.
                if (currentSession.IsAsyncOperationInProgress())
                {
-                  throw new ISISWebException(ISISWebErrorCode.AsyncTaskIsInProgress);
+                  throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
                result.SessionID = sessionID;
@@ -2133,7 +2133,7 @@ namespace Renrilio.Torravo.WebToolkit
             {
                if (currentSession.IsAsyncOperationInProgress())
                {
-                  throw new ISISWebException(ISISWebErrorCode.AsyncTaskIsInProgress);
+                  throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
                result.SessionID = sessionID;

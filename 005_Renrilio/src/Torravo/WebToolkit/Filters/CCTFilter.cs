@@ -51,7 +51,7 @@ namespace Renrilio.Torravo.WebToolkit.Filters
 
         /// <summary>
         /// Reads the named setting, falls back to defaultVal when it is absent, parses it and
-        /// validates it with pred. Throws EXECUTE_INVALID_FILTER_ARGS when validation fails.
+        /// validates it with pred. Throws InvalidArgument when validation fails.
         /// </summary>
         protected static T CheckParameter<T>(List<FilterProperty> settings, string paramName, Func<string, T> parser, Func<T, bool> pred, string defaultVal)
         {
@@ -82,7 +82,7 @@ namespace Renrilio.Torravo.WebToolkit.Filters
             {
                 // The default also passes through pred, so an invalid defaultVal fails in the same
                 // way as a bad user value.
-                throw new ISISWebException(ISISWebErrorCode.EXECUTE_INVALID_FILTER_ARGS);
+                throw new ISISWebException(ISISWebErrorCode.InvalidArgument);
             }
             return val;
         }

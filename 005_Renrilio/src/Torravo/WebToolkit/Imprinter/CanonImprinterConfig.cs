@@ -44,7 +44,7 @@ namespace Renrilio.Torravo.WebToolkit.Imprinter
             {
                 WebToolkit.WebToolkitTracer.TraceEvent(System.Diagnostics.TraceEventType.Error, 1,
                                                            $"Endorser string {impString} has exceeded maximum width of 40 characters.");
-                throw new ISISWebException(ISISWebErrorCode.CanonEndorserMaximumCharactersExceeded);
+                throw new ISISWebException(ISISWebErrorCode.InvalidArgument);
             }
 
             return translatedString;

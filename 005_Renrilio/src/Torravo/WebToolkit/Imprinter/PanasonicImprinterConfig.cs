@@ -41,7 +41,7 @@ namespace Renrilio.Torravo.WebToolkit.Imprinter
 			{
                 WebToolkitTracer.TraceEvent(System.Diagnostics.TraceEventType.Error, 1,
                                             string.Format("Endorser string {0} has exceeded maximum width of 40 characters.", impString));
-				throw (new Renrilio.Torravo.WebCaptureInterfaces.ISISWebException(Renrilio.Torravo.WebCaptureInterfaces.ISISWebErrorCode.InvalidEndorserString));
+				throw (new Renrilio.Torravo.WebCaptureInterfaces.ISISWebException(Renrilio.Torravo.WebCaptureInterfaces.ISISWebErrorCode.InvalidArgument));
 			}
 			return translatedString;
 		}
