@@ -31,7 +31,7 @@ namespace Renrilio.Torravo.WebToolkitHost
 
 				Common.SetRootDirectory(appData);
 
-				webToolkit = WebToolkit.WebToolkit.CreateWebToolkitHostInstance(port, Settings.Default.TestMode, uri, userSid);
+				webToolkit = WebToolkit.WebToolkit.CreateWebToolkitHostInstance(port, Properties.Settings.Default.TestMode, uri, userSid);
 
 				// Runs a message loop with no form, so the process stays alive without a window.
 				Application.Run();

@@ -233,11 +233,14 @@ namespace Renrilio.Torravo.WebToolkit
     /// </summary>
     public void Refresh()
     {
-      // Searches the pixtran folder beside the system folder, the registered PixTools folder when
+      // Searches the pixtran folder beside the system folder (none where the system folder is unknown,
+      // as under Mono), the registered PixTools folder when
       // different, then the assembly folder; earlier folders win per model.
       this.scannerLicenses.Clear();
-      var pixtranDir1 = Path.Combine(Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.System)).FullName, pixtran);
-      CollectLicenseFiles(pixtranDir1);
+      var systemDir = Environment.GetFolderPath(Environment.SpecialFolder.System);
+      var pixtranDir1 = systemDir == "" ? "" : Path.Combine(Directory.GetParent(systemDir).FullName, pixtran);
+      if (pixtranDir1 != "")
+        CollectLicenseFiles(pixtranDir1);
 
       // sanity check
       if (!pixtranDir1.Equals(PixRegister.PixtranDir, StringComparison.CurrentCultureIgnoreCase))

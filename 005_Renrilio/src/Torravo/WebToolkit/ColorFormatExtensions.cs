@@ -43,21 +43,21 @@ namespace Renrilio.Torravo.WebToolkit
       {
         if (format.BitsPerSample == 1)
         {
-          if ((format.Photometric == PixPhotometric.MinIsBlack) || (format.Photometric == PixPhotometric.MinIsWhite))
+          if ((format.Photometric == PixTools.PixPhotometric.MinIsBlack) || (format.Photometric == PixTools.PixPhotometric.MinIsWhite))
           {
             return PixColorFormat.BlackWhite;
           }
         }
         if (format.BitsPerSample == 4)
         {
-          if ((format.Photometric == PixPhotometric.MinIsBlack) || (format.Photometric == PixPhotometric.MinIsWhite))
+          if ((format.Photometric == PixTools.PixPhotometric.MinIsBlack) || (format.Photometric == PixTools.PixPhotometric.MinIsWhite))
           {
             return PixColorFormat.Gray4;
           }
         }
         if (format.BitsPerSample == 8)
         {
-          if ((format.Photometric == PixPhotometric.MinIsBlack) || (format.Photometric == PixPhotometric.MinIsWhite))
+          if ((format.Photometric == PixTools.PixPhotometric.MinIsBlack) || (format.Photometric == PixTools.PixPhotometric.MinIsWhite))
           {
             return PixColorFormat.Gray8;
           }
@@ -73,7 +73,7 @@ namespace Renrilio.Torravo.WebToolkit
     {
       ColorFormat colorFormat = new Renrilio.Torravo.WebToolkit.ColorFormat();
       colorFormat.BitsPerSample = format.BitsPerSample;
-      colorFormat.Photometric = format.Photometric;
+      colorFormat.Photometric = (PixPhotometric)format.Photometric;
       colorFormat.SamplesPerPixel = format.SamplesPerPixel;
 
       return colorFormat;

@@ -27,7 +27,15 @@ namespace Renrilio.Torravo.WebToolkit
         {
             Handle = windowHandle;
             StringBuilder s = new StringBuilder(256);
-            GetWindowText(Handle, s, s.Capacity);
+            try
+            {
+                GetWindowText(Handle, s, s.Capacity);
+            }
+            catch (EntryPointNotFoundException)
+            {
+                // Mono's user32 has no GetWindowText: the title is read from the WinForms window.
+                s.Append(System.Windows.Forms.Control.FromHandle(Handle)?.Text);
+            }
             DialogTitle = s.ToString();
         }
 

@@ -312,21 +312,21 @@ namespace Renrilio.Torravo.WebToolkit
 			MetaData metaData;
 			// Palette images are stored as RGB with Deflate compression instead of keeping the
 			// palette.
-			if(image.ColorFormat.Photometric == PixPhotometric.Palette)
+			if(image.ColorFormat.Photometric == PixTools.PixPhotometric.Palette)
 			{
-				PixImageStorage.Save(image, this.JobFileType, path, new PixCompressionSettings(ColorFormat.Rgb, PixCompression.Deflate), OpenFileMode.WriteIfNotExisting, new ObfuscateIO(SessionID)).Dispose();
+				PixImageStorage.Save(image, (PixFileType)this.JobFileType, path, new PixCompressionSettings(PixTools.ColorFormat.Rgb, PixCompression.Deflate), OpenFileMode.WriteIfNotExisting, new ObfuscateIO(SessionID)).Dispose();
 			}
 			else
 			{
 				// if OCR need original image: save original content for further processing
-				PixCompression saveCompression = this.JobImageCompression;
+				PixCompression saveCompression = (PixCompression)this.JobImageCompression;
 				// Pages that were uncompressed in the source stay uncompressed, whatever the job
 				// compression is.
 				if (image.StorageInformation.OriginalCompressionSettings.Compression == PixCompression.NoCompression)
 				{
 					saveCompression = PixCompression.NoCompression;
 				}
-				PixImageStorage.Save(image, this.JobFileType, path, new PixCompressionSettings(ColorFormat.Empty, saveCompression), OpenFileMode.WriteIfNotExisting, new ObfuscateIO(SessionID)).Dispose();
+				PixImageStorage.Save(image, (PixFileType)this.JobFileType, path, new PixCompressionSettings(PixTools.ColorFormat.Empty, saveCompression), OpenFileMode.WriteIfNotExisting, new ObfuscateIO(SessionID)).Dispose();
 			}
 
 			// create meta data of image

@@ -94,7 +94,7 @@ namespace Renrilio.Torravo.WebToolkit
                     {
                         try
                         {
-                            Directory.Delete(path, true);
+                            Directory.Delete(jobStorage, true);
                         }
                         catch (IOException e)
                         {
@@ -162,7 +162,7 @@ namespace Renrilio.Torravo.WebToolkit
 
                 PixFileType pixFileType = img.StorageInformation.FileType;
                 PixCompression pixCompression = img.StorageInformation.OriginalCompressionSettings.Compression;
-                ColorFormat pixColorFormat = img.ColorFormat;
+                PixTools.ColorFormat pixColorFormat = img.ColorFormat;
 
                 IpProcessorResult result = new IpProcessorResult();
                 string annotationFileName = Common.GetInternalFilename(SessionID, JobID, imageNumber, Common.ImageFileKind.Original, "ann");
@@ -295,8 +295,8 @@ namespace Renrilio.Torravo.WebToolkit
                             imageCompression = ImageCompression.G3;
                         }
                     }
-                    PixImage saveImg = PixImageStorage.Save(img, fileType, imageInfo.ImageUrl,
-                                                            new PixCompressionSettings(ColorFormat.Empty, imageCompression),
+                    PixImage saveImg = PixImageStorage.Save(img, (PixFileType)fileType, imageInfo.ImageUrl,
+                                                            new PixCompressionSettings(PixTools.ColorFormat.Empty, (PixCompression)imageCompression),
                                                             OpenFileMode.None, outputIo);
 
                     if (!temporaryExtension)
@@ -462,13 +462,13 @@ namespace Renrilio.Torravo.WebToolkit
                 case ImageRotation.Rotate0:
                     break;
                 case ImageRotation.Rotate90:
-                    transform.Orientation = PixOrientation.Left;
+                    transform.Orientation = PixTools.PixOrientation.Left;
                     break;
                 case ImageRotation.Rotate180:
-                    transform.Orientation = PixOrientation.Bottom;
+                    transform.Orientation = PixTools.PixOrientation.Bottom;
                     break;
                 case ImageRotation.Rotate270:
-                    transform.Orientation = PixOrientation.Right;
+                    transform.Orientation = PixTools.PixOrientation.Right;
                     break;
                 default:
                     break;
@@ -531,7 +531,7 @@ namespace Renrilio.Torravo.WebToolkit
                             if (!IsSupportedPixelFormat(origBitmap.PixelFormat))
                             {
                                 origBitmap.Dispose();
-                                origBitmap = image.GetBitmap(ColorFormat.Rgb);
+                                origBitmap = image.GetBitmap(PixTools.ColorFormat.Rgb);
                             }
 
                             // Clear any unmanaged memory that may be held from the file

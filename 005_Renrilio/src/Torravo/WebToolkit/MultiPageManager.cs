@@ -91,7 +91,7 @@ namespace Renrilio.Torravo.WebToolkit
 					compression = PixCompression.PackBits;
 
 					// conversion image by setting fileType and compression type
-                PixImageStorage.Save(image, multiPageFileType, imageURL, pageNumber++, new PixCompressionSettings(ColorFormat.Empty, compression), OpenFileMode.Multi, new ObfuscateIO(session.SessionID)).Dispose();
+                PixImageStorage.Save(image, (PixFileType)multiPageFileType, imageURL, pageNumber++, new PixCompressionSettings(PixTools.ColorFormat.Empty, compression), OpenFileMode.Multi, new ObfuscateIO(session.SessionID)).Dispose();
 			}
 		}
 

@@ -27,20 +27,20 @@ namespace Renrilio.Torravo.WebToolkit
         private bool duplexInDifferentModes;
         private bool multiStreamEnabled;
 
-        private Lazy<List<ColorFormat>> ColorGray = new Lazy<List<ColorFormat>>(() => new List<ColorFormat>()
+        private Lazy<List<PixTools.ColorFormat>> ColorGray = new Lazy<List<PixTools.ColorFormat>>(() => new List<PixTools.ColorFormat>()
             {
-                ColorFormat.Rgb,
-                ColorFormat.Bgr,
-                ColorFormat.Gray8White0,
-                ColorFormat.Gray8White1,
-                ColorFormat.Gray4White0,
-                ColorFormat.Gray4White1
+                PixTools.ColorFormat.Rgb,
+                PixTools.ColorFormat.Bgr,
+                PixTools.ColorFormat.Gray8White0,
+                PixTools.ColorFormat.Gray8White1,
+                PixTools.ColorFormat.Gray4White0,
+                PixTools.ColorFormat.Gray4White1
             }
         );
-        private Lazy<List<ColorFormat>> BlackNWhite = new Lazy<List<ColorFormat>>(() => new List<ColorFormat>()
+        private Lazy<List<PixTools.ColorFormat>> BlackNWhite = new Lazy<List<PixTools.ColorFormat>>(() => new List<PixTools.ColorFormat>()
             {
-                ColorFormat.BlackWhite0,
-                ColorFormat.BlackWhite1
+                PixTools.ColorFormat.BlackWhite0,
+                PixTools.ColorFormat.BlackWhite1
             }
         );
         #endregion
@@ -388,31 +388,31 @@ namespace Renrilio.Torravo.WebToolkit
             }
         }
 
-        private ImageCompression GetIdealCompression(ColorFormat mode)
+        private ImageCompression GetIdealCompression(PixTools.ColorFormat mode)
         {
-            Dictionary<ColorFormat, ImageCompression> dic = new Dictionary<ColorFormat, ImageCompression>()
+            Dictionary<PixTools.ColorFormat, ImageCompression> dic = new Dictionary<PixTools.ColorFormat, ImageCompression>()
             {
-                { new ColorFormat(1, 1, PixPhotometric.Undefined), ImageCompression.G3 },
-                { new ColorFormat(1, 1, PixPhotometric.BlackIsZero), ImageCompression.G3 },
-                { new ColorFormat(1, 8, PixPhotometric.Undefined), ImageCompression.Lzw },
-                { new ColorFormat(1, 8, PixPhotometric.BlackIsZero), ImageCompression.Lzw },
-                { new ColorFormat(3, 8, PixPhotometric.RGB), ImageCompression.Lzw},
-                { new ColorFormat(3, 8, PixPhotometric.YCbCrLuma), ImageCompression.Lzw}
+                { new PixTools.ColorFormat(1, 1, PixTools.PixPhotometric.Undefined), ImageCompression.G3 },
+                { new PixTools.ColorFormat(1, 1, PixTools.PixPhotometric.BlackIsZero), ImageCompression.G3 },
+                { new PixTools.ColorFormat(1, 8, PixTools.PixPhotometric.Undefined), ImageCompression.Lzw },
+                { new PixTools.ColorFormat(1, 8, PixTools.PixPhotometric.BlackIsZero), ImageCompression.Lzw },
+                { new PixTools.ColorFormat(3, 8, PixTools.PixPhotometric.RGB), ImageCompression.Lzw},
+                { new PixTools.ColorFormat(3, 8, PixTools.PixPhotometric.YCbCrLuma), ImageCompression.Lzw}
             };
             return dic[mode];
         }
 
-        private ColorFormat GetImageSaveFormat(ColorFormat mode)
+        private PixTools.ColorFormat GetImageSaveFormat(PixTools.ColorFormat mode)
         {
-            ColorFormat closestMatchedMode = ColorFormat.BlackWhite0;
-            Dictionary<ColorFormat, ColorFormat> dic = new Dictionary<ColorFormat, ColorFormat>()
+            PixTools.ColorFormat closestMatchedMode = PixTools.ColorFormat.BlackWhite0;
+            Dictionary<PixTools.ColorFormat, PixTools.ColorFormat> dic = new Dictionary<PixTools.ColorFormat, PixTools.ColorFormat>()
             {
-                { ColorFormat.BlackWhite0, ColorFormat.BlackWhite0 },
-                { ColorFormat.BlackWhite1, ColorFormat.BlackWhite1 },
-                { ColorFormat.Gray8White0, ColorFormat.Gray8White1 },
-                { ColorFormat.Gray8White1, ColorFormat.Gray8White1 },
-                { ColorFormat.Rgb, ColorFormat.Rgb },
-                { ColorFormat.Bgr, ColorFormat.Rgb }
+                { PixTools.ColorFormat.BlackWhite0, PixTools.ColorFormat.BlackWhite0 },
+                { PixTools.ColorFormat.BlackWhite1, PixTools.ColorFormat.BlackWhite1 },
+                { PixTools.ColorFormat.Gray8White0, PixTools.ColorFormat.Gray8White1 },
+                { PixTools.ColorFormat.Gray8White1, PixTools.ColorFormat.Gray8White1 },
+                { PixTools.ColorFormat.Rgb, PixTools.ColorFormat.Rgb },
+                { PixTools.ColorFormat.Bgr, PixTools.ColorFormat.Rgb }
             };
             if (dic.ContainsKey(mode))
             {
@@ -421,7 +421,7 @@ namespace Renrilio.Torravo.WebToolkit
             return closestMatchedMode;
         }
 
-        private bool CheckValidToggle(ColorFormat driverFormat, ColorFormat imageFormat)
+        private bool CheckValidToggle(PixTools.ColorFormat driverFormat, PixTools.ColorFormat imageFormat)
         {
             bool invalidToggle = false;
             if (ColorGray.Value.Contains(driverFormat) && BlackNWhite.Value.Contains(imageFormat) ||
@@ -469,7 +469,7 @@ namespace Renrilio.Torravo.WebToolkit
 
                     if (success == false)
                     {
-                        PixImageStorage.Save(image, JobFileType, saveurl, new PixCompressionSettings(ColorFormat.Empty, JobImageCompression),
+                        PixImageStorage.Save(image, (PixFileType)JobFileType, saveurl, new PixCompressionSettings(PixTools.ColorFormat.Empty, (PixCompression)JobImageCompression),
                                                 OpenFileMode.New, new ObfuscateIO(SessionID)).Dispose();
                     }
 
@@ -506,11 +506,11 @@ namespace Renrilio.Torravo.WebToolkit
             }
 
             PixCompression pixCompression = Common.ImageCompressionToPixCompression(imageCompression);
-            ColorFormat colorFormat = GetImageSaveFormat(image.ColorFormat);
+            PixTools.ColorFormat colorFormat = GetImageSaveFormat(image.ColorFormat);
 
             try
             {
-                PixImageStorage.Save(image, JobFileType, saveurl, new PixCompressionSettings(colorFormat, pixCompression),
+                PixImageStorage.Save(image, (PixFileType)JobFileType, saveurl, new PixCompressionSettings(colorFormat, pixCompression),
                                                                                     OpenFileMode.New, new ObfuscateIO(SessionID)).Dispose();
                 success = true;
             }

@@ -57,7 +57,7 @@ namespace Renrilio.Torravo.WebToolkit
                     {
                         // Runs only when the resolved path actually contains the session id, so a
                         // path resolved from an unexpected id is left alone.
-                        Directory.Delete(name, true /*recursive*/);
+                        Directory.Delete(Path.GetFullPath(Common.GetSessionStorageDirectory(sessionID)), true /*recursive*/);
                     }
                     catch (IOException ow)
                     {

@@ -242,7 +242,7 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
             return result;
         }
 
-        public static void RotateAnnotations(PixImage image, PixOrientation orientation)
+        public static void RotateAnnotations(PixImage image, PixTools.PixOrientation orientation)
         {
             AnnotationOperation(() =>
             {

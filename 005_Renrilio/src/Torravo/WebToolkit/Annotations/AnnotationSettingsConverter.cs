@@ -1,4 +1,3 @@
-using Renrilio.Torravo.WebToolkit.Annotations.WebAnnotation;
 using PixTools;
 using System;
 using System.Collections.Generic;
@@ -279,7 +278,7 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
       {
         itemImage.Image = Base64ToImage(settings.ImageBase64, itemImage.Image);
         itemImage.UseDropout = settings.UseDropout;
-        itemImage.Orientation = (PixOrientation)ValidateSetting<int>(settings.Orientation, v => 
+        itemImage.Orientation = (PixTools.PixOrientation)ValidateSetting<int>(settings.Orientation, v => 
           OkIf(v >= 1 && v <= 8, $"Image.Orientation ({v}) is out of range: 1..8"));
         // The word "automatic" in any case samples the colour from the decoded image; any other
         // value is parsed as a colour name.
@@ -418,7 +417,7 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
       var itemText = new ItemText(ValidateSetting(settings.Text.Text, v =>
         FailIf(string.IsNullOrEmpty(v), AnnotationError.RequiredText)));
       itemText.Color = ColorHelper.FromName(settings.Text.Color);
-      itemText.Orientation = (PixOrientation)ValidateSetting<int>(settings.Text.Orientation, v =>
+      itemText.Orientation = (PixTools.PixOrientation)ValidateSetting<int>(settings.Text.Orientation, v =>
         OkIf(v >= 1 && v <= 8, 
           $"Text.Orientation ({v}) is out of range: 1..8"));
       itemText.VerticalAlignment = (WF.VisualStyles.VerticalAlignment)ValidateSetting<int>(settings.Text.VerticalAlignment, v =>
@@ -442,7 +441,7 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
       var itemText = new ItemText(ValidateSetting(settings.Text, v => 
         FailIf(string.IsNullOrEmpty(v), AnnotationError.RequiredText)));
       itemText.Color = ColorHelper.FromName(settings.Color);
-      itemText.Orientation = (PixOrientation)ValidateSetting<int>(settings.Orientation, v =>
+      itemText.Orientation = (PixTools.PixOrientation)ValidateSetting<int>(settings.Orientation, v =>
         OkIf(v >= 1 && v <= 8, AnnotationError.InvalidOrientation ));
       itemText.VerticalAlignment = (WF.VisualStyles.VerticalAlignment)ValidateSetting<int>(settings.VerticalAlignment, v =>
         OkIf(v >= 0 && v <= 2, AnnotationError.InvalidOrientation));
@@ -480,7 +479,7 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
           OkIf((int)v >= 0 && (int)v <= 2, AnnotationError.InvalidCaptionValue));
         caption.VerticalAnchor = ValidateSetting((WF.VisualStyles.VerticalAlignment)settings.Caption.VerticalAnchor, v =>
           OkIf(v >= WF.VisualStyles.VerticalAlignment.Top && v <= WF.VisualStyles.VerticalAlignment.Bottom, AnnotationError.InvalidCaptionValue));
-        caption.ReferenceOrientation = ValidateSetting((PixOrientation)settings.Caption.ReferenceOrientation, v =>
+        caption.ReferenceOrientation = ValidateSetting((PixTools.PixOrientation)settings.Caption.ReferenceOrientation, v =>
           OkIf((int)v >= 1 && (int)v <= 8, AnnotationError.InvalidCaptionValue));
         caption.Options = ValidateSetting((TransformOptions)settings.Caption.Options, v => 
           OkIf((int)v >= 0 && (int)v <= 3, AnnotationError.InvalidCaptionValue));

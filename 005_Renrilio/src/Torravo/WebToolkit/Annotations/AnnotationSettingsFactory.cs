@@ -4,7 +4,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Renrilio.Torravo.WebToolkit.Common;
 using PixTools.Annotation;
 
 namespace Renrilio.Torravo.WebToolkit.Annotations

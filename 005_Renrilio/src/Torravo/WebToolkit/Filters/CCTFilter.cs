@@ -92,7 +92,7 @@ namespace Renrilio.Torravo.WebToolkit.Filters
         /// </summary>
         /// <param name="colorFormat">Color format. One of the <see cref="PixTools.ColorFormat">ColorFormat</see> values.</param>
         /// <returns>True if this custom filter can process the specified color format; otherwise, False.</returns>
-        protected override bool CanProcessImageFormat(ColorFormat colorFormat)
+        protected override bool CanProcessImageFormat(PixTools.ColorFormat colorFormat)
         {
             return true; // all video formats supported
         }
@@ -105,7 +105,7 @@ namespace Renrilio.Torravo.WebToolkit.Filters
         /// </summary>
         /// <param name="colorFormat">Color format. One of the <see cref="PixTools.ColorFormat">ColorFormat</see> values.</param>
         /// <returns>The preferred video format for an image being processed by this filter at the time the method was called.</returns>
-        protected override ColorFormat GetPreferredImageFormat(ColorFormat colorFormat)
+        protected override PixTools.ColorFormat GetPreferredImageFormat(PixTools.ColorFormat colorFormat)
         {
             // Returning the input format means the image is passed to the filter in its current
             // format and is never converted.
