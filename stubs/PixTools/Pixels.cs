@@ -53,7 +53,7 @@ namespace PixTools
             if (bpp == PixelFormat.Format1bppIndexed || bpp == PixelFormat.Format4bppIndexed || bpp == PixelFormat.Format8bppIndexed || bpp == PixelFormat.Format24bppRgb)
                 return bitmap;
             var result = new Bitmap(bitmap.Width, bitmap.Height, PixelFormat.Format24bppRgb);
-            result.SetResolution(bitmap.HorizontalResolution, bitmap.VerticalResolution);
+            if (bitmap.HorizontalResolution > 0 && bitmap.VerticalResolution > 0) result.SetResolution(bitmap.HorizontalResolution, bitmap.VerticalResolution);
             using (var g = Graphics.FromImage(result))
             {
                 g.Clear(Color.White);

@@ -204,6 +204,7 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
                    if (annotationDocument == null)
                    {
                        AnnotationSettingsConverter converter = new AnnotationSettingsConverter();
+                       converter.ValidateAnnotationSettings(settings);
                        annotationDocument = new AnnotationDocument();
                        string value;
                        foreach (var setting in settings.Annotations)
