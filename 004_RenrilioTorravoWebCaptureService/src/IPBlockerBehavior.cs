@@ -1,6 +1,7 @@
 
 namespace Renrilio.Torravo.WebCaptureService
 {
+    using System;
     using System.Collections.ObjectModel;
     using System.Net;
     using System.ServiceModel;
@@ -10,10 +11,11 @@ namespace Renrilio.Torravo.WebCaptureService
     using System.ServiceModel.Web;
 
     /// <summary>
-    /// Refuses requests from other machines with 403 unless a remote users group is configured;
-    /// the members of that group are then told apart by AuthenticationManager.
+    /// Refuses requests from other machines with 403, without running the operation, unless a
+    /// remote users group is configured; the members of that group are then told apart by
+    /// AuthenticationManager.
     /// </summary>
-    class IPBlockerBehavior : IServiceBehavior, IDispatchMessageInspector
+    class IPBlockerBehavior : IServiceBehavior
     {
         private readonly string _remoteAccessGroup;
 
@@ -33,7 +35,10 @@ namespace Renrilio.Torravo.WebCaptureService
             {
                 foreach (EndpointDispatcher ed in cd.Endpoints)
                 {
-                    ed.DispatchRuntime.MessageInspectors.Add(this);
+                    foreach (DispatchOperation operation in ed.DispatchRuntime.Operations)
+                    {
+                        operation.Invoker = new BlockingInvoker(operation.Invoker, this);
+                    }
                 }
             }
         }
@@ -42,19 +47,55 @@ namespace Renrilio.Torravo.WebCaptureService
         {
         }
 
-        public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
+        internal bool Refuses(MessageProperties requestProperties)
         {
-            if (string.IsNullOrEmpty(_remoteAccessGroup) && AuthenticationManager.IsRemote(request.Properties))
-            {
-                Program.WebScanServiceTracer.TraceInformation("Request from {0} refused: remote access is not configured",
-                    ((RemoteEndpointMessageProperty)request.Properties[RemoteEndpointMessageProperty.Name]).Address);
-                throw new WebFaultException(HttpStatusCode.Forbidden);
-            }
-            return null;
+            return string.IsNullOrEmpty(_remoteAccessGroup) && AuthenticationManager.IsRemote(requestProperties);
         }
 
-        public void BeforeSendReply(ref Message reply, object correlationState)
+        /// <summary>
+        /// Runs the operation only for a caller the blocker lets through.
+        /// </summary>
+        private class BlockingInvoker : IOperationInvoker
         {
+            private readonly IOperationInvoker _inner;
+            private readonly IPBlockerBehavior _blocker;
+
+            public BlockingInvoker(IOperationInvoker inner, IPBlockerBehavior blocker)
+            {
+                _inner = inner;
+                _blocker = blocker;
+            }
+
+            public bool IsSynchronous { get { return _inner.IsSynchronous; } }
+
+            public object[] AllocateInputs()
+            {
+                return _inner.AllocateInputs();
+            }
+
+            public object Invoke(object instance, object[] inputs, out object[] outputs)
+            {
+                MessageProperties properties = OperationContext.Current.IncomingMessageProperties;
+                if (!_blocker.Refuses(properties))
+                    return _inner.Invoke(instance, inputs, out outputs);
+
+                Program.WebScanServiceTracer.TraceInformation("Request from {0} refused: remote access is not configured",
+                    ((RemoteEndpointMessageProperty)properties[RemoteEndpointMessageProperty.Name]).Address);
+                WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.Forbidden;
+                WebOperationContext.Current.OutgoingResponse.SuppressEntityBody = true;
+                outputs = new object[0];
+                return null;
+            }
+
+            public IAsyncResult InvokeBegin(object instance, object[] inputs, AsyncCallback callback, object state)
+            {
+                return _inner.InvokeBegin(instance, inputs, callback, state);
+            }
+
+            public object InvokeEnd(object instance, out object[] outputs, IAsyncResult result)
+            {
+                return _inner.InvokeEnd(instance, out outputs, result);
+            }
         }
     }
 }

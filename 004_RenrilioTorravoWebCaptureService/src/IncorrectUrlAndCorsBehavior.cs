@@ -2,6 +2,7 @@
 namespace Renrilio.Torravo.WebCaptureService
 {
     using System;
+    using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.Globalization;
     using System.Linq;
@@ -10,6 +11,7 @@ namespace Renrilio.Torravo.WebCaptureService
     using System.ServiceModel.Channels;
     using System.ServiceModel.Description;
     using System.ServiceModel.Dispatcher;
+    using System.ServiceModel.Web;
 
     /// <summary>
     /// CorsBehavior limited to the whitelisted origins (and file:// pages, which browsers send as
@@ -18,6 +20,10 @@ namespace Renrilio.Torravo.WebCaptureService
     /// </summary>
     class IncorrectUrlAndCorsBehavior : IServiceBehavior, IDispatchMessageInspector
     {
+        /// <summary>
+        /// Endpoint address, HTTP method and URI template of each web operation of the host.
+        /// </summary>
+        private readonly List<Tuple<Uri, string, UriTemplate>> _operations = new List<Tuple<Uri, string, UriTemplate>>();
         private readonly string[] _allowedOrigins;
         private readonly bool _allowFileUrl;
 
@@ -35,6 +41,19 @@ namespace Renrilio.Torravo.WebCaptureService
 
         public void ApplyDispatchBehavior(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
         {
+            foreach (ServiceEndpoint endpoint in serviceDescription.Endpoints)
+            {
+                foreach (OperationDescription od in endpoint.Contract.Operations)
+                {
+                    WebGetAttribute get = od.Behaviors.Find<WebGetAttribute>();
+                    WebInvokeAttribute invoke = od.Behaviors.Find<WebInvokeAttribute>();
+                    if (get != null || invoke != null)
+                    {
+                        _operations.Add(Tuple.Create(endpoint.Address.Uri, get != null ? "GET" : invoke.Method ?? "POST",
+                            new UriTemplate(get != null ? get.UriTemplate : invoke.UriTemplate)));
+                    }
+                }
+            }
             foreach (ChannelDispatcher cd in serviceHostBase.ChannelDispatchers)
             {
                 foreach (EndpointDispatcher ed in cd.Endpoints)
@@ -50,19 +69,34 @@ namespace Renrilio.Torravo.WebCaptureService
 
         public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
         {
-            return request.Properties[HttpRequestMessageProperty.Name] as HttpRequestMessageProperty;
+            HttpRequestMessageProperty httpRequest = request.Properties[HttpRequestMessageProperty.Name] as HttpRequestMessageProperty;
+            Uri to = request.Headers.To;
+            if (httpRequest == null || to == null)
+                return null;
+            // Matched by path, whatever host name the caller used, against the templates of the
+            // endpoint with the longest address under which the path lies.
+            Uri endpoint = _operations.Select(o => o.Item1).Where(u => IsUnder(to, u)).OrderByDescending(u => u.AbsolutePath.Length).FirstOrDefault();
+            bool urlMatched = _operations.Any(o => o.Item1 == endpoint && o.Item2.Equals(httpRequest.Method, StringComparison.OrdinalIgnoreCase)
+                && o.Item3.Match(endpoint, new Uri(endpoint, to.PathAndQuery)) != null);
+            return new KeyValuePair<HttpRequestMessageProperty, bool>(httpRequest, urlMatched);
         }
 
         public void BeforeSendReply(ref Message reply, object correlationState)
         {
-            HttpRequestMessageProperty httpRequest = correlationState as HttpRequestMessageProperty;
-            if (httpRequest == null)
+            if (!(correlationState is KeyValuePair<HttpRequestMessageProperty, bool>) || reply == null)
                 return;
+            KeyValuePair<HttpRequestMessageProperty, bool> state = (KeyValuePair<HttpRequestMessageProperty, bool>)correlationState;
+            HttpRequestMessageProperty httpRequest = state.Key;
 
-            object uriMatched;
-            if (OperationContext.Current.IncomingMessageProperties.TryGetValue("UriMatched", out uriMatched) && !(bool)uriMatched)
+            if (!reply.Properties.ContainsKey(HttpResponseMessageProperty.Name))
             {
-                reply = CreateReply(HttpStatusCode.NotFound);
+                reply.Properties.Add(HttpResponseMessageProperty.Name, new HttpResponseMessageProperty());
+            }
+            HttpResponseMessageProperty httpResponseProperties = (HttpResponseMessageProperty)reply.Properties[HttpResponseMessageProperty.Name];
+            if (!state.Value)
+            {
+                httpResponseProperties.StatusCode = HttpStatusCode.NotFound;
+                httpResponseProperties.SuppressEntityBody = true;
                 return;
             }
 
@@ -72,14 +106,14 @@ namespace Renrilio.Torravo.WebCaptureService
 
             if (httpRequest.Method.Equals("OPTIONS", StringComparison.InvariantCultureIgnoreCase))
             {
-                reply = HandleCorsOptionsRequest(httpRequest);
+                HandleCorsOptionsRequest(httpRequest, httpResponseProperties);
             }
+            httpResponseProperties.Headers.Add("Access-Control-Allow-Origin", origin);
+        }
 
-            HttpResponseMessageProperty httpResponseProperties = reply.Properties[HttpResponseMessageProperty.Name] as HttpResponseMessageProperty;
-            if (httpResponseProperties != null)
-            {
-                httpResponseProperties.Headers.Add("Access-Control-Allow-Origin", origin);
-            }
+        static bool IsUnder(Uri uri, Uri address)
+        {
+            return (uri.AbsolutePath.TrimEnd('/') + "/").StartsWith(address.AbsolutePath.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase);
         }
 
         private bool IsAllowedOrigin(string origin)
@@ -91,21 +125,13 @@ namespace Renrilio.Torravo.WebCaptureService
             return _allowedOrigins.Contains(origin.TrimEnd('/'), StringComparer.OrdinalIgnoreCase);
         }
 
-        static Message CreateReply(HttpStatusCode statusCode)
-        {
-            Message returnMessage = Message.CreateMessage(MessageVersion.None, null);
-            returnMessage.Properties.Add(HttpResponseMessageProperty.Name,
-                new HttpResponseMessageProperty { StatusCode = statusCode, SuppressEntityBody = true });
-            return returnMessage;
-        }
-
-        static Message HandleCorsOptionsRequest(HttpRequestMessageProperty httpRequest)
+        static void HandleCorsOptionsRequest(HttpRequestMessageProperty httpRequest, HttpResponseMessageProperty httpResponseProperties)
         {
             String corsRequestMethods = httpRequest.Headers["Access-Control-Request-Method"];
             String corsRequestHeaders = httpRequest.Headers["Access-Control-Request-Headers"];
 
-            Message returnMessage = CreateReply(HttpStatusCode.OK);
-            HttpResponseMessageProperty httpResponseProperties = (HttpResponseMessageProperty)returnMessage.Properties[HttpResponseMessageProperty.Name];
+            httpResponseProperties.SuppressEntityBody = true;
+            httpResponseProperties.StatusCode = HttpStatusCode.OK;
 
             if (corsRequestMethods != null) /** must be true for Preflight request **/
             {
@@ -117,8 +143,6 @@ namespace Renrilio.Torravo.WebCaptureService
             {
                 httpResponseProperties.Headers.Add("Access-Control-Allow-Headers", corsRequestHeaders);
             }
-
-            return returnMessage;
         }
     }
 }

@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using Renrilio.InputAccel.RemoteAccess;
 using Renrilio.Torravo.WebCaptureInterfaces;
 using Renrilio.Torravo.WebToolkit;
 using Renrilio.Torravo.WebToolkit.Comunication;
@@ -24,6 +26,8 @@ namespace Renrilio.Torravo.WebCaptureService
       public static readonly WebToolkitManager Instance = new WebToolkitManager();
 
       private readonly List<HostConnection> _hosts = new List<HostConnection>();
+      private readonly object _launchSync = new object();
+      private readonly object _checkSync = new object();
 
       /// <summary>
       /// A started host: its user (null for the local desktop user), its process, its connection,
@@ -55,19 +59,34 @@ namespace Renrilio.Torravo.WebCaptureService
       /// </summary>
       public HostConnection LaunchHost(bool testMode, string userSid)
       {
-         lock (_hosts)
+         // Launches run one at a time; calls to running hosts go on meanwhile.
+         lock (_launchSync)
          {
             bool hostPerSession = userSid != null && RemoteUsersManager.IsMultisessionEnabled;
-            HostConnection host = _hosts.FirstOrDefault(h => h.UserSid == userSid && !HasExited(h) && (!hostPerSession || string.IsNullOrEmpty(h.Session)));
+            HostConnection host;
+            lock (_hosts)
+               host = _hosts.FirstOrDefault(h => h.UserSid == userSid && !HasExited(h) && (!hostPerSession || string.IsNullOrEmpty(h.Session)));
             if (host != null)
                return host;
 
             string dir = Path.GetDirectoryName(typeof(WebToolkitManager).Assembly.Location);
             int[] running = GetHostProcesses().Select(p => p.Id).ToArray();
             Process explorer = null;
-            WebToolkitClient client = WebToolkitClient.CreateInstance(HostName, Path.Combine(dir, RunnerExe), GetFreePort(), dir, ref explorer, userSid, testMode);
+            WebToolkitClient client;
+            try
+            {
+               client = WebToolkitClient.CreateInstance(HostName, Path.Combine(dir, RunnerExe), GetFreePort(), dir, ref explorer, userSid, testMode);
+            }
+            catch (Exception)
+            {
+               // A host that started but could not be reached would be left without an owner.
+               foreach (Process started in GetHostProcesses().Where(p => !running.Contains(p.Id)))
+                  Kill(started);
+               throw;
+            }
             host = new HostConnection { UserSid = userSid, Connection = client, Process = GetHostProcesses().FirstOrDefault(p => !running.Contains(p.Id)) };
-            _hosts.Add(host);
+            lock (_hosts)
+               _hosts.Add(host);
             Program.WebScanServiceTracer.TraceInformation("Host {0} launched for user SID '{1}'", host.Process == null ? 0 : host.Process.Id, userSid);
             return host;
          }
@@ -124,15 +143,25 @@ namespace Renrilio.Torravo.WebCaptureService
       /// </summary>
       public void CheckHostState(bool testMode)
       {
-         HostConnection[] hosts;
-         lock (_hosts)
-            hosts = _hosts.ToArray();
-         foreach (HostConnection host in hosts.Where(h => !Answers(h)))
+         // A check still waiting for a busy host is not joined by the next one.
+         if (!Monitor.TryEnter(_checkSync))
+            return;
+         try
          {
-            Program.WebScanServiceTracer.TraceInformation("Host of user SID '{0}' does not answer and is disposed", host.UserSid);
-            DisposeHost(host);
-            if (host.UserSid != null)
-               LaunchHost(testMode, host.UserSid);
+            HostConnection[] hosts;
+            lock (_hosts)
+               hosts = _hosts.ToArray();
+            foreach (HostConnection host in hosts.Where(h => !Answers(h)))
+            {
+               Program.WebScanServiceTracer.TraceInformation("Host of user SID '{0}' does not answer and is disposed", host.UserSid);
+               DisposeHost(host);
+               if (host.UserSid != null)
+                  LaunchHost(testMode, host.UserSid);
+            }
+         }
+         finally
+         {
+            Monitor.Exit(_checkSync);
          }
       }
 
@@ -149,13 +178,18 @@ namespace Renrilio.Torravo.WebCaptureService
 
       /// <summary>
       /// A host answers when its process runs and it replies to a status query of its last async
-      /// operation; an error status is still a reply.
+      /// operation; an error status is still a reply, and a timeout is a busy host (one showing a
+      /// dialog holds its calls), not a dead one.
       /// </summary>
       private static bool Answers(HostConnection host)
       {
          try
          {
             return !HasExited(host) && host.Connection.GetStatus(host.Session, host.Token) != null;
+         }
+         catch (RemoteCallFailedException ex) when (ex.TagetExceptionClassName == typeof(TimeoutException).FullName)
+         {
+            return true;
          }
          catch (Exception ex)
          {

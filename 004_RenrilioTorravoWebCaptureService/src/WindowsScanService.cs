@@ -419,9 +419,11 @@ namespace Renrilio.Torravo.WebCaptureService
          CustomBinding binding;
          // add endpoints for the JSON web service
          binding = ssl ? GetJSONBinding<HttpsTransportBindingElement>() : GetJSONBinding<HttpTransportBindingElement>();
-         host.AddServiceEndpoint(typeof(IScanServiceJson), binding, "scanservice/v1")
+         // Both versions listen at the base address, as one listener: Mono hands every request
+         // of a port to its first listener.
+         host.AddServiceEndpoint(typeof(IScanServiceJson), binding, "scanservice/v1", baseAddress)
              .Behaviors.Add(new WebHttpBehavior());
-         host.AddServiceEndpoint(typeof(IScanServiceJson), binding, "scanservice/v2")
+         host.AddServiceEndpoint(typeof(IScanServiceJson), binding, "scanservice/v2", baseAddress)
             .Behaviors.Add(new WebHttpBehavior());
 
          // add authenticated endpoint for Remote ScanEngine 

@@ -2,6 +2,7 @@
 
 using System;
 using System.Diagnostics;
+using System.Threading;
 
 #endregion
 
@@ -27,8 +28,23 @@ namespace Renrilio.InputAccel.RemoteAccess
             startInfo.UseShellExecute = false;
             startInfo.WorkingDirectory = appDirPath;
             Process.Start(startInfo);
-            WCFClient client = WCFClient.CreateClient(clientName, "localhost", port, false,
-                openTimeoutSec, sendTimeoutSec, closeTimeoutSec, pipeUri);
+            // The started program opens its server a moment later; until then a channel cannot be made.
+            WCFClient client = null;
+            for (DateTime end = DateTime.Now.AddSeconds(openTimeoutSec); client == null; Thread.Sleep(500))
+            {
+                try
+                {
+                    client = WCFClient.CreateClient(clientName, "localhost", port, false,
+                        openTimeoutSec, sendTimeoutSec, closeTimeoutSec, pipeUri);
+                }
+                catch (Exception)
+                {
+                    if (DateTime.Now > end)
+                    {
+                        throw;
+                    }
+                }
+            }
             try
             {
                 client.Connect(string.Empty);

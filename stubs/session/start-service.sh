@@ -12,8 +12,10 @@ cp /bin/sleep "$RUN/winlogon"
 cp "$(readlink -f /usr/bin/mono)" "$RUN/alravia.pixtools.web.webcaptureservice"
 "$RUN/explorer" infinity & EXPLORER=$!
 "$RUN/winlogon" infinity & WINLOGON=$!
-"$RUN/alravia.pixtools.web.webcaptureservice" /usr/lib/mono/4.5/mono-service.exe -d:"$BIN" -l:"$RUN/service.lock" \
+# The service runs in its own process group, so that stopping takes the runner and hosts it started with it.
+setsid "$RUN/alravia.pixtools.web.webcaptureservice" /usr/lib/mono/4.5/mono-service.exe -d:"$BIN" -l:"$RUN/service.lock" \
    "$BIN/Renrilio.Torravo.WebCaptureService.exe" "$@" & SERVICE=$!
-trap 'kill $SERVICE $EXPLORER $WINLOGON 2>/dev/null; rm -rf "$RUN"' EXIT
-trap 'exit 0' INT TERM
+# Under Mono the service's stop path cannot finish (RequestAdditionalTime throws), so the group is killed.
+trap 'kill -KILL -$SERVICE $EXPLORER $WINLOGON 2>/dev/null; rm -rf "$RUN"' EXIT
+trap 'exit 0' INT TERM HUP
 wait $SERVICE
