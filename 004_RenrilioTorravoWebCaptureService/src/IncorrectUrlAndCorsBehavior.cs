@@ -41,6 +41,14 @@ namespace Renrilio.Torravo.WebCaptureService
 
         public void ApplyDispatchBehavior(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
         {
+            // Mono's web dispatcher takes the first operation whose template matches, .NET the most literal one:
+            // those with fewer path variables go first, so that "{session}/filters" wins over "{session}/{job}".
+            foreach (ServiceEndpoint endpoint in serviceDescription.Endpoints)
+            {
+                List<OperationDescription> operations = endpoint.Contract.Operations.OrderBy(od => PathVariables(od)).ToList();
+                endpoint.Contract.Operations.Clear();
+                operations.ForEach(endpoint.Contract.Operations.Add);
+            }
             foreach (ServiceEndpoint endpoint in serviceDescription.Endpoints)
             {
                 foreach (OperationDescription od in endpoint.Contract.Operations)
@@ -65,6 +73,14 @@ namespace Renrilio.Torravo.WebCaptureService
 
         public void Validate(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
         {
+        }
+
+        static int PathVariables(OperationDescription od)
+        {
+            WebGetAttribute get = od.Behaviors.Find<WebGetAttribute>();
+            WebInvokeAttribute invoke = od.Behaviors.Find<WebInvokeAttribute>();
+            string template = get != null ? get.UriTemplate : invoke != null ? invoke.UriTemplate : null;
+            return template == null ? 0 : new UriTemplate(template).PathSegmentVariableNames.Count;
         }
 
         public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
