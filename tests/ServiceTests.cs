@@ -71,6 +71,8 @@ namespace Renrilio.Tests
                 Assert.Equal("no-cache, no-store, must-revalidate", status.Headers["Cache-Control"]);
                 Assert.Contains("\"StatusCode\":" + (int)TaskStatus.Undefined + ",", Body(status));
                 Assert.StartsWith("cb({", Body(Send("GET", url + "getstatus?session=&tokenid=&method=cb", null)));
+                // "{session}/filters" is not taken for "{session}/{job}".
+                Assert.Contains("\"FilterSettings\"", Body(Send("GET", url + "abc/filters", null)));
                 Assert.Equal("http://page.example", Send("OPTIONS", url + "createimportjob?session=1", "http://page.example").Headers["Access-Control-Allow-Origin"]);
                 Assert.Null(Send("OPTIONS", url + "createimportjob?session=1", "http://other.example").Headers["Access-Control-Allow-Origin"]);
             }
