@@ -59,7 +59,7 @@ namespace Renrilio.Torravo.WebCaptureService
             }
         }
 
-        static Message HandleCorsOptionsRequest(Message inputMessage)
+        internal static Message HandleCorsOptionsRequest(Message inputMessage)
         {
             HttpRequestMessageProperty httpRequest = (HttpRequestMessageProperty)inputMessage.Properties[HttpRequestMessageProperty.Name];
             String corsRequestMethods = httpRequest.Headers["Access-Control-Request-Method"];

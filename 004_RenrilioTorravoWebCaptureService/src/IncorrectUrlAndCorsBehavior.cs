@@ -94,15 +94,15 @@ namespace Renrilio.Torravo.WebCaptureService
             Uri endpoint = _operations.Select(o => o.Item1).Where(u => IsUnder(to, u)).OrderByDescending(u => u.AbsolutePath.Length).FirstOrDefault();
             bool urlMatched = _operations.Any(o => o.Item1 == endpoint && o.Item2.Equals(httpRequest.Method, StringComparison.OrdinalIgnoreCase)
                 && o.Item3.Match(endpoint, new Uri(endpoint, to.PathAndQuery)) != null);
-            return new KeyValuePair<HttpRequestMessageProperty, bool>(httpRequest, urlMatched);
+            return new KeyValuePair<Message, bool>(request, urlMatched);
         }
 
         public void BeforeSendReply(ref Message reply, object correlationState)
         {
-            if (!(correlationState is KeyValuePair<HttpRequestMessageProperty, bool>) || reply == null)
+            if (!(correlationState is KeyValuePair<Message, bool>) || reply == null)
                 return;
-            KeyValuePair<HttpRequestMessageProperty, bool> state = (KeyValuePair<HttpRequestMessageProperty, bool>)correlationState;
-            HttpRequestMessageProperty httpRequest = state.Key;
+            KeyValuePair<Message, bool> state = (KeyValuePair<Message, bool>)correlationState;
+            HttpRequestMessageProperty httpRequest = (HttpRequestMessageProperty)state.Key.Properties[HttpRequestMessageProperty.Name];
 
             if (!reply.Properties.ContainsKey(HttpResponseMessageProperty.Name))
             {
@@ -122,7 +122,8 @@ namespace Renrilio.Torravo.WebCaptureService
 
             if (httpRequest.Method.Equals("OPTIONS", StringComparison.InvariantCultureIgnoreCase))
             {
-                HandleCorsOptionsRequest(httpRequest, httpResponseProperties);
+                reply = CorsBehavior.HandleCorsOptionsRequest(state.Key);
+                httpResponseProperties = (HttpResponseMessageProperty)reply.Properties[HttpResponseMessageProperty.Name];
             }
             httpResponseProperties.Headers.Add("Access-Control-Allow-Origin", origin);
         }
@@ -139,26 +140,6 @@ namespace Renrilio.Torravo.WebCaptureService
             if (_allowFileUrl && (origin == "null" || origin.StartsWith("file://", StringComparison.OrdinalIgnoreCase)))
                 return true;
             return _allowedOrigins.Contains(origin.TrimEnd('/'), StringComparer.OrdinalIgnoreCase);
-        }
-
-        static void HandleCorsOptionsRequest(HttpRequestMessageProperty httpRequest, HttpResponseMessageProperty httpResponseProperties)
-        {
-            String corsRequestMethods = httpRequest.Headers["Access-Control-Request-Method"];
-            String corsRequestHeaders = httpRequest.Headers["Access-Control-Request-Headers"];
-
-            httpResponseProperties.SuppressEntityBody = true;
-            httpResponseProperties.StatusCode = HttpStatusCode.OK;
-
-            if (corsRequestMethods != null) /** must be true for Preflight request **/
-            {
-                httpResponseProperties.Headers.Add("Access-Control-Allow-Methods", "POST, PUT, GET, OPTIONS");
-                httpResponseProperties.Headers.Add("Access-Control-Max-Age", (24 * 60 * 60).ToString(CultureInfo.InvariantCulture));
-            }
-
-            if (corsRequestHeaders != null)
-            {
-                httpResponseProperties.Headers.Add("Access-Control-Allow-Headers", corsRequestHeaders);
-            }
         }
     }
 }
