@@ -4,7 +4,6 @@ namespace Renrilio.Torravo.WebCaptureService
     using System;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
-    using System.Globalization;
     using System.Linq;
     using System.Net;
     using System.ServiceModel;

@@ -10,9 +10,8 @@ namespace PixTools.PixImaging
 
     public class PixThreshold
     {
-        public PixThreshold(ThresholdAlgorithm algorithm, ThresholdMode mode) { Algorithm = algorithm; Mode = mode; }
-        public ThresholdAlgorithm Algorithm { get; private set; }
-        public ThresholdMode Mode { get; private set; }
+        // One global threshold is the only kind there is here.
+        public PixThreshold(ThresholdAlgorithm algorithm, ThresholdMode mode) { }
     }
 
     /// <summary>A brightness or contrast level: 128 leaves the image as it is, lower darkens (flattens), higher brightens (steepens).</summary>
