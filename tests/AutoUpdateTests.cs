@@ -3,10 +3,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using Renrilio.Torravo.WebCaptureInterfaces;
 using Renrilio.Torravo.WebToolkit;
-using Renrilio.Torravo.WebToolkit.AutoUpdate;
 using Xunit;
 
 namespace Renrilio.Tests
@@ -47,6 +47,21 @@ namespace Renrilio.Tests
         }
     }
 
+    /// <summary>
+    /// The toolkit as the host makes it: the shared instance (whose session the update methods use), with a host configuration.
+    /// </summary>
+    public class HostedToolkit : WebToolkit
+    {
+        HostedToolkit(HostConfiguration configuration) : base(true, configuration, "S-1-5-21-1") { }
+
+        public static WebToolkit Create(HostConfiguration configuration)
+        {
+            WebToolkit toolkit = new HostedToolkit(configuration);
+            typeof(WebToolkit).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, toolkit);
+            return toolkit;
+        }
+    }
+
     public class AutoUpdateTests : IClassFixture<UpdateServer>
     {
         readonly UpdateServer server;
@@ -56,59 +71,57 @@ namespace Renrilio.Tests
             this.server = server;
         }
 
-        static Session NewSession(HostConfiguration configuration)
+        static string NewSession(WebToolkit toolkit)
         {
-            return new Session("en-US", 0, true, "S-1-5-21-1", string.Empty, WarnOption.NoDisableOption, configuration);
+            return toolkit.CreateSession("", "tests", true, "en-US", 0, "", WarnOption.NoDisableOption, false).SessionID;
         }
 
-        static AutoUpdateAsyncState WaitFor(Session session, string token)
+        static StatusResult WaitFor(WebToolkit toolkit, string session, string token)
         {
-            var state = (AutoUpdateAsyncState)session.GetAsyncState(token);
-            for (int i = 0; i < 100 && state.TaskStatus == TaskStatus.InProgress; i++)
-                Thread.Sleep(100);
-            return state;
+            StatusResult status = toolkit.GetStatus(session, token);
+            for (int i = 0; i < 100 && status.StatusCode == TaskStatus.InProgress; i++, Thread.Sleep(100))
+                status = toolkit.GetStatus(session, token);
+            return status;
         }
 
         [Fact]
         public void AnUpdateIsCheckedDownloadedAndStarted()
         {
-            Session session = NewSession(new HostConfiguration { Enabled = true, Url = server.Url });
-            CheckUpdateResult check = session.CheckUpdate(new UpdateSettings());
+            WebToolkit toolkit = HostedToolkit.Create(new HostConfiguration { Enabled = true, Url = server.Url });
+            string session = NewSession(toolkit);
+            CheckUpdateResult check = toolkit.CheckUpdate(session, new UpdateSettings());
             Assert.True(check.UpdateAvailable);
             Assert.Equal("99.0.0.0", check.NewVersion);
 
-            string token = session.PrepareUpdate(new UpdateSettings()).TokenID;
-            AutoUpdateAsyncState state = WaitFor(session, token);
-            Assert.Equal(TaskStatus.Completed, state.TaskStatus);
-            Assert.Equal(100, state.Progress);
+            string token = toolkit.PrepareUpdate(session, new UpdateSettings()).TokenID;
+            PrepareUpdateResult prepared = (PrepareUpdateResult)WaitFor(toolkit, session, token);
+            Assert.Equal(TaskStatus.Completed, prepared.StatusCode);
+            Assert.Equal(100, prepared.Progress);
 
             string log = Path.Combine(Path.GetTempPath(), "renrilio-setup.log");
-            bool closed = false;
-            Assert.Equal(0, session.StartUpdate(new StartUpdateSettings { TokenID = token }, () => closed = true).Status);
-            Assert.True(closed);
-            string folder = Path.GetDirectoryName(state.SetupFile);
-            for (int i = 0; i < 100 && !(File.Exists(log) && File.ReadAllText(log).Contains(folder)); i++)
+            long logged = File.Exists(log) ? new FileInfo(log).Length : 0;
+            Assert.Equal(0, toolkit.StartUpdate(session, new StartUpdateSettings { TokenID = token }).Status);
+            Assert.Equal((int)ISISWebErrorCode.SessionInvalidError, toolkit.GetStatus(session, token).Status);
+            for (int i = 0; i < 100 && !(File.Exists(log) && new FileInfo(log).Length > logged); i++)
                 Thread.Sleep(100);
-            Assert.Contains(folder, File.ReadAllText(log));
+            Assert.True(new FileInfo(log).Length > logged);
         }
 
         [Fact]
         public void DisabledUpdatesAreRefused()
         {
-            Session session = NewSession(new HostConfiguration { Enabled = false, Url = server.Url });
-            Assert.Equal(ISISWebErrorCode.AutoUpdateDisabled,
-                         Assert.Throws<ISISWebException>(() => session.PrepareUpdate(new UpdateSettings())).ErrorCode);
+            WebToolkit toolkit = HostedToolkit.Create(new HostConfiguration { Enabled = false, Url = server.Url });
+            Assert.Equal((int)ISISWebErrorCode.AutoUpdateDisabled, toolkit.PrepareUpdate(NewSession(toolkit), new UpdateSettings()).Status);
         }
 
         [Fact]
         public void AWrongChecksumFailsThePreparation()
         {
-            Session session = NewSession(new HostConfiguration { Enabled = true, Url = server.Url, AllowCustomUrl = true });
-            string token = session.PrepareUpdate(new UpdateSettings { Url = server.Url + "bad/" }).TokenID;
-            AutoUpdateAsyncState state = WaitFor(session, token);
-            Assert.Equal(TaskStatus.Error, state.TaskStatus);
-            Assert.IsType<InvalidDataException>(state.Error);
-            Assert.Throws<InvalidOperationException>(() => session.StartUpdate(new StartUpdateSettings { TokenID = token }, () => { }));
+            WebToolkit toolkit = HostedToolkit.Create(new HostConfiguration { Enabled = true, Url = server.Url, AllowCustomUrl = true });
+            string session = NewSession(toolkit);
+            string token = toolkit.PrepareUpdate(session, new UpdateSettings { Url = server.Url + "bad/" }).TokenID;
+            Assert.Equal(TaskStatus.Error, WaitFor(toolkit, session, token).StatusCode);
+            Assert.NotEqual(0, toolkit.StartUpdate(session, new StartUpdateSettings { TokenID = token }).Status);
         }
     }
 }
