@@ -71,6 +71,9 @@ namespace Renrilio.Tests
                 Assert.Equal("no-cache, no-store, must-revalidate", status.Headers["Cache-Control"]);
                 Assert.Contains("\"StatusCode\":" + (int)TaskStatus.Undefined + ",", Body(status));
                 Assert.StartsWith("cb({", Body(Send("GET", url + "getstatus?session=&tokenid=&method=cb", null)));
+                // A value that cannot be converted is answered with an error status, and the host goes on.
+                WebException refused = Assert.Throws<WebException>(() => Send("GET", url + "setusethunk?session=&value=maybe", null));
+                Assert.Equal(HttpStatusCode.InternalServerError, ((HttpWebResponse)refused.Response).StatusCode);
                 // "{session}/filters" is not taken for "{session}/{job}".
                 Assert.Contains("\"FilterSettings\"", Body(Send("GET", url + "abc/filters", null)));
                 Assert.Equal("http://page.example", Send("OPTIONS", url + "createimportjob?session=1", "http://page.example").Headers["Access-Control-Allow-Origin"]);

@@ -119,6 +119,10 @@ namespace Renrilio.Torravo.WebToolkit.Json
 
         private byte[] Write(Message message)
         {
+            // A fault (a query value that cannot be converted, say) has no form that this encoding can write: it is
+            // answered with an empty body, under the error status that WCF gives a fault.
+            if (message.IsFault)
+                return new byte[0];
             object property, format;
             JSONPMessageProperty jsonp = message.Properties.TryGetValue(JSONPMessageProperty.Name, out property) ? property as JSONPMessageProperty : null;
             bool json = message.Properties.TryGetValue(WebBodyFormatMessageProperty.Name, out format)
