@@ -74,20 +74,16 @@ namespace PixTools.PixScan
                 int height = Math.Max(1, (int)Math.Round(page.Height * (srcY > 0 ? dpiY / srcY : 1)));
                 var bitmap = new Bitmap(width, height, PixelFormat.Format24bppRgb);
                 using (var g = Graphics.FromImage(bitmap))
-                using (var attributes = new ImageAttributes())
                 {
-                    // Contrast 128 and brightness 128 leave the page as it is; 0..255 scale around mid-grey and shift it.
-                    float c = contrast / 128f, shift = 0.5f * (1 - c) + (brightness - 128) / 255f;
-                    attributes.SetColorMatrix(new ColorMatrix(new[] { new[] { c, 0, 0, 0, 0 }, new[] { 0, c, 0, 0, 0 },
-                        new[] { 0, 0, c, 0, 0 }, new[] { 0, 0, 0, 1f, 0 }, new[] { shift, shift, shift, 0, 1 } }));
                     g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                    g.DrawImage(page.Bitmap, new Rectangle(0, 0, width, height), 0, 0, page.Width, page.Height, GraphicsUnit.Pixel, attributes);
+                    g.DrawImage(page.Bitmap, new Rectangle(0, 0, width, height), 0, 0, page.Width, page.Height, GraphicsUnit.Pixel);
                 }
-                var rgb = PixImage.FromBitmap(bitmap, ColorFormat.Rgb, dpiX, dpiY);
-                if (format == ColorFormat.Rgb)
-                    return rgb;
-                using (rgb)
-                    return rgb.ConvertTo(format);
+                // Contrast 128 and brightness 128 leave the page as it is; 0..255 scale around mid-grey and shift it, clamped to 0..255.
+                double c = contrast / 128.0, shift = 127.5 * (1 - c) + brightness - 128;
+                var lut = new byte[256];
+                for (int i = 0; i < 256; i++) lut[i] = (byte)Math.Max(0, Math.Min(255, Math.Round(c * i + shift)));
+                using (bitmap)
+                    return PixImage.FromBitmap(Pixels.Transcode(bitmap, format, lut, 128), format, dpiX, dpiY);
             }
         }
 
