@@ -57,7 +57,7 @@ namespace PixTools.PixScan
         public PixPageSide SideID { get; }
         public SideSource SideSource { get; }
         public ReadOnlyCollection<PixImage> Streams { get; }
-        /// <summary>The virtual scanners have no endorser.</summary>
+        /// <summary>The virtual scanners report no endorser strings.</summary>
         public ReadOnlyCollection<EndorserInformation> EndorserInformationList => null;
         public void Dispose() { foreach (var image in Streams) image.Dispose(); }
     }

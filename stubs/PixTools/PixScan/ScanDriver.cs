@@ -13,7 +13,9 @@ namespace PixTools.PixScan
     /// <summary>A loaded virtual scanner: its tags with their choices, and the settings objects the toolkit reads.</summary>
     public class ScanDriver
     {
-        private static readonly string[] Names = { "Virtual Simplex Scanner", "Virtual Duplex Scanner" };
+        private static readonly string[] Names = { "Virtual Simplex Scanner", "Virtual Duplex Scanner", "Virtual Imprinter Scanner" };
+        /// <summary>Driver names; the imprinter scanner's matches the toolkit's drg/drx imprinter family.</summary>
+        private static readonly string[] DriverNames = { "vsimplex", "vduplex", "drx0v" };
         private readonly Dictionary<TagId, object> values = new Dictionary<TagId, object>();
         private readonly Dictionary<TagId, ChoiceItem> choices = new Dictionary<TagId, ChoiceItem>();
 
@@ -26,13 +28,14 @@ namespace PixTools.PixScan
             int index = Array.IndexOf(Names, name);
             if (index < 0)
                 throw new PixException($"No scanner named '{name}'.");
-            return new ScanDriver(name, index == 1);
+            return new ScanDriver(name, index);
         }
 
-        private ScanDriver(string name, bool duplex)
+        private ScanDriver(string name, int index)
         {
+            bool duplex = index == 1;
             ScannerName = name;
-            IsisDriver = new IsisDriver(duplex ? "vduplex" : "vsimplex");
+            IsisDriver = new IsisDriver(DriverNames[index]);
             var dpi = new ChoiceItem(ChoiceType.Discrete, new[] { 100, 150, 200, 240, 300, 400, 600 }.Select(d => (object)new Rational(d, 1)).ToArray());
             var sources = new[] { PixScanType.Feeder, PixScanType.SingleSided, PixScanType.Flatbed, PixScanType.Duplex }.Take(duplex ? 4 : 3);
             Add(TagId.XResolution, new Rational(200, 1), dpi);
@@ -44,6 +47,18 @@ namespace PixTools.PixScan
             Add(TagId.Brightness, 128, ChoiceItem.Range(0, 255));
             Add(TagId.Contrast, 128, ChoiceItem.Range(0, 255));
             Add(TagId.ISIS_DTID_DHF_PAGESCANNED, 0, ChoiceItem.Range(0, int.MaxValue));
+            if (index == 2)
+            {
+                // The imprinter: from source 3 the toolkit sets print side and index to 0; the endorser string takes any text.
+                var offOn = new ChoiceItem(ChoiceType.Discrete, 0, 1);
+                Add(TagId.TAG_ENDORSER_SOURCE, 3, new ChoiceItem(ChoiceType.Discrete, 0, 1, 2, 3));
+                Add(TagId.TAG_ENDORSER_INDEX, 1, offOn);
+                Add(TagId.TAG_ENDORSER_PRINTSIDE, 1, offOn);
+                Add(TagId.TAG_ENDORSER_METHOD, 0, offOn);
+                Add(TagId.ImgPreImprinterEnable, 0, offOn);
+                Add(TagId.IcbIsisImprinter, 0, offOn);
+                Add(TagId.TAG_ENDORSER_STRING, "", new ChoiceItem(ChoiceType.Discrete));
+            }
             Compression = new TagSetting<PixCompression>(this, TagId.Compression);
             ScanSource = new TagSetting<PixScanType>(this, TagId.ScanSource);
             FrontStream = BackStream = new ScanStreams(this);
@@ -141,7 +156,9 @@ namespace PixTools.PixScan
 
         private ITag Parse(TagId id, string text)
         {
-            if (!(values[Check(id)] is Rational))
+            if (values[Check(id)] is string)
+                return new TagValue(id, text);
+            if (!(values[id] is Rational))
                 return new TagValue(id, int.Parse(text));
             var parts = text.Split('/');
             return new TagValue(id, new Rational(int.Parse(parts[0]), int.Parse(parts[1])));

@@ -11,10 +11,10 @@ namespace PixTools.PixCore
         BitsPerSample = 258, Compression = 259, SamplesPerPixel = 277, XResolution = 282, YResolution = 283,
         ScanSource = 1000, Brightness, Contrast, ISIS_DTID_DHF_PAGESCANNED, ISIS_DTID_DHF_PARENTWINDOW, ISIS_DTID_DHF_PATCHBLANKIMAGE,
         ISIS_DTID_DHF_ENABLEPGCNT, ISIS_DTID_DHF_SCANBLANKIMAGE, ISIS_DTID_DHF_DPFLAGS, TAG_ENDORSER_INDEX, TAG_ENDORSER_METHOD,
-        TAG_ENDORSER_SOURCE, TAG_ENDORSER_PRINTSIDE, TAG_ENDORSE, ImgPreImprinterEnable, IcbIsisImprinter
+        TAG_ENDORSER_SOURCE, TAG_ENDORSER_PRINTSIDE, TAG_ENDORSE, ImgPreImprinterEnable, IcbIsisImprinter, TAG_ENDORSER_STRING
     }
 
-    /// <summary>A tag and its values (boxed int or Rational); Value is the first.</summary>
+    /// <summary>A tag and its values (boxed int, Rational or string); Value is the first.</summary>
     public interface ITag
     {
         TagId Id { get; }
@@ -40,7 +40,7 @@ namespace PixTools.PixCore
 
     public enum ChoiceType { Discrete, Range }
 
-    /// <summary>The values a tag accepts: a list (Discrete) or First..Last by Step (Range).</summary>
+    /// <summary>The values a tag accepts: a list (Discrete; an empty one takes any text) or First..Last by Step (Range).</summary>
     public interface IChoiceItem
     {
         ChoiceType Type { get; }
@@ -61,6 +61,6 @@ namespace PixTools.PixCore
         public object First => Values[0];
         public object Last => Values[Values.Count - 1];
         public object Step { get; private set; }
-        internal bool Allows(object v) => Type == ChoiceType.Discrete ? Values.Contains(v) : v is int i && i >= (int)First && i <= (int)Last;
+        internal bool Allows(object v) => Type == ChoiceType.Range ? v is int i && i >= (int)First && i <= (int)Last : Values.Count == 0 ? v is string : Values.Contains(v);
     }
 }
