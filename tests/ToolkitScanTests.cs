@@ -69,6 +69,17 @@ namespace Renrilio.Tests
         }
 
         [Fact]
+        public void TheImprinterScannerTranslatesItsEndorserString()
+        {
+            Assert.Equal(TaskStatus.Completed, Wait(_toolkit.LoadScannerByName(_session, "Virtual Imprinter Scanner").TokenID).StatusCode);
+            // From endorser source 3 the toolkit turns the print side (1012) to 0.
+            Assert.Equal(0, _toolkit.GetTag(_session, 1012, 0).Value.IntegerValue);
+            Assert.Equal(0, _toolkit.SetTagStringValue(_session, 1016, "No %C3% %D5%").Status);
+            Assert.Equal("No <C> <YMD>", _toolkit.GetTag(_session, 1016, 0).Value.StringValue);
+            Assert.Equal((int)ISISWebErrorCode.InvalidArgument, _toolkit.SetTagStringValue(_session, 1016, new string('x', 41)).Status);
+        }
+
+        [Fact]
         public void AWrongSessionIdIsRefused()
         {
             Assert.Equal((int)ISISWebErrorCode.SessionInvalidError, _toolkit.GetScannerList("0123456789abcdef0123456789abcdef").Status);
