@@ -80,6 +80,16 @@ namespace Renrilio.Tests
         }
 
         [Fact]
+        public void AClonedJpegScanJobGivesItsPages()
+        {
+            Assert.Equal(0, _toolkit.SetTagIntegerValue(_session, 258, 8, 0).Status);
+            ScanResult job = _toolkit.CreateScanJob(_session, 0, FileType.Jpeg, ImageCompression.Jpeg);
+            Assert.Equal(TaskStatus.Completed, Wait(job.TokenID).StatusCode);
+            string clone = _toolkit.CloneImage(_session, new CloneSettings { JobID = job.ScanJobID }).Target;
+            Assert.Equal(0, _toolkit.GetImageID(clone, 1, false, FileType.AutoDetect, ImageCompression.AutoDetect, ImageRotation.Rotate0, 0, 0, 0, 0).Status);
+        }
+
+        [Fact]
         public void AWrongSessionIdIsRefused()
         {
             Assert.Equal((int)ISISWebErrorCode.SessionInvalidError, _toolkit.GetScannerList("0123456789abcdef0123456789abcdef").Status);

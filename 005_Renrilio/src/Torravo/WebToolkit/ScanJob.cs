@@ -99,7 +99,7 @@ namespace Renrilio.Torravo.WebToolkit
         #region Public Methods
         public override IJob Clone(int jobNumber)
         {
-            ScanJob newJob = new ScanJob(SessionID, jobNumber);
+            ScanJob newJob = new ScanJob(SessionID, jobNumber) { JobFileType = JobFileType, JobImageCompression = JobImageCompression };
             ClonePages(newJob);
             newJob.Status = TaskStatus.Completed;
             return newJob;
