@@ -10,6 +10,7 @@ using System.Security.Principal;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Web;
+using System.Web;
 using Renrilio.Torravo.WebCaptureInterfaces;
 using Renrilio.Torravo.WebToolkit;
 using Renrilio.Torravo.WebToolkit.Json;
@@ -579,7 +580,7 @@ namespace Renrilio.Torravo.WebCaptureService
 
         public Stream GetImageByIDEx(string session, string job, string imageid, string fileType, string compression, string width, string height, string annotations)
         {
-            return GetImageStreamInternal(session, imageid, fileType, compression, width, height, annotations);
+            return GetImageStreamInternal(session, imageid, fileType, compression, width, height, WholeQueryValue("annotations"));
         }
 
         public void GetImageByIDExContentType(string session, string job, string imageid, string fileType, string compression, string width, string height)
@@ -772,7 +773,7 @@ namespace Renrilio.Torravo.WebCaptureService
             Func<Result> action = () =>
                                   {
                                       return WebToolkitManager.Instance.GetWebToolkit(session).SetScannerSettings(session, (SetScannerSettingsOption) Enum.Parse(typeof(SetScannerSettingsOption), option, true),
-                                                                                    settings);
+                                                                                    WholeQueryValue("settings"));
                                   };
 
             return InvokeWebToolkit(action);
@@ -869,6 +870,15 @@ namespace Renrilio.Torravo.WebCaptureService
 
         public void Dispose()
         {
+        }
+
+        /// <summary>
+        /// The whole value of a query parameter of the current request: Mono's UriTemplate cuts a bound query value at its
+        /// first '=', and scanner settings and annotation modes hold '='.
+        /// </summary>
+        private static string WholeQueryValue(string name)
+        {
+            return HttpUtility.ParseQueryString(WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.Query)[name];
         }
 
         private Stream GetImageStreamInternal(string session, string imageid, string filetype, string compression, string width, string height, string annotations)
