@@ -177,15 +177,15 @@ namespace Renrilio.Torravo.WebCaptureService
       }
 
       /// <summary>
-      /// A host answers when its process runs and it replies to a status query of its last async
-      /// operation; an error status is still a reply, and a timeout is a busy host (one showing a
-      /// dialog holds its calls), not a dead one.
+      /// A host answers when its process runs and it replies to a status query with both ids empty,
+      /// which touches no session, so that the check does not keep an idle session alive; a timeout
+      /// is a busy host (one showing a dialog holds its calls), not a dead one.
       /// </summary>
       private static bool Answers(HostConnection host)
       {
          try
          {
-            return !HasExited(host) && host.Connection.GetStatus(host.Session, host.Token) != null;
+            return !HasExited(host) && host.Connection.GetStatus(string.Empty, string.Empty) != null;
          }
          catch (RemoteCallFailedException ex) when (ex.TagetExceptionClassName == typeof(TimeoutException).FullName)
          {
