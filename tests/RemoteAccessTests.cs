@@ -19,6 +19,10 @@ namespace Renrilio.Tests
                 {
                     throw new InvalidOperationException("no such job");
                 }
+                if (methodId == 3)
+                {
+                    System.Threading.Thread.Sleep(3000);
+                }
                 return (string)methodParams[0] + methodId;
             }
         }
@@ -43,12 +47,16 @@ namespace Renrilio.Tests
             {
                 server.StartServer();
                 using (IRemoteAccessClient client = RemoteAccessClient.LaunchAndConnect(uri, "/bin/true", "host.exe", port,
-                    new Type[0], "test", "/tmp", 0, 0, 10, 10, 10, true, null))
+                    new Type[0], "test", "/tmp", 0, 0, 10, 1, 10, true, null))
                 {
                     Assert.Equal("call1", client.CallRemote(null, 1, "call"));
                     RemoteCallFailedException e = Assert.Throws<RemoteCallFailedException>(() => client.CallRemote(null, 2, "x"));
                     Assert.Equal(RemoteCallFailedKind.CallExecutionError, e.RemoteCallFailedKind);
                     Assert.Equal("no such job", e.TargetExceptionMessage);
+                    // A call that times out leaves no late reply to the next one.
+                    Assert.Equal(typeof(TimeoutException).FullName, Assert.Throws<RemoteCallFailedException>(() => client.CallRemote(null, 3, "late")).TagetExceptionClassName);
+                    System.Threading.Thread.Sleep(3000);
+                    Assert.Equal("next1", client.CallRemote(null, 1, "next"));
                 }
             }
         }

@@ -178,18 +178,14 @@ namespace Renrilio.Torravo.WebCaptureService
 
       /// <summary>
       /// A host answers when its process runs and it replies to a status query with both ids empty,
-      /// which touches no session, so that the check does not keep an idle session alive; a timeout
-      /// is a busy host (one showing a dialog holds its calls), not a dead one.
+      /// which touches no session, so that the check does not keep an idle session alive. A host
+      /// whose reply times out (one left with an unanswered dialog holds its calls) does not answer.
       /// </summary>
       private static bool Answers(HostConnection host)
       {
          try
          {
             return !HasExited(host) && host.Connection.GetStatus(string.Empty, string.Empty) != null;
-         }
-         catch (RemoteCallFailedException ex) when (ex.TagetExceptionClassName == typeof(TimeoutException).FullName)
-         {
-            return true;
          }
          catch (Exception ex)
          {

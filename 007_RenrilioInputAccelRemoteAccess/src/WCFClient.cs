@@ -82,6 +82,12 @@ namespace Renrilio.InputAccel.RemoteAccess
                 {
                     return ReconnectAndSend(routingContext, data);
                 }
+                catch (TimeoutException e)
+                {
+                    // Under Mono the channel stays open and would give the late reply to the next call: a new one is made.
+                    _remoteServer = CreateProxyServer();
+                    throw new RemoteCallFailedException(RemoteCallFailedKind.TransportError, e.GetType().FullName, e.Message);
+                }
                 catch (Exception e)
                 {
                     throw new RemoteCallFailedException(RemoteCallFailedKind.TransportError, e.GetType().FullName, e.Message);
