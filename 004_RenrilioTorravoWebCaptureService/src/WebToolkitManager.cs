@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using Renrilio.InputAccel.RemoteAccess;
 using Renrilio.Torravo.WebCaptureInterfaces;
 using Renrilio.Torravo.WebToolkit;
 using Renrilio.Torravo.WebToolkit.Comunication;
