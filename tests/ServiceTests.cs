@@ -86,6 +86,24 @@ namespace Renrilio.Tests
         }
 
         [Fact]
+        public void AServiceLogListenerDeclaredInlineLeavesTheSslSupportLogOff()
+        {
+            string config = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.None).FilePath;
+            string saved = File.Exists(config) ? File.ReadAllText(config) : null;
+            File.WriteAllText(config, "<configuration><system.diagnostics><sources><source name=\"WebScanService\"><listeners>" +
+                "<add name=\"log\" type=\"System.Diagnostics.TextWriterTraceListener\" initializeData=\"C:\\Logs\\WebScan\" />" +
+                "</listeners></source></sources></system.diagnostics></configuration>");
+            try
+            {
+                Call(new WindowsScanService(), "EnableSSLSupportLog");
+            }
+            finally
+            {
+                if (saved == null) File.Delete(config); else File.WriteAllText(config, saved);
+            }
+        }
+
+        [Fact]
         public void NonLocalCallerIsRefusedUnlessRemoteUsersAreConfigured()
         {
             MessageProperties remote = new MessageProperties { { RemoteEndpointMessageProperty.Name, new RemoteEndpointMessageProperty("192.0.2.7", 50000) } };

@@ -22,9 +22,9 @@ namespace Renrilio.Torravo.WebCaptureRunner
 
                 string[] args = ValidateHostProcess(Environment.GetCommandLineArgs()).ToArray();
 
-                // The joined string still contains the runner's path and the host path, unquoted,
-                // ahead of the folder arguments.
-                string argStr = string.Join(" ", args);
+                // The joined string still contains the runner's path and the host path ahead of the
+                // folder arguments; each is quoted, so a path with a space stays one argument.
+                string argStr = string.Join(" ", args.Select(x => "\"" + x + "\""));
 
                 string baseDir = Path.GetFullPath(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
                 // The trailing separator keeps a sibling folder such as "C:\AppX" from passing the
@@ -100,10 +100,9 @@ namespace Renrilio.Torravo.WebCaptureRunner
             {
                 throw new Exception(string.Format("WebCaptureRunner [Fatal]: started by unknown host: ({0}) {1}", parentProcessID, process.ProcessName));
             }
-            // Except drops the -parentid: argument but also removes duplicate arguments, because
-            // it returns a distinct set. Order of first occurrences is kept, so args[0] stays the
-            // runner's own path and args[1] the host path.
-            return args.Except(new string[] { parentArg });
+            // Drops the -parentid: argument and keeps the others in order, repeated ones too, so
+            // args[0] stays the runner's own path and args[1] the host path.
+            return args.Where(x => x != parentArg);
         }
     }
 }

@@ -481,7 +481,7 @@ namespace Renrilio.Torravo.WebCaptureService
             // obtained. Otherwise the service serves HTTP alone.
             if (SSLSupport.RemoveOldServiceCertificates() && SSLSupport.GetServiceCertificates(out svcCertificate, out caCertificate))
             {
-               sslServiceHost = GetSSLServiceHost(_httpsPortNumbers, caCertificate);
+               sslServiceHost = GetSSLServiceHost(_httpsPortNumbers, svcCertificate);
                // Firefox certificates are registered only after an HTTPS host actually opened and
                // when FirefoxSupportEnabled is set.
                if (sslServiceHost != null && _firefoxEnabled)
@@ -541,8 +541,8 @@ namespace Renrilio.Torravo.WebCaptureService
       /// Looks up the first listener of the "WebScanService" trace source in sharedListeners, takes
       /// the directory of its initializeData path and starts the native SSL support log as
       /// SSLSupport.log there. For example, "C:\Logs\WebScan" gives "C:\Logs\SSLSupport.log".
-      /// Nothing is started when the config file, the sources element, that source or its listeners
-      /// are absent, or when the path has no backslash.
+      /// Nothing is started when the config file, the sources element, that source, its listeners or
+      /// a shared listener of that name are absent, or when the path has no backslash.
       /// </summary>
       private void EnableSSLSupportLog()
       {
@@ -562,11 +562,11 @@ namespace Renrilio.Torravo.WebCaptureService
                      var addElements = sourceElements.Descendants("listeners").Descendants("add");
                      if (addElements.Any())
                      {
-                        string scanServiceListenerName = addElements.Select(r => r.Attribute("name")).FirstOrDefault().Value;
+                        string scanServiceListenerName = addElements.Select(r => r.Attribute("name")).FirstOrDefault()?.Value;
                         if (scanServiceListenerName != null)
                         {
                            var sharedListenerElements = doc.Descendants("sharedListeners").Descendants("add").Where(e => e.Attribute("name") != null && e.Attribute("name").Value == scanServiceListenerName);
-                           string fileNameWithoutExtension = sharedListenerElements.Select(r => r.Attribute("initializeData")).FirstOrDefault().Value;
+                           string fileNameWithoutExtension = sharedListenerElements.Select(r => r.Attribute("initializeData")).FirstOrDefault()?.Value;
                            if (fileNameWithoutExtension != null)
                            {
                               var indexOfSeperator = fileNameWithoutExtension.LastIndexOf("\\", StringComparison.InvariantCultureIgnoreCase);

@@ -36,7 +36,12 @@ namespace Renrilio.Torravo.WebToolkitHost
 				// Runs a message loop with no form, so the process stays alive without a window.
 				Application.Run();
 			}
-			catch (Exception) { }
+			catch (Exception ex)
+			{
+				// The launcher sees the failure in the exit code, and the trace tells why.
+				System.Diagnostics.Trace.TraceError("WebToolkitHost failed to start: {0}", ex);
+				Environment.ExitCode = 1;
+			}
 		}
 
 
@@ -79,8 +84,8 @@ namespace Renrilio.Torravo.WebToolkitHost
 				}
 			}
 
-			// Zero means no -port argument was given; the exception ends the process silently
-			// through Main's catch.
+			// Zero means no -port argument was given; the exception ends the process through
+			// Main's catch.
 			if (port == 0)
 			{
 				throw new ArgumentException("Invalid port number specified on command line.");

@@ -180,6 +180,7 @@ namespace Renrilio.Torravo.SecurityWarning
                 {
                     components.Dispose();
                 }
+                textFormat.Dispose();
             }
             base.Dispose(disposing);
         }

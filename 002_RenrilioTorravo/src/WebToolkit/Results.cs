@@ -781,16 +781,15 @@ namespace Renrilio.Torravo.WebToolkit
         {
             string barcodes = string.Empty;
            
-            // Barcodes and EndorserStrings must not be null; a null array throws here, as no empty
-            // array is created when deserializing.
-            foreach (var barcode in Barcodes)
+            // Barcodes and EndorserStrings may be null (no endorser list, or none deserialized).
+            foreach (var barcode in Barcodes ?? new Barcode[0])
             {
                 barcodes += barcode.ToString();
                 barcodes += "\n";
             }
             
             string endorsers = string.Empty;
-            foreach (var endorser in EndorserStrings)
+            foreach (var endorser in EndorserStrings ?? new EndorserInformation[0])
             {
                 endorsers += endorser;
                 endorsers += "\n";
@@ -986,8 +985,7 @@ namespace Renrilio.Torravo.WebToolkit
         /// <returns></returns>
         public override string ToString()
         {
-            // Nested MetaData and ImageInfo print through their own ToString, so a null Barcodes
-            // or EndorserStrings inside MetaData throws here too.
+            // Nested MetaData and ImageInfo print through their own ToString.
             return base.ToString() +
                          String.Format("ImageIDResult:\n" +
                                        "ImageNumber = {0}\n" +

@@ -965,7 +965,7 @@ namespace Renrilio.Torravo.WebToolkit.Comunication
             typeof(IntPtr), typeof(ColorFormatConvertion), typeof(CloneImageResult),
             typeof(CloneSettings), typeof(ImageCompression), typeof(ImageIDResult), typeof(ImageRotation),
             typeof(ImageStreamAndFileType), typeof(ImageStringResult), typeof(LoadScannerOption), typeof(LoadScannerResult),
-            typeof(ScannerListResult), typeof(System.IO.MemoryStream), typeof(MultipageIDResult), typeof(Result), typeof(ScanResult),
+            typeof(ScannerListResult), typeof(ScannerListV2Result), typeof(System.IO.MemoryStream), typeof(MultipageIDResult), typeof(Result), typeof(ScanResult),
             typeof(SettingStringResult), typeof(SetScannerSettingsOption), typeof(StatusResult), typeof(Stream),
             typeof(string[]), typeof(int[]), typeof(TagResult), typeof(DirtyLevel), typeof(FiltersConfigurationResult),
             typeof(ImportData), typeof(FilterSettings), typeof(ImageOutput), typeof(FilterProperty), typeof(Filter),
