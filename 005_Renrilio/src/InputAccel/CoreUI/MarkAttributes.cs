@@ -140,9 +140,8 @@ namespace Renrilio.InputAccel.CoreUI
 			reader.ReadInt32();
 			_font = new MarkLogFont(reader);
 			reader.ReadInt32();
-			// The time is a count of microseconds since the Unix epoch; each microsecond is 10
-			// ticks.
-			_time = new DateTime(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks + reader.ReadInt32() * 10, DateTimeKind.Utc);
+			// The time is a 32-bit count of seconds since the Unix epoch.
+			_time = new DateTime(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks + reader.ReadInt32() * TimeSpan.TicksPerSecond, DateTimeKind.Utc);
 			_visible = reader.ReadInt32() != 0;
 			reader.ReadInt32();
 			reader.ReadInt64();
@@ -175,9 +174,7 @@ namespace Renrilio.InputAccel.CoreUI
 			writer.Write(0);
 			Font.Write(writer);
 			writer.Write(0);
-			// The integer division happens after the cast to int, so the tick difference is
-			// truncated to 32 bits before dividing by 10.
-			writer.Write((int)(Time.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks) / 10);
+			writer.Write((int)((Time.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks) / TimeSpan.TicksPerSecond));
 			writer.Write((Int32)((Visible == false) ? 0 : 1));
 			writer.Write(0);
 			writer.Write((long)0);
