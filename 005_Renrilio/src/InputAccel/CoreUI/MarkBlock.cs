@@ -19,7 +19,7 @@ namespace Renrilio.InputAccel.CoreUI
 
 		/// <summary>
 		/// Returns null for an unknown type or a size that does not match the expected record, and
-		/// in that case the body is left unread.
+		/// in that case the body is skipped by the size in the header.
 		/// </summary>
 		public static MarkBlock Read(BinaryReader reader)
 		{
@@ -53,6 +53,11 @@ namespace Renrilio.InputAccel.CoreUI
 						mark.ReadBlock(reader);
 					}
 					break;
+			}
+
+			if (mark == null && size > 0)
+			{
+				reader.BaseStream.Seek(size, SeekOrigin.Current);
 			}
 
 			return mark;

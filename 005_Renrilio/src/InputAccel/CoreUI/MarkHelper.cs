@@ -82,8 +82,11 @@ namespace Renrilio.InputAccel.CoreUI
 						MarkOtherNamedBlock otherNamedBlock = markBlock as MarkOtherNamedBlock;
 						otherNamedBlock.TypeOfMark = attributes.TypeOfMark;
 					}
-					// Null results from unrecognised blocks are added as well.
-					marks.Add(markBlock);
+					// Null results from unrecognised blocks are left out.
+					if (markBlock != null)
+					{
+						marks.Add(markBlock);
+					}
 				}
 				catch (EndOfStreamException)
 				{
