@@ -164,7 +164,7 @@ namespace Renrilio.InputAccel.CoreUI
 						BlockData = MarkHelper.StringToBytes(value as string, Encoding.Default, 0);
 						break;
 					case TypeOfDefaultBlocks.OIUGroup:
-						BlockData = MarkHelper.StringToBytes(value as string, Encoding.Default, 0);
+						BlockData = value as byte[];
 						break;
 					case TypeOfDefaultBlocks.OIIndex:
 						BlockData = MarkHelper.StringToBytes(value as string, Encoding.Default, 0);
@@ -181,8 +181,8 @@ namespace Renrilio.InputAccel.CoreUI
 		protected override void ReadBlock(BinaryReader reader)
 		{
 			ReadData(reader);
-			// Throws KeyNotFoundException when the name is not in the table.
-			_defaultBlockType = _defaultTypes[Name];
+			// A name that is not in the table gives Unknown.
+			_defaultTypes.TryGetValue(Name, out _defaultBlockType);
 		}
 
 		protected override void WriteBlock(BinaryWriter writer)
