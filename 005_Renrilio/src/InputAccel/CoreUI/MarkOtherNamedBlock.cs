@@ -62,10 +62,11 @@ namespace Renrilio.InputAccel.CoreUI
                     case TypeOfOtherBlocks.PXImageSize:
                         return BlockData;
                     case TypeOfOtherBlocks.OIAnnotData:
-                        // Embedded images and attached notes keep only one Int32 at offset 0, not
-                        // a point list.
+                        // Embedded images, attached notes and typed text keep only one Int32 at
+                        // offset 0, not a point list.
                         if (_markType == TypeOfMarks.ImageEmbedded ||
-                            _markType == TypeOfMarks.AttachNote)
+                            _markType == TypeOfMarks.AttachNote ||
+                            _markType == TypeOfMarks.TypedText)
                         {
                             return UnpackInt32(0);
                         }
@@ -318,7 +319,8 @@ namespace Renrilio.InputAccel.CoreUI
                     case TypeOfOtherBlocks.PXHighlightFrameDash:
                         return BlockData;
                     case TypeOfOtherBlocks.NVCExtra:
-                        return MarkHelper.BytesToString(BlockData, Encoding.UTF8);
+                        // Skips the 4-byte UTF-8 byte-length prefix the setter writes.
+                        return MarkHelper.BytesToString(BlockData.Skip(4).Take(UnpackInt32(0)).ToArray(), Encoding.UTF8);
                     default:
                         return BlockData;
                 }
@@ -351,7 +353,7 @@ namespace Renrilio.InputAccel.CoreUI
                         {
                             // A fixed 56-byte block with the given Int32 at 0. Every other Int32
                             // is written as zero, so the whole block is zeros except the first
-                            // value. Unlike the getter, this branch also covers TypedText.
+                            // value.
                             BlockData = new byte[56];
                             PackInt32((int)value, 0);
                             PackInt32(0, 4);
@@ -544,10 +546,18 @@ namespace Renrilio.InputAccel.CoreUI
                     case TypeOfOtherBlocks.PXFont:
                         using (var ms = new MemoryStream())
                         {
-                            // The value must be object[] { MarkLogFont, MarkLogFont, float, int },
-                            // in this order. Any other element type throws InvalidCastException.
-                            var data = (object[])value;
+                            // The value is object[] { MarkLogFont, MarkLogFont, float, int }, in
+                            // this order, or the single MarkLogFont the getter returns, which
+                            // replaces only the second font of the current block. Any other type
+                            // throws InvalidCastException.
+                            var data = value as object[];
                             var bw = new BinaryWriter(ms);
+                            if (data == null)
+                            {
+                                ((MarkLogFont)value).Write(bw);
+                                ms.ToArray().CopyTo(BlockData, MarkLogFont.SizeOf);
+                                break;
+                            }
                             var logBase = (MarkLogFont)data[0];
                             var ano = (MarkLogFont)data[1];
                             var fw = (float)data[2];
@@ -894,6 +904,9 @@ namespace Renrilio.InputAccel.CoreUI
                 {
                     switch (wBitCount)
                     {
+                        case 1:
+                            bfclrusedRGB = 2;
+                            break;
                         case 4:
                             bfclrusedRGB = 16;
                             break;
