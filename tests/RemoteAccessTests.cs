@@ -1,6 +1,9 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.Serialization.Json;
 using Renrilio.InputAccel.RemoteAccess;
 using Xunit;
 
@@ -59,6 +62,19 @@ namespace Renrilio.Tests
                     Assert.Equal("next1", client.CallRemote(null, 1, "next"));
                 }
             }
+        }
+
+        [Fact]
+        public void JsonServerAnswersAFailedCallInJson()
+        {
+            DataContractJsonSerializer json = new DataContractJsonSerializer(typeof(object[]));
+            MemoryStream request = new MemoryStream();
+            json.WriteObject(request, new object[] { 2, new object[] { "x" } });
+            byte[] reply = (byte[])typeof(RemoteAccessServer).GetMethod("ProcessMessage", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { "c1", null, request.ToArray(), new Receiver(), true });
+            object[] message = (object[])json.ReadObject(new MemoryStream(reply));
+            Assert.Equal((int)RemoteCallFailedKind.CallExecutionError, message[0]);
+            Assert.Equal("no such job", message[2]);
         }
     }
 }

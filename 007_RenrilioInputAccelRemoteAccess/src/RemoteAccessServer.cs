@@ -157,7 +157,7 @@ namespace Renrilio.InputAccel.RemoteAccess
                 returnMessage[1] = e.GetType().FullName;
                 returnMessage[2] = e.Message;
                 returnMessage[3] = null;
-                data = SerializeObjectArrayToBytes(returnMessage, messageReceiver.GetKnownTypes(), false);
+                data = SerializeObjectArrayToBytes(returnMessage, messageReceiver.GetKnownTypes(), httpJson);
             }
             TraceAdapter.Tracer.Trace("Server returned data. Connection Id: " + connectionId + Print(data));
             return data;
