@@ -205,8 +205,8 @@ namespace Renrilio.InputAccel.RemoteAccess
                     webHttpBinding.ReaderQuotas.MaxArrayLength = 262144000;
                     webHttpBinding.MaxReceivedMessageSize = 524288000L;
                     _remoteClient = new ChannelFactory<IRemoteAccessServer>(webHttpBinding, new EndpointAddress(baseAddress.ToString()));
-                    IRemoteAccessServer result = _remoteClient.CreateChannel();
                     _remoteClient.Endpoint.Behaviors.Add(new WebScriptEnablingBehavior());
+                    IRemoteAccessServer result = _remoteClient.CreateChannel();
                     return result;
                 }
                 if (_remoteClient != null)
