@@ -315,7 +315,7 @@ namespace Renrilio.InputAccel.RemoteAccess
             {
                 _remoteServer = CreateProxyServer();
                 OpenChannel(_channelOpenTimeoutInSec);
-                Connect(_connectionIdArg , 1);
+                _connectionId = Connect(_connectionIdArg, _channelOpenTimeoutInSec);
                 return _remoteServer.MessageData(_connectionId, routingContext, data);
             }
         }
