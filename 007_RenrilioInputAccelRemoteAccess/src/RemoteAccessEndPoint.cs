@@ -66,7 +66,7 @@ namespace Renrilio.InputAccel.RemoteAccess
 
         internal static NetTcpBinding CreateTcpBinding()
         {
-            NetTcpBinding binding = new NetTcpBinding(SecurityMode.None, true);
+            NetTcpBinding binding = new NetTcpBinding(SecurityMode.Transport, true);
             if (binding.ReliableSession != null)
             {
                 binding.ReliableSession.InactivityTimeout = new TimeSpan(72, 0, 0);

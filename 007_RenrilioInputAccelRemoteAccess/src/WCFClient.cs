@@ -231,7 +231,7 @@ namespace Renrilio.InputAccel.RemoteAccess
 
                     default:
                         Uri baseAddress = new Uri(RemoteAccessEndPoint.TcpAddress(_serverHost, _port, _uri));
-                        NetTcpBinding binding = new NetTcpBinding(SecurityMode.None, true);
+                        NetTcpBinding binding = new NetTcpBinding(SecurityMode.Transport, true);
                         if (binding.ReliableSession != null) // Mono's NetTcpBinding has no reliable session
                         {
                             binding.ReliableSession.InactivityTimeout = new TimeSpan(72 ,0 ,0); //Hours
