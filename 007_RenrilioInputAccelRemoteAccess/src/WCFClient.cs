@@ -121,6 +121,7 @@ namespace Renrilio.InputAccel.RemoteAccess
                     catch (Exception e)
                     {
                         TraceAdapter.Tracer.TracePublish(e, "Client close failed for connection: " + _connectionId);
+                        _remoteClient.Abort();
                     }
                 }
             }
@@ -188,6 +189,7 @@ namespace Renrilio.InputAccel.RemoteAccess
                 catch (Exception e)
                 {
                     Console.WriteLine(e.ToString());
+                    throw;
                 }
 			}
         }
@@ -196,6 +198,10 @@ namespace Renrilio.InputAccel.RemoteAccess
         {
             lock (_thisLock)
             {
+                if (_remoteClient != null)
+                {
+                    CloseChannel();
+				}
                 if (_useHttpJson)
                 {
                     Uri baseAddress = new Uri("http://" + _serverHost + ":" + _port + "/" + "Renrilio.InputAccel.Core.RemoteAccessServer");
@@ -209,10 +215,6 @@ namespace Renrilio.InputAccel.RemoteAccess
                     IRemoteAccessServer result = _remoteClient.CreateChannel();
                     return result;
                 }
-                if (_remoteClient != null)
-                {
-                    CloseChannel();
-				}
                 switch (RemoteAccessClient.ChannelType)
                 {
                     case ChannelType.NamedPipe:
