@@ -121,6 +121,7 @@ namespace Renrilio.InputAccel.RemoteAccess
                     catch (Exception e)
                     {
                         TraceAdapter.Tracer.TracePublish(e, "Client close failed for connection: " + _connectionId);
+                        _remoteClient.Abort();
                     }
                 }
             }
@@ -188,6 +189,7 @@ namespace Renrilio.InputAccel.RemoteAccess
                 catch (Exception e)
                 {
                     Console.WriteLine(e.ToString());
+                    throw;
                 }
 			}
         }
@@ -196,6 +198,10 @@ namespace Renrilio.InputAccel.RemoteAccess
         {
             lock (_thisLock)
             {
+                if (_remoteClient != null)
+                {
+                    CloseChannel();
+				}
                 if (_useHttpJson)
                 {
                     Uri baseAddress = new Uri("http://" + _serverHost + ":" + _port + "/" + "Renrilio.InputAccel.Core.RemoteAccessServer");
@@ -205,14 +211,10 @@ namespace Renrilio.InputAccel.RemoteAccess
                     webHttpBinding.ReaderQuotas.MaxArrayLength = 262144000;
                     webHttpBinding.MaxReceivedMessageSize = 524288000L;
                     _remoteClient = new ChannelFactory<IRemoteAccessServer>(webHttpBinding, new EndpointAddress(baseAddress.ToString()));
-                    IRemoteAccessServer result = _remoteClient.CreateChannel();
                     _remoteClient.Endpoint.Behaviors.Add(new WebScriptEnablingBehavior());
+                    IRemoteAccessServer result = _remoteClient.CreateChannel();
                     return result;
                 }
-                if (_remoteClient != null)
-                {
-                    CloseChannel();
-				}
                 switch (RemoteAccessClient.ChannelType)
                 {
                     case ChannelType.NamedPipe:
@@ -231,7 +233,7 @@ namespace Renrilio.InputAccel.RemoteAccess
 
                     default:
                         Uri baseAddress = new Uri(RemoteAccessEndPoint.TcpAddress(_serverHost, _port, _uri));
-                        NetTcpBinding binding = new NetTcpBinding(SecurityMode.None, true);
+                        NetTcpBinding binding = new NetTcpBinding(SecurityMode.Transport, true);
                         if (binding.ReliableSession != null) // Mono's NetTcpBinding has no reliable session
                         {
                             binding.ReliableSession.InactivityTimeout = new TimeSpan(72 ,0 ,0); //Hours
@@ -315,7 +317,7 @@ namespace Renrilio.InputAccel.RemoteAccess
             {
                 _remoteServer = CreateProxyServer();
                 OpenChannel(_channelOpenTimeoutInSec);
-                Connect(_connectionIdArg , 1);
+                _connectionId = Connect(_connectionIdArg, _channelOpenTimeoutInSec);
                 return _remoteServer.MessageData(_connectionId, routingContext, data);
             }
         }
