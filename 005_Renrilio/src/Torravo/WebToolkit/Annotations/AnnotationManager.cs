@@ -11,15 +11,16 @@ using System.Drawing;
 namespace Renrilio.Torravo.WebToolkit.Annotations
 {
     /// <summary>
-    /// Holds the process-wide state and the key names used by all annotation operations. The
-    /// dictionary is static, so every caller in the process shares the same entries.
+    /// Holds the per-thread state and the key names used by all annotation operations. The
+    /// dictionary is thread-static, so a request sees only the entries its own thread set.
     /// </summary>
     public static class AnnotationManager
     {
         // ReSharper disable once MemberCanBePrivate.Global
-        public static Dictionary<string, object> Properties => _properties;
+        public static Dictionary<string, object> Properties => _properties ?? (_properties = new Dictionary<string, object>());
 
-        private static Dictionary<string, object> _properties = new Dictionary<string, object>();
+        [ThreadStatic]
+        private static Dictionary<string, object> _properties;
 
         public static string Mode = "mode";
 
@@ -175,6 +176,7 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
                 {
                     AnnotationDocument annotationDocument = PixImageAnnotationStorage.Load(filename, 0, new ObfuscateIO(s));
                     result.Annotations = AnnotationSettingsFactory.CreateAnnotationSettings(annotationDocument.Items);
+                    annotationDocument.Dispose();
                 }
                 return result;
             });
@@ -219,6 +221,7 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
                            File.Delete(filename);
                            PixImageAnnotationStorage.Save(annotationDocument, filename, 0, obfuscateIO);
                        }
+                       annotationDocument.Dispose();
                    }
                }
                else
@@ -267,8 +270,11 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
                     var transform = new AnnotationTransform(orientation, new PointF(1.0f, 1.0f),
                         new PointF(1.0f, 1.0f), image.Size);
                     annotationDocument.Transform(transform);
-                    File.Delete(filename);
-                    PixImageAnnotationStorage.Save(annotationDocument, filename, 0, obfuscateIO);
+                    lock (AnnotationLocker.GetLockObject(filename))
+                    {
+                        File.Delete(filename);
+                        PixImageAnnotationStorage.Save(annotationDocument, filename, 0, obfuscateIO);
+                    }
                     // Without a SyncId, ".orig" keeps the pre-rotation annotations. With one, it
                     // is overwritten so both files hold the rotated set.
                     if (!string.IsNullOrWhiteSpace((string)GetValue(AnnotationManager.SyncId)))
@@ -307,8 +313,11 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
                             item.Left -= rect.Left;
                             item.Top -= rect.Top;
                         }
-                        File.Delete(filename);
-                        PixImageAnnotationStorage.Save(annotationDocument, filename, 0, obfuscateIO);
+                        lock (AnnotationLocker.GetLockObject(filename))
+                        {
+                            File.Delete(filename);
+                            PixImageAnnotationStorage.Save(annotationDocument, filename, 0, obfuscateIO);
+                        }
                         // The ".orig" handling matches RotateAnnotations: it is only brought up to
                         // date when a SyncId is set.
                         if (!string.IsNullOrWhiteSpace((string)GetValue(AnnotationManager.SyncId)))
@@ -332,6 +341,7 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
                     var annotationDocument = PixImageAnnotationStorage.Load(annotationFilename, 0,
                         obfuscateIO);
                     PixImageAnnotationStorage.Save(annotationDocument, imageFilename, 0, obfuscateIO);
+                    annotationDocument.Dispose();
                 });
             }
         }
