@@ -137,6 +137,19 @@ namespace Renrilio.Tests
         }
 
         [Fact]
+        public void AnImageAnnotationNeedsNoDropoutColourAndSamplesAnOpaqueOneFromA24BitImage()
+        {
+            // A 24-bit PNG of two pixels: red, then blue 0x10.
+            var png = new ImageAnnotationSettings { Orientation = 1, ImageBase64 = "data:image/png;base64,iVBORw0KGgoAAAANSUhEUgAAAAIAAAABCAIAAAB7QOjdAAAADUlEQVR4nGP4zwAEAgAGEQEQ46Ls5QAAAABJRU5ErkJggg==" };
+            var stamp = new AnnotationItemSettings { Type = "Image", Width = 2, Height = 1, Image = png };
+            Assert.Equal(0, Toolkit.EditAnnotations(tiff.Session, tiff.Job, "1", new AnnotationSettings { Annotations = new[] { stamp } }).Status);
+
+            png.DropoutColor = "automatic";
+            Assert.Equal(0, Toolkit.EditAnnotations(tiff.Session, tiff.Job, "1", new AnnotationSettings { Annotations = new[] { stamp } }).Status);
+            Assert.Equal("ffff0000", Toolkit.GetAnnotations(tiff.Session, tiff.Job, "1").Annotations.Single().Image.DropoutColor);
+        }
+
+        [Fact]
         public void BadBase64FailsTheImportJob()
         {
             Assert.Equal(TaskStatus.Error, tiff.Import("data:image/tiff;base64,@@not*base64").StatusCode);

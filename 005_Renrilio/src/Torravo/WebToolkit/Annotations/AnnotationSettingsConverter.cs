@@ -112,8 +112,8 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
           settings.Metadata.Date = date;
         }
 
-        typeName = settings.Type;
-        if (_knownTypes.TryGetValue(settings.Type, out var key))
+        typeName = settings.Type ?? "null";
+        if (_knownTypes.TryGetValue(typeName, out var key))
         {
           switch (key)
           {
@@ -260,12 +260,13 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
         using (var bmp = new Bitmap(ms))
         {
           var rect = new Rectangle(0, 0, bmp.Width, bmp.Height);
-          var data = bmp.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, bmp.PixelFormat);
+          var data = bmp.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
           var pixelColor = new byte[4];
           Marshal.Copy(data.Scan0, pixelColor, 0, 4);
           bmp.UnlockBits(data);
-          // The four bytes are read in blue, green, red, alpha order, so they are reversed into
-          // Color.FromArgb's alpha, red, green, blue arguments.
+          // The bitmap is locked as 32-bit ARGB whatever its own format, so the four bytes are read in
+          // blue, green, red, alpha order; they are reversed into Color.FromArgb's alpha, red, green,
+          // blue arguments.
           return Color.FromArgb(pixelColor[3], pixelColor[2], pixelColor[1], pixelColor[0]);
         }
       }
@@ -282,7 +283,7 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
           OkIf(v >= 1 && v <= 8, $"Image.Orientation ({v}) is out of range: 1..8"));
         // The word "automatic" in any case samples the colour from the decoded image; any other
         // value is parsed as a colour name.
-        if (settings.DropoutColor.Equals("automatic", StringComparison.InvariantCultureIgnoreCase))
+        if (string.Equals(settings.DropoutColor, "automatic", StringComparison.InvariantCultureIgnoreCase))
         {
           itemImage.DropoutColor = GetDropoutColorFromImage(itemImage.Image);
         }
