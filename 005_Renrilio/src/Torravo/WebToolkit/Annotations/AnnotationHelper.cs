@@ -79,9 +79,9 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
                     else
                     {
                         // Blocks that come before the first MarkAttributes are grouped with it,
-                        // not dropped. The converter then casts the group's first block to
-                        // MarkAttributes.
-                        if (seg is MarkAttributes && eachMarks.Count > 0)
+                        // not dropped: the MarkAttributes block goes first in its group, because
+                        // the converter casts the group's first block to MarkAttributes.
+                        if (seg is MarkAttributes && eachMarks.Count > 0 && eachMarks[0] is MarkAttributes)
                         {
                             var annot = AnnotationPtConverter.ExtractAnnotationFromPixTool(imageSource, eachMarks);
 
@@ -92,12 +92,13 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
 
                             eachMarks.Clear();
                         }
-                        eachMarks.Add(seg);
+                        eachMarks.Insert(seg is MarkAttributes ? 0 : eachMarks.Count, seg);
                     }
                 }
 
-                // The last group has no MarkAttributes after it, so it is flushed here.
-                if (eachMarks.Count > 0)
+                // The last group has no MarkAttributes after it, so it is flushed here; blocks
+                // with no MarkAttributes at all make no annotation.
+                if (eachMarks.Count > 0 && eachMarks[0] is MarkAttributes)
                 {
                     var annot = AnnotationPtConverter.ExtractAnnotationFromPixTool(imageSource, eachMarks);
 
