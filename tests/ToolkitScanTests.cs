@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Renrilio.Torravo.WebCaptureInterfaces;
 using Renrilio.Torravo.WebToolkit;
@@ -115,6 +116,24 @@ namespace Renrilio.Tests
             Assert.Equal((int)ISISWebErrorCode.InvalidWebToolkitState, _toolkit.CreateScanJob(_session, 0, FileType.Tiff, ImageCompression.AutoDetect).Status);
             _toolkit.StopScanning(running.ScanJobID);
             Assert.NotEqual(TaskStatus.InProgress, Wait(running.TokenID).StatusCode);
+        }
+
+        [Fact]
+        public void CallsAfterTheSessionEndedAreRefusedAsInvalidSession()
+        {
+            Assert.Equal(0, _toolkit.EndSession(_session).Status);
+            Assert.Equal((int)ISISWebErrorCode.SessionInvalidError, _toolkit.GetScannerSettings(_session).Status);
+            Assert.Equal((int)ISISWebErrorCode.SessionInvalidError, _toolkit.GetTag(_session, 258, 0).Status);
+        }
+
+        [Fact]
+        public void ADialogShownInARemoteSessionIsReportedByItsStatus()
+        {
+            string remote = _toolkit.CreateSession("", "tests", true, "en-US", 0, "", WarnOption.NoDisableOption, true).SessionID;
+            string token = _toolkit.GetScannerList(remote).TokenID;
+            typeof(WebToolkit).GetMethod("DialogMonitor_DialogShown", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(_toolkit, new object[] { null, new DialogShownEventAgrs(new DialogInformation(IntPtr.Zero)) });
+            Assert.Equal((int)ISISWebErrorCode.DialogHasBeenShown, _toolkit.GetStatus(remote, token).Status);
         }
     }
 }

@@ -95,7 +95,7 @@ namespace Renrilio.Torravo.WebToolkit
          // Only remote sessions react to dialogs. For a local session the event is ignored.
          if (currentSession is RemoteSession)
          {
-           if (_hostConfiguration.RemoteSessionDialogSuppress)
+           if (_hostConfiguration != null && _hostConfiguration.RemoteSessionDialogSuppress)
            {
              // Closes the dialog and returns without recording an error on the session.
              _dialogMonitor.CloseDialog(e.DialogInformation);
@@ -158,7 +158,7 @@ namespace Renrilio.Torravo.WebToolkit
       {
          // Without createNew the shared singleton is reused or created. With createNew a separate
          // instance is built that the singleton field does not hold. Both paths pass a null host
-         // configuration, so DialogMonitor_DialogShown would fail on a remote session.
+         // configuration, so a remote session records its dialogs as errors instead of closing them.
          return !createNew ? instance ?? (instance = new Renrilio.Torravo.WebToolkit.WebToolkit(testMode, null, userSid)) :
                                                       new Renrilio.Torravo.WebToolkit.WebToolkit(testMode, null, userSid);
       }
@@ -829,16 +829,14 @@ namespace Renrilio.Torravo.WebToolkit
             SettingStringResult result = new SettingStringResult { Version = ToolkitVersion };
             try
             {
-               // This check runs before VerifySession, so with no session it fails with
-               // NullReferenceException rather than SessionInvalidError. The same order appears in
-               // the other setters and getters below.
+               result.SessionID = sessionID;
+               VerifySession(sessionID);
+
                if (currentSession.IsAsyncOperationInProgress())
                {
                   throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
-               result.SessionID = sessionID;
-               VerifySession(sessionID);
                result.SettingString = currentSession.GetScannerSettings();
             }
             catch (Exception ex)
@@ -869,13 +867,14 @@ namespace Renrilio.Torravo.WebToolkit
             Result result = new Result { Version = ToolkitVersion };
             try
             {
+               result.SessionID = sessionID;
+               VerifySession(sessionID);
+
                if (currentSession.IsAsyncOperationInProgress())
                {
                   throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
-               result.SessionID = sessionID;
-               VerifySession(sessionID);
                currentSession.SetScannerSettings(settingsOption, settings);
             }
             catch (Exception ex)
@@ -906,13 +905,14 @@ namespace Renrilio.Torravo.WebToolkit
             Result result = new Result { Version = ToolkitVersion };
             try
             {
+               result.SessionID = sessionID;
+               VerifySession(sessionID);
+
                if (currentSession.IsAsyncOperationInProgress())
                {
                   throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
-               result.SessionID = sessionID;
-               VerifySession(sessionID);
                currentSession.SetTagStringValue(tagID, value);
             }
             catch (Exception ex)
@@ -1009,13 +1009,13 @@ namespace Renrilio.Torravo.WebToolkit
             Result result = new Result { Version = ToolkitVersion };
             try
             {
+               result.SessionID = sessionID;
+               VerifySession(sessionID);
+
                if (currentSession.IsAsyncOperationInProgress())
                {
                   throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
-
-               result.SessionID = sessionID;
-               VerifySession(sessionID);
 
                // Tags 5940 and 5941 are stored on the session rather than sent to the scanner.
                // GetTag reads back the same two IDs, so the two methods must change together.
@@ -1062,13 +1062,14 @@ namespace Renrilio.Torravo.WebToolkit
             Result result = new Result { Version = ToolkitVersion };
             try
             {
+               result.SessionID = sessionID;
+               VerifySession(sessionID);
+
                if (currentSession.IsAsyncOperationInProgress())
                {
                   throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
-               result.SessionID = sessionID;
-               VerifySession(sessionID);
                currentSession.SetTagRationalValue(tagID, numerator, denominator, index);
             }
             catch (Exception ex)
@@ -1145,6 +1146,9 @@ namespace Renrilio.Torravo.WebToolkit
             TagResult result = new TagResult { Version = ToolkitVersion };
             try
             {
+               result.SessionID = sessionID;
+               VerifySession(sessionID);
+
                if (currentSession.IsAsyncOperationInProgress())
                {
                   throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
@@ -2102,15 +2106,14 @@ namespace Renrilio.Torravo.WebToolkit
             UseThunkResult result = new UseThunkResult { Version = ToolkitVersion };
             try
             {
-               // Checked before VerifySession, so with no session this fails with
-               // NullReferenceException rather than SessionInvalidError.
+               result.SessionID = sessionID;
+               VerifySession(sessionID);
+
                if (currentSession.IsAsyncOperationInProgress())
                {
                   throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
-               result.SessionID = sessionID;
-               VerifySession(sessionID);
                result.UseThunk = currentSession.GetUseThunk();
             }
             catch (Exception ex)
@@ -2131,13 +2134,14 @@ namespace Renrilio.Torravo.WebToolkit
             Result result = new Result { Version = ToolkitVersion };
             try
             {
+               result.SessionID = sessionID;
+               VerifySession(sessionID);
+
                if (currentSession.IsAsyncOperationInProgress())
                {
                   throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
-               result.SessionID = sessionID;
-               VerifySession(sessionID);
                currentSession.SetUseThunk(value);
             }
             catch (Exception ex)
