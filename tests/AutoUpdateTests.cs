@@ -48,7 +48,7 @@ namespace Renrilio.Tests
     }
 
     /// <summary>
-    /// The toolkit as the host makes it: the shared instance (whose session the update methods use), with a host configuration.
+    /// The toolkit as the host makes it: the shared instance, with a host configuration.
     /// </summary>
     public class HostedToolkit : WebToolkit
     {

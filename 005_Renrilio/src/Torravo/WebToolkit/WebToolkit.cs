@@ -178,11 +178,14 @@ namespace Renrilio.Torravo.WebToolkit
       /// <param name="disposing"></param>
       void Dispose(bool disposing)
       {
-         // Only the dialog monitor is released here. The current session is left as it is;
-         // CloseCurrentSession and EndSession are what end it.
+         // The current session is closed with its scanner windows, and the dialog monitor is
+         // released.
          if (disposing)
          {
             // If disposing equals true, dispose all managed and unmanaged resources.
+            lock (lockObject)
+               CloseCurrentSession();
+            _dialogMonitor.DialogShown -= DialogMonitor_DialogShown;
             _dialogMonitor.Dispose();
          }
       }
@@ -1685,7 +1688,7 @@ namespace Renrilio.Torravo.WebToolkit
          AnnotationsResult result = new AnnotationsResult();
          lock (lockObject)
          {
-            WebToolkitTracer.TraceEvent(TraceEventType.Verbose, 1, string.Format("GetAnnotations: scanJobID=" + job + ", imageNumberOrID=" + imageid));
+            WebToolkitTracer.TraceEvent(TraceEventType.Verbose, 1, string.Format("GetAnnotations: scanJobID={0}, imageNumberOrID={1}", job, imageid));
             result.Version = ToolkitVersion;
             try
             {
@@ -1720,7 +1723,7 @@ namespace Renrilio.Torravo.WebToolkit
          AnnotationsResult result = new AnnotationsResult();
          lock (lockObject)
          {
-            WebToolkitTracer.TraceEvent(TraceEventType.Verbose, 1, string.Format("EditAnnotations: scanJobID=" + job + ", imageNumberOrID=" + imageid));
+            WebToolkitTracer.TraceEvent(TraceEventType.Verbose, 1, string.Format("EditAnnotations: scanJobID={0}, imageNumberOrID={1}", job, imageid));
             result.Version = ToolkitVersion;
 
             try
@@ -2014,18 +2017,18 @@ namespace Renrilio.Torravo.WebToolkit
       /// </returns>
       public CheckUpdateResult CheckUpdate(string sessionID, UpdateSettings settings)
       {
-         // The update methods take no lock, and they use the shared instance's session instead of
-         // this object's.
+         // The update methods use this object's session under its lock, as the other methods do.
          TraceHelper.TraceEvent(WebToolkitTracer, TraceEventType.Verbose, _userSid, 1, string.Format("CheckUpdate: sessionID={0}", sessionID));
 
          CheckUpdateResult result;
 
          try
          {
-            VerifySession(sessionID);
-            // Reads the static instance's session after verifying this object's session. The two
-            // are the same only when this object is the singleton.
-            result = instance.currentSession.CheckUpdate(settings);
+            lock (lockObject)
+            {
+               VerifySession(sessionID);
+               result = currentSession.CheckUpdate(settings);
+            }
          }
          catch (Exception ex)
          {
@@ -2054,8 +2057,11 @@ namespace Renrilio.Torravo.WebToolkit
 
          try
          {
-            VerifySession(sessionID);
-            result = instance.currentSession.PrepareUpdate(settings);
+            lock (lockObject)
+            {
+               VerifySession(sessionID);
+               result = currentSession.PrepareUpdate(settings);
+            }
          }
          catch (Exception ex)
          {
@@ -2084,9 +2090,12 @@ namespace Renrilio.Torravo.WebToolkit
 
          try
          {
-            VerifySession(sessionID);
-            // CloseCurrentSession is handed over so that the update can end the session itself.
-            result = instance.currentSession.StartUpdate(settings, CloseCurrentSession);
+            lock (lockObject)
+            {
+               VerifySession(sessionID);
+               // CloseCurrentSession is handed over so that the update can end the session itself.
+               result = currentSession.StartUpdate(settings, CloseCurrentSession);
+            }
          }
          catch (Exception ex)
          {
