@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security;
 using System.Security.Permissions;
 using System.Security.Policy;
 using System.Threading;
@@ -87,9 +88,19 @@ namespace Renrilio.Torravo.WebToolkit
 
         private DialogResult ShowLocalizedSecurityWarningDialog(ISecurityWarning warningDialog, CultureInfo currentCulture)
         {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            CultureInfo uiCulture = Thread.CurrentThread.CurrentUICulture;
             Thread.CurrentThread.CurrentCulture = currentCulture;
             Thread.CurrentThread.CurrentUICulture = currentCulture;
-            return warningDialog.Show(Common.GetTopMostWindow());
+            try
+            {
+                return warningDialog.Show(Common.GetTopMostWindow());
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                Thread.CurrentThread.CurrentUICulture = uiCulture;
+            }
         }
         #endregion
 
@@ -100,7 +111,14 @@ namespace Renrilio.Torravo.WebToolkit
             miniPerm.AddPathList(FileIOPermissionAccess.AllAccess, cctPath);
             miniPerm.PermitOnly();
 
-            return Assembly.LoadFrom(assemblyPath);
+            // The permission holds only in this frame and only where code access security is
+            // enforced (not under Mono); it does not limit the loaded code once it runs. The file
+            // itself is kept inside cctPath.
+            string fullPath = Path.GetFullPath(assemblyPath);
+            if (!fullPath.StartsWith(Path.GetFullPath(cctPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                throw new SecurityException(string.Format("{0} is outside {1}", fullPath, cctPath));
+
+            return Assembly.LoadFrom(fullPath);
         }
 
         private ISecurityWarning GetSecurityWarningDialog(string company)
