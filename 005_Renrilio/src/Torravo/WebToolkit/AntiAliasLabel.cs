@@ -46,6 +46,7 @@ namespace Renrilio.Torravo.WebToolkit {
 				Font.Name,
 				(int)(Font.Size * .6)
 			);
+			System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(ForeColor);
 
 			System.Drawing.SizeF trademarkSize = pe.Graphics.MeasureString("®", otherFont, Width, textFormat);
 
@@ -62,14 +63,14 @@ namespace Renrilio.Torravo.WebToolkit {
 
 					System.Drawing.SizeF wordSize = pe.Graphics.MeasureString(word + " ", Font, Width, textFormat);
 
-					// A word wider than the label still starts at x = 0 and runs past the right
-					// edge.
-					if (x + wordSize.Width >= Width) {
+					// A word wider than the label starts a line of its own at x = 0 and runs past
+					// the right edge; at x = 0 there is nothing to wrap.
+					if (x > 0 && x + wordSize.Width >= Width) {
 						x = 0;
 						y += wordSize.Height;
 					}
 
-					pe.Graphics.DrawString(word, Font, new System.Drawing.SolidBrush(ForeColor), x, y);
+					pe.Graphics.DrawString(word, Font, brush, x, y);
 					x += wordSize.Width + 5;
 				}
 
@@ -77,11 +78,14 @@ namespace Renrilio.Torravo.WebToolkit {
 				x -= 5;
 
 				if (i != lines.Length - 1) {
-					pe.Graphics.DrawString("®", otherFont, new System.Drawing.SolidBrush(ForeColor), x, y);
+					pe.Graphics.DrawString("®", otherFont, brush, x, y);
 				}
 
 				x += trademarkSize.Width + 5;
 			}
+
+			brush.Dispose();
+			otherFont.Dispose();
 		}
 
 		/// <summary>
