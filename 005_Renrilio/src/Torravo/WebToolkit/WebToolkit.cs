@@ -95,7 +95,7 @@ namespace Renrilio.Torravo.WebToolkit
          // Only remote sessions react to dialogs. For a local session the event is ignored.
          if (currentSession is RemoteSession)
          {
-           if (_hostConfiguration.RemoteSessionDialogSuppress)
+           if (_hostConfiguration != null && _hostConfiguration.RemoteSessionDialogSuppress)
            {
              // Closes the dialog and returns without recording an error on the session.
              _dialogMonitor.CloseDialog(e.DialogInformation);
@@ -158,7 +158,7 @@ namespace Renrilio.Torravo.WebToolkit
       {
          // Without createNew the shared singleton is reused or created. With createNew a separate
          // instance is built that the singleton field does not hold. Both paths pass a null host
-         // configuration, so DialogMonitor_DialogShown would fail on a remote session.
+         // configuration, so a remote session records its dialogs as errors instead of closing them.
          return !createNew ? instance ?? (instance = new Renrilio.Torravo.WebToolkit.WebToolkit(testMode, null, userSid)) :
                                                       new Renrilio.Torravo.WebToolkit.WebToolkit(testMode, null, userSid);
       }
@@ -178,11 +178,14 @@ namespace Renrilio.Torravo.WebToolkit
       /// <param name="disposing"></param>
       void Dispose(bool disposing)
       {
-         // Only the dialog monitor is released here. The current session is left as it is;
-         // CloseCurrentSession and EndSession are what end it.
+         // The current session is closed with its scanner windows, and the dialog monitor is
+         // released.
          if (disposing)
          {
             // If disposing equals true, dispose all managed and unmanaged resources.
+            lock (lockObject)
+               CloseCurrentSession();
+            _dialogMonitor.DialogShown -= DialogMonitor_DialogShown;
             _dialogMonitor.Dispose();
          }
       }
@@ -829,16 +832,14 @@ namespace Renrilio.Torravo.WebToolkit
             SettingStringResult result = new SettingStringResult { Version = ToolkitVersion };
             try
             {
-               // This check runs before VerifySession, so with no session it fails with
-               // NullReferenceException rather than SessionInvalidError. The same order appears in
-               // the other setters and getters below.
+               result.SessionID = sessionID;
+               VerifySession(sessionID);
+
                if (currentSession.IsAsyncOperationInProgress())
                {
                   throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
-               result.SessionID = sessionID;
-               VerifySession(sessionID);
                result.SettingString = currentSession.GetScannerSettings();
             }
             catch (Exception ex)
@@ -869,13 +870,14 @@ namespace Renrilio.Torravo.WebToolkit
             Result result = new Result { Version = ToolkitVersion };
             try
             {
+               result.SessionID = sessionID;
+               VerifySession(sessionID);
+
                if (currentSession.IsAsyncOperationInProgress())
                {
                   throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
-               result.SessionID = sessionID;
-               VerifySession(sessionID);
                currentSession.SetScannerSettings(settingsOption, settings);
             }
             catch (Exception ex)
@@ -906,13 +908,14 @@ namespace Renrilio.Torravo.WebToolkit
             Result result = new Result { Version = ToolkitVersion };
             try
             {
+               result.SessionID = sessionID;
+               VerifySession(sessionID);
+
                if (currentSession.IsAsyncOperationInProgress())
                {
                   throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
-               result.SessionID = sessionID;
-               VerifySession(sessionID);
                currentSession.SetTagStringValue(tagID, value);
             }
             catch (Exception ex)
@@ -1009,13 +1012,13 @@ namespace Renrilio.Torravo.WebToolkit
             Result result = new Result { Version = ToolkitVersion };
             try
             {
+               result.SessionID = sessionID;
+               VerifySession(sessionID);
+
                if (currentSession.IsAsyncOperationInProgress())
                {
                   throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
-
-               result.SessionID = sessionID;
-               VerifySession(sessionID);
 
                // Tags 5940 and 5941 are stored on the session rather than sent to the scanner.
                // GetTag reads back the same two IDs, so the two methods must change together.
@@ -1062,13 +1065,14 @@ namespace Renrilio.Torravo.WebToolkit
             Result result = new Result { Version = ToolkitVersion };
             try
             {
+               result.SessionID = sessionID;
+               VerifySession(sessionID);
+
                if (currentSession.IsAsyncOperationInProgress())
                {
                   throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
-               result.SessionID = sessionID;
-               VerifySession(sessionID);
                currentSession.SetTagRationalValue(tagID, numerator, denominator, index);
             }
             catch (Exception ex)
@@ -1145,6 +1149,9 @@ namespace Renrilio.Torravo.WebToolkit
             TagResult result = new TagResult { Version = ToolkitVersion };
             try
             {
+               result.SessionID = sessionID;
+               VerifySession(sessionID);
+
                if (currentSession.IsAsyncOperationInProgress())
                {
                   throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
@@ -1681,7 +1688,7 @@ namespace Renrilio.Torravo.WebToolkit
          AnnotationsResult result = new AnnotationsResult();
          lock (lockObject)
          {
-            WebToolkitTracer.TraceEvent(TraceEventType.Verbose, 1, string.Format("GetAnnotations: scanJobID=" + job + ", imageNumberOrID=" + imageid));
+            WebToolkitTracer.TraceEvent(TraceEventType.Verbose, 1, string.Format("GetAnnotations: scanJobID={0}, imageNumberOrID={1}", job, imageid));
             result.Version = ToolkitVersion;
             try
             {
@@ -1716,7 +1723,7 @@ namespace Renrilio.Torravo.WebToolkit
          AnnotationsResult result = new AnnotationsResult();
          lock (lockObject)
          {
-            WebToolkitTracer.TraceEvent(TraceEventType.Verbose, 1, string.Format("EditAnnotations: scanJobID=" + job + ", imageNumberOrID=" + imageid));
+            WebToolkitTracer.TraceEvent(TraceEventType.Verbose, 1, string.Format("EditAnnotations: scanJobID={0}, imageNumberOrID={1}", job, imageid));
             result.Version = ToolkitVersion;
 
             try
@@ -2010,18 +2017,18 @@ namespace Renrilio.Torravo.WebToolkit
       /// </returns>
       public CheckUpdateResult CheckUpdate(string sessionID, UpdateSettings settings)
       {
-         // The update methods take no lock, and they use the shared instance's session instead of
-         // this object's.
+         // The update methods use this object's session under its lock, as the other methods do.
          TraceHelper.TraceEvent(WebToolkitTracer, TraceEventType.Verbose, _userSid, 1, string.Format("CheckUpdate: sessionID={0}", sessionID));
 
          CheckUpdateResult result;
 
          try
          {
-            VerifySession(sessionID);
-            // Reads the static instance's session after verifying this object's session. The two
-            // are the same only when this object is the singleton.
-            result = instance.currentSession.CheckUpdate(settings);
+            lock (lockObject)
+            {
+               VerifySession(sessionID);
+               result = currentSession.CheckUpdate(settings);
+            }
          }
          catch (Exception ex)
          {
@@ -2050,8 +2057,11 @@ namespace Renrilio.Torravo.WebToolkit
 
          try
          {
-            VerifySession(sessionID);
-            result = instance.currentSession.PrepareUpdate(settings);
+            lock (lockObject)
+            {
+               VerifySession(sessionID);
+               result = currentSession.PrepareUpdate(settings);
+            }
          }
          catch (Exception ex)
          {
@@ -2080,9 +2090,12 @@ namespace Renrilio.Torravo.WebToolkit
 
          try
          {
-            VerifySession(sessionID);
-            // CloseCurrentSession is handed over so that the update can end the session itself.
-            result = instance.currentSession.StartUpdate(settings, CloseCurrentSession);
+            lock (lockObject)
+            {
+               VerifySession(sessionID);
+               // CloseCurrentSession is handed over so that the update can end the session itself.
+               result = currentSession.StartUpdate(settings, CloseCurrentSession);
+            }
          }
          catch (Exception ex)
          {
@@ -2102,15 +2115,14 @@ namespace Renrilio.Torravo.WebToolkit
             UseThunkResult result = new UseThunkResult { Version = ToolkitVersion };
             try
             {
-               // Checked before VerifySession, so with no session this fails with
-               // NullReferenceException rather than SessionInvalidError.
+               result.SessionID = sessionID;
+               VerifySession(sessionID);
+
                if (currentSession.IsAsyncOperationInProgress())
                {
                   throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
-               result.SessionID = sessionID;
-               VerifySession(sessionID);
                result.UseThunk = currentSession.GetUseThunk();
             }
             catch (Exception ex)
@@ -2131,13 +2143,14 @@ namespace Renrilio.Torravo.WebToolkit
             Result result = new Result { Version = ToolkitVersion };
             try
             {
+               result.SessionID = sessionID;
+               VerifySession(sessionID);
+
                if (currentSession.IsAsyncOperationInProgress())
                {
                   throw new ISISWebException(ISISWebErrorCode.InvalidWebToolkitState);
                }
 
-               result.SessionID = sessionID;
-               VerifySession(sessionID);
                currentSession.SetUseThunk(value);
             }
             catch (Exception ex)
