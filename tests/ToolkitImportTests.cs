@@ -126,10 +126,11 @@ namespace Renrilio.Tests
         [Fact]
         public void EditedAnnotationsAreStoredAndUnknownTypesRefused()
         {
-            var box = new AnnotationItemSettings { Type = "Box", X = 5, Y = 5, Width = 20, Height = 20 };
+            var box = new AnnotationItemSettings { Type = "Box", X = 5, Y = 5, Width = 20, Height = 20, BackColor = "#FF0000%50" };
             AnnotationsResult edited = Toolkit.EditAnnotations(tiff.Session, tiff.Job, "1", new AnnotationSettings { Annotations = new[] { box } });
             Assert.Equal(0, edited.Status);
             Assert.Equal("Box", Toolkit.GetAnnotations(tiff.Session, tiff.Job, "1").Annotations.Single().Type);
+            Assert.Equal("7fff0000", Toolkit.GetAnnotations(tiff.Session, tiff.Job, "1").Annotations.Single().BackColor);
 
             box.Type = "Cloud";
             Assert.Contains("Cloud", Toolkit.EditAnnotations(tiff.Session, tiff.Job, "1", new AnnotationSettings { Annotations = new[] { box } }).StatusMessage);

@@ -42,10 +42,12 @@ namespace Renrilio.Torravo.WebToolkit
                 name = "Black";
             }
 
-            if (name[0] == '#')
+            int alpha = GetAlphaFromName(ref name);
+
+            if (name.Length > 0 && name[0] == '#')
             {
-                // Keeps at most 8 hex digits after the '#'; any alpha suffix still present is cut
-                // off later by GetAlphaFromName.
+                // Keeps at most 8 hex digits after the '#'; the alpha suffix is already cut off
+                // by GetAlphaFromName.
                 name = name.Substring(1, Math.Min(8, name.Length - 1));
 
                 // Pads short values with the front of "ff000000" to eight digits, so "#FF0000"
@@ -55,7 +57,6 @@ namespace Renrilio.Torravo.WebToolkit
                 name = name.Insert(0, header);
             }
 
-            int alpha = GetAlphaFromName(ref name);
             Color color;
 
             int value;
