@@ -5,6 +5,7 @@ using System.IO;
 using System.Threading;
 using Renrilio.Torravo.WebCaptureInterfaces;
 using Renrilio.Torravo.WebToolkit;
+using Renrilio.Torravo.WebToolkit.Imprinter;
 using Xunit;
 
 namespace Renrilio.Tests
@@ -77,6 +78,8 @@ namespace Renrilio.Tests
             Assert.Equal(0, _toolkit.SetTagStringValue(_session, 1016, "No %C3% %D5%").Status);
             Assert.Equal("No <C> <YMD>", _toolkit.GetTag(_session, 1016, 0).Value.StringValue);
             Assert.Equal((int)ISISWebErrorCode.InvalidArgument, _toolkit.SetTagStringValue(_session, 1016, new string('x', 41)).Status);
+            // The family whose counter code holds a "#" gets each token translated once.
+            Assert.Equal("No %0# %0#", ImprinterConfigFactory.Create("kvs1025c").TranslateEndorserString("No %C3% #"));
         }
 
         [Fact]

@@ -53,15 +53,17 @@ namespace Renrilio.Torravo.WebToolkit.Imprinter
 		public string TranslateTokens(string inputImpString, Dictionary<string, TokenCode> tokenConverter)
         {
 			string endorserStr = inputImpString;
+			int shift = 0;
 			Match m = Regex.Match(endorserStr, RegExPattern);
 			while (m.Success)
 			{
 				TokenCode val;
 				if (tokenConverter.TryGetValue(m.Value, out val))
 				{
-					// Replace swaps every occurrence at once; later matches of the same token are
-					// no-ops, so the result is unchanged.
-					endorserStr = endorserStr.Replace(m.Value, val.Value);
+					// Each match is replaced at its own place, so a code that contains a token
+					// (such as "#") is not expanded again.
+					endorserStr = endorserStr.Remove(m.Index + shift, m.Length).Insert(m.Index + shift, val.Value);
+					shift += val.Value.Length - m.Length;
 				}
 				m = m.NextMatch();
 			}
