@@ -75,7 +75,7 @@ namespace Renrilio.Torravo.WebToolkit.Marks
             // 5 - solid ball
             // 6 - open ball
             // ASv4.0 Tip type: None, Arrow, ArrowFilled, Dot, Circle, Bail, Diamond, Rectangle, Square
-            tip.Visible = type >= 0 && type <= 3 ? true : false;
+            tip.Visible = type > 0 && type <= 3 ? true : false;
 
             // Only type 1 gives an open tip. Every other type, including the ones that are not
             // visible, is marked closed.
