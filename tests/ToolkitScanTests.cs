@@ -83,6 +83,22 @@ namespace Renrilio.Tests
         }
 
         [Fact]
+        public void AScannerLoadsOverATruncatedSettingsFile()
+        {
+            File.WriteAllText(Common.GetSettingsFile(), "<web_toolkit_settings>");
+            Assert.Equal(TaskStatus.Completed, Wait(_toolkit.LoadScannerByName(_session, "Virtual Duplex Scanner").TokenID).StatusCode);
+        }
+
+        [Fact]
+        public void SettingsSetFromManyThreadsAtOnceAreAllKept()
+        {
+            string value = Guid.NewGuid().ToString("N");
+            System.Threading.Tasks.Parallel.For(0, 16, i => Settings.SetApplicationSetting("", "tests", "S-1-5-21-2", "key" + i, value));
+            for (int i = 0; i < 16; i++)
+                Assert.Equal(value, Settings.TryGetApplicationSetting("", "tests", "S-1-5-21-2", "key" + i));
+        }
+
+        [Fact]
         public void AClonedJpegScanJobGivesItsPages()
         {
             Assert.Equal(0, _toolkit.SetTagIntegerValue(_session, 258, 8, 0).Status);

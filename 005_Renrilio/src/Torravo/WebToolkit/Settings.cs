@@ -75,53 +75,56 @@ namespace Renrilio.Torravo.WebToolkit
 
             XmlNode node = null;
             XmlDocument settingsDoc = null;
-            // The file is read, changed in memory and saved; the lock covers only the read and the
-            // save, so concurrent setters can overwrite each other.
-            settingsDoc = ReadSettingsFile();
-            ConvertIfNeeded(settingsDoc, userSid);
-            node = GetApplicationSettingsNode(settingsDoc, licenseKey, applicationName, userSid);
-            // Missing nodes are created from the outside in: application node, then user node,
-            // then the node is re-queried to get the user element.
-            if (node == null)
+            // The file is read, changed in memory and saved under one lock, so concurrent setters
+            // cannot overwrite each other.
+            lock (fileLock)
             {
-                // user setting was null so create a new one
-                node = GetApplicationSettingsNode(settingsDoc, licenseKey, applicationName);
+                settingsDoc = ReadSettingsFile();
+                ConvertIfNeeded(settingsDoc, userSid);
+                node = GetApplicationSettingsNode(settingsDoc, licenseKey, applicationName, userSid);
+                // Missing nodes are created from the outside in: application node, then user node,
+                // then the node is re-queried to get the user element.
                 if (node == null)
                 {
-                    // application setting was null so create a new one
-                    XmlElement appElement = settingsDoc.CreateElement("application_setting");
-                    // License, name and user sid are stored only as SHA-256 hashes, so lookups
-                    // must hash the same UTF-8 bytes.
-                    appElement.SetAttribute("license", Common.GetSHA256Hash(Encoding.UTF8.GetBytes(licenseKey)));
-                    appElement.SetAttribute("name", Common.GetSHA256Hash(Encoding.UTF8.GetBytes(applicationName)));
-                    settingsDoc.DocumentElement.AppendChild(appElement);
+                    // user setting was null so create a new one
                     node = GetApplicationSettingsNode(settingsDoc, licenseKey, applicationName);
+                    if (node == null)
+                    {
+                        // application setting was null so create a new one
+                        XmlElement appElement = settingsDoc.CreateElement("application_setting");
+                        // License, name and user sid are stored only as SHA-256 hashes, so lookups
+                        // must hash the same UTF-8 bytes.
+                        appElement.SetAttribute("license", Common.GetSHA256Hash(Encoding.UTF8.GetBytes(licenseKey)));
+                        appElement.SetAttribute("name", Common.GetSHA256Hash(Encoding.UTF8.GetBytes(applicationName)));
+                        settingsDoc.DocumentElement.AppendChild(appElement);
+                        node = GetApplicationSettingsNode(settingsDoc, licenseKey, applicationName);
+                    }
+
+                    XmlElement userElement = settingsDoc.CreateElement("user");
+                    userElement.SetAttribute("key", Common.GetSHA256Hash(Encoding.UTF8.GetBytes(userSid)));
+                    node.AppendChild(userElement);
+                    node = GetApplicationSettingsNode(settingsDoc, licenseKey, applicationName, userSid);
                 }
 
-                XmlElement userElement = settingsDoc.CreateElement("user");
-                userElement.SetAttribute("key", Common.GetSHA256Hash(Encoding.UTF8.GetBytes(userSid)));
-                node.AppendChild(userElement);
-                node = GetApplicationSettingsNode(settingsDoc, licenseKey, applicationName, userSid);
+                XmlNode dataNode = node.SelectSingleNode(string.Format("data[@key='{0}']", Convert.ToBase64String(Encoding.UTF8.GetBytes(key))));
+                if (dataNode == null)
+                {
+                    dataNode = settingsDoc.CreateNode("element", "data", string.Empty);
+                    node.AppendChild(dataNode);
+                }
+
+                // Setting "key" again on an existing node replaces the attribute rather than adding a
+                // duplicate.
+                XmlAttribute attribute = settingsDoc.CreateAttribute("key");
+                attribute.Value = Convert.ToBase64String(Encoding.UTF8.GetBytes(key));
+                dataNode.Attributes.Append(attribute);
+
+                attribute = settingsDoc.CreateAttribute("value");
+                attribute.Value = Convert.ToBase64String(Encoding.UTF8.GetBytes(value));
+                dataNode.Attributes.Append(attribute);
+
+                SaveSettingsFile(settingsDoc);
             }
-
-            XmlNode dataNode = node.SelectSingleNode(string.Format("data[@key='{0}']", Convert.ToBase64String(Encoding.UTF8.GetBytes(key))));
-            if (dataNode == null)
-            {
-                dataNode = settingsDoc.CreateNode("element", "data", string.Empty);
-                node.AppendChild(dataNode);
-            }
-
-            // Setting "key" again on an existing node replaces the attribute rather than adding a
-            // duplicate.
-            XmlAttribute attribute = settingsDoc.CreateAttribute("key");
-            attribute.Value = Convert.ToBase64String(Encoding.UTF8.GetBytes(key));
-            dataNode.Attributes.Append(attribute);
-
-            attribute = settingsDoc.CreateAttribute("value");
-            attribute.Value = Convert.ToBase64String(Encoding.UTF8.GetBytes(value));
-            dataNode.Attributes.Append(attribute);
-
-            SaveSettingsFile(settingsDoc);
         }
         #endregion
 
@@ -159,6 +162,10 @@ namespace Renrilio.Torravo.WebToolkit
                         xmlDocument = CreateEmptyXmlDocumentSettings();
                     }
                     catch (XmlSchemaValidationException)
+                    {
+                        xmlDocument = CreateEmptyXmlDocumentSettings();
+                    }
+                    catch (XmlException)
                     {
                         xmlDocument = CreateEmptyXmlDocumentSettings();
                     }
