@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using Renrilio.Torravo.WebCaptureInterfaces;
 using Renrilio.Torravo.WebToolkit;
+using Renrilio.Torravo.WebToolkit.Imprinter;
 using Xunit;
 
 namespace Renrilio.Tests
@@ -78,6 +79,24 @@ namespace Renrilio.Tests
             Assert.Equal(0, _toolkit.SetTagStringValue(_session, 1016, "No %C3% %D5%").Status);
             Assert.Equal("No <C> <YMD>", _toolkit.GetTag(_session, 1016, 0).Value.StringValue);
             Assert.Equal((int)ISISWebErrorCode.InvalidArgument, _toolkit.SetTagStringValue(_session, 1016, new string('x', 41)).Status);
+            // The family whose counter code holds a "#" gets each token translated once.
+            Assert.Equal("No %0# %0#", ImprinterConfigFactory.Create("kvs1025c").TranslateEndorserString("No %C3% #"));
+        }
+
+        [Fact]
+        public void AScannerLoadsOverATruncatedSettingsFile()
+        {
+            File.WriteAllText(Common.GetSettingsFile(), "<web_toolkit_settings>");
+            Assert.Equal(TaskStatus.Completed, Wait(_toolkit.LoadScannerByName(_session, "Virtual Duplex Scanner").TokenID).StatusCode);
+        }
+
+        [Fact]
+        public void SettingsSetFromManyThreadsAtOnceAreAllKept()
+        {
+            string value = Guid.NewGuid().ToString("N");
+            System.Threading.Tasks.Parallel.For(0, 16, i => Settings.SetApplicationSetting("", "tests", "S-1-5-21-2", "key" + i, value));
+            for (int i = 0; i < 16; i++)
+                Assert.Equal(value, Settings.TryGetApplicationSetting("", "tests", "S-1-5-21-2", "key" + i));
         }
 
         [Fact]
