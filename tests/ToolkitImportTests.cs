@@ -143,6 +143,14 @@ namespace Renrilio.Tests
         }
 
         [Fact]
+        public void AnImageOfAnotherJobIsRefused()
+        {
+            string first = Toolkit.ProcessPage(tiff.Session, tiff.Job, "0", null).ImageID;
+            string other = tiff.Import(tiff.FileData).ScanJobID;
+            Assert.Equal((int)ISISWebErrorCode.FileReadError, Toolkit.ProcessPage(tiff.Session, other, first, null).Status);
+        }
+
+        [Fact]
         public void AnUnknownImageIdIsRefused()
         {
             Assert.Equal((int)ISISWebErrorCode.InvalidArgument, Toolkit.GetImageDataString(tiff.Session, "no-such-image", 0, 10, DataEncoding.Base64).Status);

@@ -153,6 +153,10 @@ namespace Renrilio.Torravo.WebToolkit
                                         Common.GetExtension(JobFileType))
                                  : imageID;
 
+            var dir = Path.GetFullPath(Common.GetJobStorageDirectory(SessionID, JobID));
+            if (!Path.GetFullPath(imageInfo.ImageUrl).StartsWith(dir, true, null))
+                throw new ISISWebException(ISISWebErrorCode.FileReadError);
+
             PixImage img = null;
             string imageUrl = imageInfo.ImageUrl;
             try
