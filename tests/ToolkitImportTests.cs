@@ -151,6 +151,26 @@ namespace Renrilio.Tests
         }
 
         [Fact]
+        public void APdfKeepsItsRenderingWhileAnotherFileImports()
+        {
+            string path = Path.GetTempFileName();
+            using (var bitmap = new Bitmap(200, 100))
+            using (var image = new PixImage())
+            {
+                bitmap.SetResolution(96, 96);
+                image.Import(bitmap);
+                PixImageStorage.Save(image, PixFileType.Pdf, path, new PixCompressionSettings(PixTools.ColorFormat.Rgb, PixCompression.Deflate), OpenFileMode.None, null).Dispose();
+            }
+            var pdf = new ImportData { FileData = "data:application/pdf;base64," + Convert.ToBase64String(File.ReadAllBytes(path)), PageSplitting = true,
+                                       PDF = new PDFImportSettings { Rendering = "Enforce", Resolution = 48 } };
+            File.Delete(path);
+            string job = Toolkit.CreateImportJob(tiff.Session, pdf).ScanJobID;
+            tiff.Import(tiff.FileData);
+            Assert.Equal(TaskStatus.Completed, tiff.Wait(job).StatusCode);
+            Assert.Equal(100, Toolkit.ProcessPage(tiff.Session, job, "0", null).ImageInfo.Width);
+        }
+
+        [Fact]
         public void AnUnknownImageIdIsRefused()
         {
             Assert.Equal((int)ISISWebErrorCode.InvalidArgument, Toolkit.GetImageDataString(tiff.Session, "no-such-image", 0, 10, DataEncoding.Base64).Status);

@@ -23,6 +23,11 @@ namespace Renrilio.Torravo.WebToolkit
 		private const string originalFileExt = "orig";
 
 		/// <summary>
+		/// Held by an import while it sets and uses the process-wide PDF rendering settings
+		/// </summary>
+		private static readonly object pdfRenderingLock = new object();
+
+		/// <summary>
 		/// File name of original imported file
 		/// </summary>
 		private string originalFileName;
@@ -99,8 +104,10 @@ namespace Renrilio.Torravo.WebToolkit
 		{
 			try
 			{
-				this.ImportPages(importData as ImportData);
-
+				lock (pdfRenderingLock)
+				{
+					this.ImportPages(importData as ImportData);
+				}
 			}
 			catch (Exception exception)
 			{
@@ -148,7 +155,7 @@ namespace Renrilio.Torravo.WebToolkit
 					throw new Exception("PixToolsForWeb: no data in page. ImportData.PDF.Resolution value must be greater than zero (0).");
 
 			// PDFRendering is process-wide state shared by every job. It is read, changed and then
-			// written back as a whole below.
+			// written back as a whole below; imports run one at a time under pdfRenderingLock.
 			var pdfRenderingSettings = PixTools.PixScan.ReadFileDriver.PDFRendering;
 
 			// When rendering is disabled the mode stays Off, but Resolution and
