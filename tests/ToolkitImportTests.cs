@@ -41,9 +41,6 @@ namespace Renrilio.Tests
 
             Session = Toolkit.CreateSession("", "tests", true, "en-US", 0, "", WarnOption.NoDisableOption, false).SessionID;
             Job = Import(FileData).ScanJobID;
-            // The job is complete before its background task has stored the page's annotations.
-            for (int i = 0; i < 50 && (Toolkit.GetAnnotations(Session, Job, "0").Annotations?.Length ?? 0) == 0; i++)
-                Thread.Sleep(100);
         }
 
         public ScanResult Import(string fileData)

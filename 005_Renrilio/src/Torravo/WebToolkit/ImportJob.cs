@@ -287,7 +287,7 @@ namespace Renrilio.Torravo.WebToolkit
 		{
 			if (this.fileType == FileType.Tiff)
 			{
-				// All page lock objects are registered before the background task starts, so
+				// All page lock objects are registered before the annotation files are written, so
 				// anyone locking an annotation file finds the object even before that page has
 				// been written.
 				for (int pageIndex = 0; pageIndex < storage.Images.Count; pageIndex++)
@@ -295,9 +295,8 @@ namespace Renrilio.Torravo.WebToolkit
 					Renrilio.Torravo.WebToolkit.Annotations.AnnotationLocker.SetLockObject(Common.GetInternalFilename(SessionID, this.JobID, pageIndex, Common.ImageFileKind.Original, "ann", ""));
 				}
 
-				// This task walks the same storage as the save loop below, concurrently and
-				// without being awaited.
-				System.Threading.Tasks.Task.Run(() => CreateAnnotationFilesThread(storage));
+				// Walks the storage before the save loop below disposes its pages.
+				CreateAnnotationFilesThread(storage);
 			}
 
 			// save page as image
