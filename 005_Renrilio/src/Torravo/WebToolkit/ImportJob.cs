@@ -273,10 +273,15 @@ namespace Renrilio.Torravo.WebToolkit
 				throw new ISISWebException(ISISWebErrorCode.UnsupportedFileType);
 			}
 
-			// split file to images
-			this.SplitMultipageFile(origStorage);
-
-			origStorage.Dispose();
+			try
+			{
+				// split file to images
+				this.SplitMultipageFile(origStorage);
+			}
+			finally
+			{
+				origStorage.Dispose();
+			}
 		}
 
 		/// <summary>
