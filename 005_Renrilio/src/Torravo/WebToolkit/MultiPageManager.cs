@@ -81,7 +81,8 @@ namespace Renrilio.Torravo.WebToolkit
 			foreach (ImageFileData currentIFD in idList)
 			{
 				PixImage image = null;
-
+				try
+				{
 					image = new PixImage(currentIFD.FileName, 0, new ObfuscateIO(session.SessionID));
 
                     state.NumberOfProcessedPages++;
@@ -92,6 +93,12 @@ namespace Renrilio.Torravo.WebToolkit
 
 					// conversion image by setting fileType and compression type
                 PixImageStorage.Save(image, (PixFileType)multiPageFileType, imageURL, pageNumber++, new PixCompressionSettings(PixTools.ColorFormat.Empty, compression), OpenFileMode.Multi, new ObfuscateIO(session.SessionID)).Dispose();
+				}
+				finally
+				{
+					if (image != null)
+						image.Dispose();
+				}
 			}
 		}
 
