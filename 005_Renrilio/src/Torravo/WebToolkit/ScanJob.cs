@@ -50,11 +50,11 @@ namespace Renrilio.Torravo.WebToolkit
             ImageCompression imageCompression, CultureInfo cultureInfo, bool forceHardwareBarcodeDetection = true, bool togglePatchEnabled = false)
             : base(session, jobNumber)
         {
+            ValidLicense = CCL.Instance.ValidApplicationLicense || CCL.Instance.ValidLicenseForScanner(driver.ScannerName);
+
             WebToolkitTracer.TraceEvent(TraceEventType.Verbose, 1, string.Format("ScanJob: session={0}, jobNumber={1}, " +
                                                                                 "driver={2}, numberOfPages={3}, fileType={4}, imageCompression={5}, validLicense={6}, cultureInfo={7}",
                                                                                 session, jobNumber, driver, numberOfPages, fileType, imageCompression, ValidLicense, cultureInfo));
-
-            ValidLicense = CCL.Instance.ValidApplicationLicense || CCL.Instance.ValidLicenseForScanner(driver.ScannerName);
 
             scanDriver = driver;
             requestedNumberOfPages = numberOfPages;
