@@ -41,9 +41,6 @@ namespace Renrilio.Tests
 
             Session = Toolkit.CreateSession("", "tests", true, "en-US", 0, "", WarnOption.NoDisableOption, false).SessionID;
             Job = Import(FileData).ScanJobID;
-            // The job is complete before its background task has stored the page's annotations.
-            for (int i = 0; i < 50 && (Toolkit.GetAnnotations(Session, Job, "0").Annotations?.Length ?? 0) == 0; i++)
-                Thread.Sleep(100);
         }
 
         public ScanResult Import(string fileData)
@@ -154,6 +151,34 @@ namespace Renrilio.Tests
         public void BadBase64FailsTheImportJob()
         {
             Assert.Equal(TaskStatus.Error, tiff.Import("data:image/tiff;base64,@@not*base64").StatusCode);
+        }
+
+        [Fact]
+        public void AnImageOfAnotherJobIsRefused()
+        {
+            string first = Toolkit.ProcessPage(tiff.Session, tiff.Job, "0", null).ImageID;
+            string other = tiff.Import(tiff.FileData).ScanJobID;
+            Assert.Equal((int)ISISWebErrorCode.FileReadError, Toolkit.ProcessPage(tiff.Session, other, first, null).Status);
+        }
+
+        [Fact]
+        public void APdfKeepsItsRenderingWhileAnotherFileImports()
+        {
+            string path = Path.GetTempFileName();
+            using (var bitmap = new Bitmap(200, 100))
+            using (var image = new PixImage())
+            {
+                bitmap.SetResolution(96, 96);
+                image.Import(bitmap);
+                PixImageStorage.Save(image, PixFileType.Pdf, path, new PixCompressionSettings(PixTools.ColorFormat.Rgb, PixCompression.Deflate), OpenFileMode.None, null).Dispose();
+            }
+            var pdf = new ImportData { FileData = "data:application/pdf;base64," + Convert.ToBase64String(File.ReadAllBytes(path)), PageSplitting = true,
+                                       PDF = new PDFImportSettings { Rendering = "Enforce", Resolution = 48 } };
+            File.Delete(path);
+            string job = Toolkit.CreateImportJob(tiff.Session, pdf).ScanJobID;
+            tiff.Import(tiff.FileData);
+            Assert.Equal(TaskStatus.Completed, tiff.Wait(job).StatusCode);
+            Assert.Equal(100, Toolkit.ProcessPage(tiff.Session, job, "0", null).ImageInfo.Width);
         }
 
         [Fact]

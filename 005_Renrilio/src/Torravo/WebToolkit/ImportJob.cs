@@ -23,6 +23,11 @@ namespace Renrilio.Torravo.WebToolkit
 		private const string originalFileExt = "orig";
 
 		/// <summary>
+		/// Held by an import while it sets and uses the process-wide PDF rendering settings
+		/// </summary>
+		private static readonly object pdfRenderingLock = new object();
+
+		/// <summary>
 		/// File name of original imported file
 		/// </summary>
 		private string originalFileName;
@@ -99,8 +104,10 @@ namespace Renrilio.Torravo.WebToolkit
 		{
 			try
 			{
-				this.ImportPages(importData as ImportData);
-
+				lock (pdfRenderingLock)
+				{
+					this.ImportPages(importData as ImportData);
+				}
 			}
 			catch (Exception exception)
 			{
@@ -148,7 +155,7 @@ namespace Renrilio.Torravo.WebToolkit
 					throw new Exception("PixToolsForWeb: no data in page. ImportData.PDF.Resolution value must be greater than zero (0).");
 
 			// PDFRendering is process-wide state shared by every job. It is read, changed and then
-			// written back as a whole below.
+			// written back as a whole below; imports run one at a time under pdfRenderingLock.
 			var pdfRenderingSettings = PixTools.PixScan.ReadFileDriver.PDFRendering;
 
 			// When rendering is disabled the mode stays Off, but Resolution and
@@ -266,10 +273,15 @@ namespace Renrilio.Torravo.WebToolkit
 				throw new ISISWebException(ISISWebErrorCode.UnsupportedFileType);
 			}
 
-			// split file to images
-			this.SplitMultipageFile(origStorage);
-
-			origStorage.Dispose();
+			try
+			{
+				// split file to images
+				this.SplitMultipageFile(origStorage);
+			}
+			finally
+			{
+				origStorage.Dispose();
+			}
 		}
 
 		/// <summary>
@@ -280,7 +292,7 @@ namespace Renrilio.Torravo.WebToolkit
 		{
 			if (this.fileType == FileType.Tiff)
 			{
-				// All page lock objects are registered before the background task starts, so
+				// All page lock objects are registered before the annotation files are written, so
 				// anyone locking an annotation file finds the object even before that page has
 				// been written.
 				for (int pageIndex = 0; pageIndex < storage.Images.Count; pageIndex++)
@@ -288,9 +300,8 @@ namespace Renrilio.Torravo.WebToolkit
 					Renrilio.Torravo.WebToolkit.Annotations.AnnotationLocker.SetLockObject(Common.GetInternalFilename(SessionID, this.JobID, pageIndex, Common.ImageFileKind.Original, "ann", ""));
 				}
 
-				// This task walks the same storage as the save loop below, concurrently and
-				// without being awaited.
-				System.Threading.Tasks.Task.Run(() => CreateAnnotationFilesThread(storage));
+				// Walks the storage before the save loop below disposes its pages.
+				CreateAnnotationFilesThread(storage);
 			}
 
 			// save page as image
