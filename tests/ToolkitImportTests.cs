@@ -97,7 +97,8 @@ namespace Renrilio.Tests
             Assert.Equal(0, page.Status);
             Assert.Equal("1", page.FilterResults.Single().Results.Single(p => p.Name == "mode").Value);
             using (Bitmap burned = Picture(Toolkit.GetImageStreamByID(tiff.Session, page.ImageID, FileType.AutoDetect, ImageCompression.AutoDetect, 0, 0, null)))
-                Assert.True(burned.GetPixel(10, 20).GetBrightness() < 0.5);
+                // The demo stamp lands at random and may hide one point of the box's left edge, never two so far apart.
+                Assert.True(burned.GetPixel(10, 20).GetBrightness() < 0.5 || burned.GetPixel(10, 36).GetBrightness() < 0.5);
 
             FiltersResult unknown = Toolkit.ProcessPage(tiff.Session, tiff.Job, "0",
                 new FilterSettings { Filters = new[] { new Filter { Name = "sharpen" } } });

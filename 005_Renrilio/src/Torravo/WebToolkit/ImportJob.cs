@@ -300,8 +300,16 @@ namespace Renrilio.Torravo.WebToolkit
 					Renrilio.Torravo.WebToolkit.Annotations.AnnotationLocker.SetLockObject(Common.GetInternalFilename(SessionID, this.JobID, pageIndex, Common.ImageFileKind.Original, "ann", ""));
 				}
 
-				// Walks the storage before the save loop below disposes its pages.
-				CreateAnnotationFilesThread(storage);
+				// Walks the storage before the save loop below disposes its pages. As when it ran on
+				// its own, a failure here loses the annotations, not the import.
+				try
+				{
+					CreateAnnotationFilesThread(storage);
+				}
+				catch (Exception exc)
+				{
+					WebToolkitTracer.TraceEvent(System.Diagnostics.TraceEventType.Error, 1, exc.Message);
+				}
 			}
 
 			// save page as image
