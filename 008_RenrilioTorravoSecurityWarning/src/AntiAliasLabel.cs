@@ -130,12 +130,12 @@ namespace Renrilio.Torravo.SecurityWarning
 
                                 // If the next character length is greater than the  
                                 // available width then start the next line
-                                if (nextChar.Width + startingXCoordinate >= this.Width)
+                                if (startingXCoordinate > 0 && nextChar.Width + startingXCoordinate >= this.Width)
                                 {
                                     // The test uses the width including the trailing space. A line
                                     // advances by the height of the word that triggered the wrap.
-                                    // A word wider than the whole label still starts a new line
-                                    // and is not broken further.
+                                    // A word wider than the whole label still starts a new line,
+                                    // unless the line is empty, and is not broken further.
                                     startingXCoordinate = 0;
                                     startingYCoordinate += nextChar.Height;
                                 }
