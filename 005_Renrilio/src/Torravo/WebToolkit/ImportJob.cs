@@ -23,7 +23,7 @@ namespace Renrilio.Torravo.WebToolkit
 		private const string originalFileExt = "orig";
 
 		/// <summary>
-		/// Held by an import while it sets and uses the process-wide PDF rendering settings
+		/// Held by an import for its whole run, since it sets and uses the process-wide PDF rendering settings
 		/// </summary>
 		private static readonly object pdfRenderingLock = new object();
 
