@@ -1,8 +1,17 @@
 namespace Renrilio.InputAccel.RemoteAccess
 {
-    public enum ChannelType : int
+    /// <summary>
+    /// The communication channel type that the server should use
+    /// </summary>
+    public enum ChannelType
     {
-        TCP = 0,
-        NamedPipe = 1
+        /// <summary>
+        /// Http/TCP Communication
+        /// </summary>
+        TCP,
+        /// <summary>
+        /// Named Pipe communication (client is on local machine)
+        /// </summary>
+        NamedPipe
     }
 }

@@ -7,6 +7,9 @@ namespace Renrilio.InputAccel.RemoteAccess
 {
     public interface ISendMessageData
     {
+        /// <summary>
+        /// Sends raw bytes and returns the reply bytes.
+        /// </summary>
         byte[] SendMessageData(string routingContext, byte[] data);
     }
 }

@@ -4,8 +4,14 @@
 
 namespace Renrilio.InputAccel.RemoteAccess
 {
-    internal enum SystemMethodKind : int
+    /// <summary>
+    /// Simple constants used to identify the "system methods"
+    /// </summary>
+    internal enum SystemMethodKind
     {
-        ClientToServerPing = 0
+        /// <summary>
+        /// Reserved id for pings, kept separate from application method ids.
+        /// </summary>
+        ClientToServerPing,
     }
 }
