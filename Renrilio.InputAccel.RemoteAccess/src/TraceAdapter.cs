@@ -9,27 +9,6 @@ using System.Globalization;
 
 namespace Renrilio.InputAccel.RemoteAccess
 {
-    interface ITraceProvider
-    {
-        void Trace(DateTime now, string message);
-        void Write(string message);
-    }
-
-    interface ITraceListener
-    {
-        void OnTrace(string message, bool publish, bool errorTrace);
-    }
-
-    interface ITrace
-    {
-        void Trace(string message, params object[] messageParams);
-        void TracePublish(string message, params object[] messageParams);
-        void Trace(Exception cause, string message, params object[] messageParams);
-        void TracePublish(Exception cause, string message, params object[] messageParams);
-        void Trace(int connectionId, long elapse, string extraInfo, Exception cause, string message, params object[] messageParams);
-        void TracePublish(int connectionId, long elapse, string extraInfo, Exception cause, string message, params object[] messageParams);
-    }
-
     internal sealed class TraceAdapter : ITrace
     {
         public TraceAdapter(ITraceProvider tcp) :
