@@ -57,7 +57,7 @@ namespace Renrilio.Tests
                     Assert.Equal(RemoteCallFailedKind.CallExecutionError, e.RemoteCallFailedKind);
                     Assert.Equal("no such job", e.TargetExceptionMessage);
                     // A call that times out leaves no late reply to the next one.
-                    Assert.Equal(typeof(TimeoutException).FullName, Assert.Throws<RemoteCallFailedException>(() => client.CallRemote(null, 3, "late")).TagetExceptionClassName);
+                    Assert.Equal(typeof(TimeoutException).FullName, Assert.Throws<RemoteCallFailedException>(() => client.CallRemote(null, 3, "late")).TargetExceptionClassName);
                     System.Threading.Thread.Sleep(3000);
                     Assert.Equal("next1", client.CallRemote(null, 1, "next"));
                 }

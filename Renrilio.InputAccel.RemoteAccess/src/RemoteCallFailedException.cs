@@ -29,7 +29,7 @@ namespace Renrilio.InputAccel.RemoteAccess
             }
         }
 
-        public string TagetExceptionClassName
+        public string TargetExceptionClassName
         {
             get
             {
