@@ -12,10 +12,10 @@ namespace Renrilio.InputAccel.RemoteAccess
         private readonly RemoteAccessEndPoint _endPoint;
         private readonly string _connectionId;
 
-        internal ClientHandle(Process p, RemoteAccessEndPoint ep, string connectionId)
+        internal ClientHandle(Process process, RemoteAccessEndPoint endPoint, string connectionId)
         {
-            _process = p;
-            _endPoint = ep;
+            _process = process;
+            _endPoint = endPoint;
             _connectionId = connectionId;
         }
     }

@@ -27,17 +27,17 @@ namespace Renrilio.InputAccel.RemoteAccess
         public static RemoteAccessServer CreateServer(
             IRemoteMessageReceiver remoteMessageReceiver, int serverPort, bool httpJson, string uri = null)
         {
-            bool called = true;
+            bool alreadyCreated = true;
             lock (typeof(RemoteAccessServer))
             {
                 if (_remoteAccessServer == null)
                 {
                     _remoteAccessServer = new RemoteAccessServer();
                     _remoteAccessServer._messageReceiver = remoteMessageReceiver;
-                    called = false;
+                    alreadyCreated = false;
                 }
             }
-            Assert(!called, "Only one instance of RemoveAccessServer may be created.");
+            Assert(!alreadyCreated, "Only one instance of RemoveAccessServer may be created.");
             _remoteAccessServer._remoteAccessEndPoint = RemoteAccessEndPoint.CreateServerEndPoint(
                 remoteMessageReceiver, serverPort, remoteMessageReceiver.GetKnownTypes(), _remoteAccessServer, httpJson, uri);
             return _remoteAccessServer;
@@ -46,9 +46,9 @@ namespace Renrilio.InputAccel.RemoteAccess
         public ClientHandle LaunchClient(string exePath, string server, int port, string commandLineParams)
         {
             string connectionId = _remoteAccessEndPoint.GetNewConnectionId();
-            Process p = Process.Start(exePath, "-server:" + server + " -port:" + port + " -connectionId:" + 
+            Process process = Process.Start(exePath, "-server:" + server + " -port:" + port + " -connectionId:" + 
                 connectionId + " " + Normalize(commandLineParams));
-            return new ClientHandle(p, _remoteAccessEndPoint, connectionId);
+            return new ClientHandle(process, _remoteAccessEndPoint, connectionId);
         }
 
         public void StartServer()
@@ -138,9 +138,9 @@ namespace Renrilio.InputAccel.RemoteAccess
             try
             {
                 TraceAdapter.Tracer.Trace("Client sent data. Connection Id: " + connectionId + Print(data));
-                object[] m = DeserializeBytesToObjectArray(data, messageReceiver.GetKnownTypes(), httpJson);
-                int methodId = (int)m[0];
-                object[] receivedParams = (object[])m[1];
+                object[] message = DeserializeBytesToObjectArray(data, messageReceiver.GetKnownTypes(), httpJson);
+                int methodId = (int)message[0];
+                object[] receivedParams = (object[])message[1];
                 if (methodId == (int)SystemMethodKind.ClientToServerPing)
                 {
                     returnMessage[3] = CallSystemMethod(connectionId, routingContext, SystemMethodKind.ClientToServerPing, receivedParams);

@@ -11,16 +11,16 @@ namespace Renrilio.InputAccel.RemoteAccess
 {
     internal sealed class TraceAdapter : ITrace
     {
-        public TraceAdapter(ITraceProvider tcp) :
-            this(tcp, null)
+        public TraceAdapter(ITraceProvider traceProvider) :
+            this(traceProvider, null)
         {
         }
 
-        public TraceAdapter(ITraceProvider tcp, ITraceListener listener)
+        public TraceAdapter(ITraceProvider traceProvider, ITraceListener listener)
         {
-            _tcp = tcp;
+            _traceProvider = traceProvider;
             _listener = listener;
-            if (_globalTracer != null && _globalTracer._tcp != null)
+            if (_globalTracer != null && _globalTracer._traceProvider != null)
             {
                 return;
             }
@@ -40,7 +40,7 @@ namespace Renrilio.InputAccel.RemoteAccess
         {
             get
             {
-                return _globalTracer._tcp == null;
+                return _globalTracer._traceProvider == null;
             }
         }
 
@@ -111,7 +111,7 @@ namespace Renrilio.InputAccel.RemoteAccess
         private void TraceImpl(
             bool publish, int connectionId, long elapse, string extraInfo, Exception cause, string message, params object[] messageParams)
         {
-            ITraceProvider log = _tcp;
+            ITraceProvider log = _traceProvider;
             if (log == null)
             {
                 return;
@@ -133,7 +133,7 @@ namespace Renrilio.InputAccel.RemoteAccess
 
         //================================ Instance data
         private static TraceAdapter _globalTracer = new TraceAdapter(null);
-        private ITraceProvider _tcp;
+        private ITraceProvider _traceProvider;
         private ITraceListener _listener;
     }
 }

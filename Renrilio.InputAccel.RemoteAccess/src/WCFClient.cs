@@ -22,7 +22,7 @@ namespace Renrilio.InputAccel.RemoteAccess
         int _sendTimeout = 60;
         int _closeTimeout = 60;
         const int defaultPort = 10091;
-        ChannelFactory<IRemoteAccessServer> _remoteClient;
+        ChannelFactory<IRemoteAccessServer> _channelFactory;
 
         string _clientName;
         string _connectionId;
@@ -47,7 +47,7 @@ namespace Renrilio.InputAccel.RemoteAccess
                 _closeTimeout = closeTimeoutInSecs;
 			}
 
-            _remoteClient = null;
+            _channelFactory = null;
             _connectionIdArg = string.Empty;
 
             _clientName = clientName;
@@ -106,22 +106,22 @@ namespace Renrilio.InputAccel.RemoteAccess
                         Disconnect();
                         try
                         {
-                            if (_remoteClient.State != CommunicationState.Faulted)
+                            if (_channelFactory.State != CommunicationState.Faulted)
                             {
-                                _remoteClient.Close();
+                                _channelFactory.Close();
                             }
                         }
                         catch (Exception)
                         {
-                            _remoteClient.Abort();
+                            _channelFactory.Abort();
                         }
-                        _remoteClient = null;
+                        _channelFactory = null;
                         _remoteServer = null;
                     }
                     catch (Exception e)
                     {
                         TraceAdapter.Tracer.TracePublish(e, "Client close failed for connection: " + _connectionId);
-                        _remoteClient.Abort();
+                        _channelFactory.Abort();
                     }
                 }
             }
@@ -158,15 +158,15 @@ namespace Renrilio.InputAccel.RemoteAccess
             {
                 try
                 {
-                    switch (_remoteClient.State)
+                    switch (_channelFactory.State)
                     {
                         case CommunicationState.Faulted:
                             _remoteServer = CreateProxyServer();
-                            _remoteClient.Open(new TimeSpan(0, 0, timeoutInSec));
+                            _channelFactory.Open(new TimeSpan(0, 0, timeoutInSec));
                             break;
 
                         case CommunicationState.Created:
-                            _remoteClient.Open(new TimeSpan(0, 0, timeoutInSec));
+                            _channelFactory.Open(new TimeSpan(0, 0, timeoutInSec));
                             break;
 
                         default:
@@ -177,9 +177,9 @@ namespace Renrilio.InputAccel.RemoteAccess
                 {
                     if (timeoutInSec > 1)
                     {
-                        int i = 1;
-                        Thread.Sleep(i * 1000);
-                        OpenChannel(timeoutInSec - i);
+                        int waitSec = 1;
+                        Thread.Sleep(waitSec * 1000);
+                        OpenChannel(timeoutInSec - waitSec);
                     }
                     else
                     {
@@ -198,7 +198,7 @@ namespace Renrilio.InputAccel.RemoteAccess
         {
             lock (_thisLock)
             {
-                if (_remoteClient != null)
+                if (_channelFactory != null)
                 {
                     CloseChannel();
 				}
@@ -210,9 +210,9 @@ namespace Renrilio.InputAccel.RemoteAccess
                     webHttpBinding.CloseTimeout = new TimeSpan(1, 0, 0);
                     webHttpBinding.ReaderQuotas.MaxArrayLength = 262144000;
                     webHttpBinding.MaxReceivedMessageSize = 524288000L;
-                    _remoteClient = new ChannelFactory<IRemoteAccessServer>(webHttpBinding, new EndpointAddress(baseAddress.ToString()));
-                    _remoteClient.Endpoint.Behaviors.Add(new WebScriptEnablingBehavior());
-                    IRemoteAccessServer result = _remoteClient.CreateChannel();
+                    _channelFactory = new ChannelFactory<IRemoteAccessServer>(webHttpBinding, new EndpointAddress(baseAddress.ToString()));
+                    _channelFactory.Endpoint.Behaviors.Add(new WebScriptEnablingBehavior());
+                    IRemoteAccessServer result = _channelFactory.CreateChannel();
                     return result;
                 }
                 switch (RemoteAccessClient.ChannelType)
@@ -222,13 +222,13 @@ namespace Renrilio.InputAccel.RemoteAccess
                         {
                             goto default;
                         }
-                        System.ServiceModel.NetNamedPipeBinding cbinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
-                        cbinding.OpenTimeout = new TimeSpan(0, 0, _channelOpenTimeoutInSec);
-                        cbinding.SendTimeout = new TimeSpan(0, 0, _sendTimeout);
-                        cbinding.ReaderQuotas.MaxArrayLength = 262144000;
-                        cbinding.MaxReceivedMessageSize = 524288000L;
+                        System.ServiceModel.NetNamedPipeBinding pipeBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
+                        pipeBinding.OpenTimeout = new TimeSpan(0, 0, _channelOpenTimeoutInSec);
+                        pipeBinding.SendTimeout = new TimeSpan(0, 0, _sendTimeout);
+                        pipeBinding.ReaderQuotas.MaxArrayLength = 262144000;
+                        pipeBinding.MaxReceivedMessageSize = 524288000L;
                         string endpointAddr = _uri ?? "net.pipe://localhost/Renrilio.InputAccel.Core.RemoteAccessServer";
-                        _remoteClient = new ChannelFactory<IRemoteAccessServer>(cbinding, endpointAddr);
+                        _channelFactory = new ChannelFactory<IRemoteAccessServer>(pipeBinding, endpointAddr);
                         break;
 
                     default:
@@ -242,10 +242,10 @@ namespace Renrilio.InputAccel.RemoteAccess
                         binding.SendTimeout = new TimeSpan(0, 0, _sendTimeout);
                         binding.ReaderQuotas.MaxArrayLength = 262144000;
                         binding.MaxReceivedMessageSize = 524288000L; 
-                        _remoteClient = new ChannelFactory<IRemoteAccessServer>(binding, new EndpointAddress(baseAddress.ToString()));
+                        _channelFactory = new ChannelFactory<IRemoteAccessServer>(binding, new EndpointAddress(baseAddress.ToString()));
                         break;
 				}
-				return _remoteClient.CreateChannel(); 
+				return _channelFactory.CreateChannel(); 
             }
         }
 
@@ -280,9 +280,9 @@ namespace Renrilio.InputAccel.RemoteAccess
                         continue;
                     }
                     wait = false;
-                    int i = 1;
-                    Thread.Sleep(i * 1000);
-                    timeoutInSec -= i;
+                    int waitSec = 1;
+                    Thread.Sleep(waitSec * 1000);
+                    timeoutInSec -= waitSec;
                     OpenChannel(timeoutInSec);
                 }
                 if (throwException != null)
@@ -297,12 +297,12 @@ namespace Renrilio.InputAccel.RemoteAccess
         {
             lock (_thisLock)
             {
-                if (_remoteClient != null)
+                if (_channelFactory != null)
                 {
                     try
                     {
-                        _remoteClient.Close(new TimeSpan(0, 0, _closeTimeout));
-                        _remoteClient = null;
+                        _channelFactory.Close(new TimeSpan(0, 0, _closeTimeout));
+                        _channelFactory = null;
                     }
                     catch(Exception)
                     { 
