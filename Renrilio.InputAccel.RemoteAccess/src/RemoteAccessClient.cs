@@ -78,7 +78,7 @@ namespace Renrilio.InputAccel.RemoteAccess
                 {
                     throw new RemoteCallFailedException(RemoteCallFailedKind.SerializationError, null, "Empty reply.");
                 }
-                if ((int)reply[0] != 0)
+                if ((int)reply[0] != (int)RemoteCallFailedKind.Success)
                 {
                     throw new RemoteCallFailedException((RemoteCallFailedKind)(int)reply[0], (string)reply[1], (string)reply[2]);
                 }

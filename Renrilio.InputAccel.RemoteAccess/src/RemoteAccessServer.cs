@@ -134,7 +134,7 @@ namespace Renrilio.InputAccel.RemoteAccess
             byte[] data, IRemoteMessageReceiver messageReceiver, bool httpJson)
         {
             object[] returnMessage = new object[4];
-            returnMessage[0] = 0;
+            returnMessage[0] = (int)RemoteCallFailedKind.Success;
             try
             {
                 TraceAdapter.Tracer.Trace("Client sent data. Connection Id: " + connectionId + Print(data));
@@ -215,8 +215,7 @@ namespace Renrilio.InputAccel.RemoteAccess
         {
             if (!condition)
             {
-                Exception e = new Exception("Internal Error. Assertion failed. Condition:" + text);
-                throw e;
+                throw new Exception("Internal Error. Assertion failed. Condition:" + text);
             }
         }
 
@@ -240,11 +239,11 @@ namespace Renrilio.InputAccel.RemoteAccess
             value &= 0xF;
             if (value < 10)
             {
-                return (char)((int)'0' + (int)value);
+                return (char)('0' + value);
             }
             else
             {
-                return (char)((int)'A' + (int)(value - 10));
+                return (char)('A' + (value - 10));
             }
         }
 

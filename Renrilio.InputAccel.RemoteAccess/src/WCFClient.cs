@@ -212,8 +212,7 @@ namespace Renrilio.InputAccel.RemoteAccess
                     webHttpBinding.MaxReceivedMessageSize = 524288000L;
                     _channelFactory = new ChannelFactory<IRemoteAccessServer>(webHttpBinding, new EndpointAddress(baseAddress.ToString()));
                     _channelFactory.Endpoint.Behaviors.Add(new WebScriptEnablingBehavior());
-                    IRemoteAccessServer result = _channelFactory.CreateChannel();
-                    return result;
+                    return _channelFactory.CreateChannel();
                 }
                 switch (RemoteAccessClient.ChannelType)
                 {
@@ -222,13 +221,12 @@ namespace Renrilio.InputAccel.RemoteAccess
                         {
                             goto default;
                         }
-                        System.ServiceModel.NetNamedPipeBinding pipeBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
+                        NetNamedPipeBinding pipeBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
                         pipeBinding.OpenTimeout = new TimeSpan(0, 0, _channelOpenTimeoutInSec);
                         pipeBinding.SendTimeout = new TimeSpan(0, 0, _sendTimeout);
                         pipeBinding.ReaderQuotas.MaxArrayLength = 262144000;
                         pipeBinding.MaxReceivedMessageSize = 524288000L;
-                        string endpointAddr = _uri ?? "net.pipe://localhost/Renrilio.InputAccel.Core.RemoteAccessServer";
-                        _channelFactory = new ChannelFactory<IRemoteAccessServer>(pipeBinding, endpointAddr);
+                        _channelFactory = new ChannelFactory<IRemoteAccessServer>(pipeBinding, _uri ?? "net.pipe://localhost/Renrilio.InputAccel.Core.RemoteAccessServer");
                         break;
 
                     default:
