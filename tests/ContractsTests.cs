@@ -4,7 +4,7 @@ using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using Renrilio.InputAccel.RemoteAccess;
 using Renrilio.Torravo.WebToolkit;
-using Renrilio.Torravo.WebToolkit.Comunication;
+using Renrilio.Torravo.WebToolkit.Communication;
 using Xunit;
 
 // RemoteAccessServer is one per process, so tests that open one must not run at the same time.

@@ -8,7 +8,7 @@ using System.Net.Sockets;
 using System.Threading;
 using Renrilio.Torravo.WebCaptureInterfaces;
 using Renrilio.Torravo.WebToolkit;
-using Renrilio.Torravo.WebToolkit.Comunication;
+using Renrilio.Torravo.WebToolkit.Communication;
 
 namespace Renrilio.Torravo.WebCaptureService
 {

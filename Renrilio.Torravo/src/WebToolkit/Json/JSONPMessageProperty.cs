@@ -1,4 +1,4 @@
-using Renrilio.Torravo.WebToolkit.Comunication;
+using Renrilio.Torravo.WebToolkit.Communication;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Web;

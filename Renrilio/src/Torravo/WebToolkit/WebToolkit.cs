@@ -6,7 +6,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
-using Renrilio.Torravo.WebToolkit.Comunication;
+using Renrilio.Torravo.WebToolkit.Communication;
 using Renrilio.Torravo.WebToolkit.AutoUpdate;
 using Renrilio.Torravo.WebCaptureInterfaces;
 using Renrilio.Torravo.WebToolkit.Filters;

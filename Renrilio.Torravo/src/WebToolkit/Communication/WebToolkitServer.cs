@@ -1,5 +1,5 @@
 using Renrilio.InputAccel.RemoteAccess;
-namespace Renrilio.Torravo.WebToolkit.Comunication
+namespace Renrilio.Torravo.WebToolkit.Communication
 {
     /// <summary>
     /// Web toolkit server class

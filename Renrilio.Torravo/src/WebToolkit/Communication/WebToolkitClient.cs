@@ -3,7 +3,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 
-namespace Renrilio.Torravo.WebToolkit.Comunication
+namespace Renrilio.Torravo.WebToolkit.Communication
 {
     /// <summary>
     /// The Web Toolkit class.
