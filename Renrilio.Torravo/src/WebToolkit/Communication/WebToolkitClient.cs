@@ -92,9 +92,9 @@ namespace Renrilio.Torravo.WebToolkit.Communication
                     appDirPath, 
                     GetProcessID("winlogon",expl.SessionId),
                     expl.Id,
-                    _InProcOpenComunicationTimeout,
-                    _InProcComunicationTimeout,
-                    _InProcComunicationTimeout,
+                    _InProcOpenCommunicationTimeout,
+                    _InProcCommunicationTimeout,
+                    _InProcCommunicationTimeout,
                     testMode,
                     userSid
                     )
@@ -976,13 +976,13 @@ namespace Renrilio.Torravo.WebToolkit.Communication
         /// <summary>
         /// Passed to LaunchAndConnect as the timeout for opening the connection.
         /// </summary>
-        private const int _InProcOpenComunicationTimeout = 120;
+        private const int _InProcOpenCommunicationTimeout = 120;
 
         /// <summary>
         /// Passed twice to LaunchAndConnect, after the open timeout, as the two communication
         /// timeouts.
         /// </summary>
-        private const int _InProcComunicationTimeout = 120;
+        private const int _InProcCommunicationTimeout = 120;
         /// <summary>
         /// remote access client field
         /// </summary>
