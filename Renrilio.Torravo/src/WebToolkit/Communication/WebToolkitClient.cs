@@ -564,7 +564,7 @@ namespace Renrilio.Torravo.WebToolkit.Communication
             // A null client means no pipe was opened, so there is nothing to release.
             if (this._client != null)
             {
-                ((IDisposable)this._client).Dispose();
+                this._client.Dispose();
             }
         }
         /// <summary>
