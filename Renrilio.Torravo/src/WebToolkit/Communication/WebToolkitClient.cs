@@ -67,14 +67,14 @@ namespace Renrilio.Torravo.WebToolkit.Communication
             Process expl = explorer;
             if (expl == null)
             {
-                Process[] clients = Process.GetProcessesByName("explorer");
+                Process[] explorers = Process.GetProcessesByName("explorer");
                 // With no explorer process there is no desktop session to launch into, so creation
                 // fails with ArgumentException before anything is started.
-                if (clients == null || clients.Length < 1)
+                if (explorers == null || explorers.Length < 1)
                     throw new ArgumentException("'Explorer' process is not launched in the system");
                 // The order of the returned array decides which session is picked when several
                 // explorer processes are running.
-                expl = clients[0];
+                expl = explorers[0];
                 explorer = expl;
             }
             // A GUID is 16 bytes, which Base64 encodes as 24 characters ending in "=="; stripping
