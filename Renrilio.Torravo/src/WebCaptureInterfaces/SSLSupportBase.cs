@@ -29,18 +29,18 @@ namespace Renrilio.Torravo.WebCaptureInterfaces
         /// </summary>
         public static X509Certificate2 LoadRootCertificate()
         {
-            var x509cert = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
 
             try
             {
-                x509cert.Open(OpenFlags.ReadOnly);
+                store.Open(OpenFlags.ReadOnly);
                 // Matches on the issuer rather than the subject, so only the self-issued root
                 // qualifies; the first match wins when several exist.
-                return x509cert.Certificates.Cast<X509Certificate2>().Where(cert => cert.IssuerName.Name == CanonicalRootSubjectName).FirstOrDefault();
+                return store.Certificates.Cast<X509Certificate2>().Where(cert => cert.IssuerName.Name == CanonicalRootSubjectName).FirstOrDefault();
             }
             finally
             {
-                x509cert.Close();
+                store.Close();
             }
         }
 
@@ -50,27 +50,27 @@ namespace Renrilio.Torravo.WebCaptureInterfaces
         /// </summary>
         public static X509Certificate2 LoadEndEntityCertificate()
         {
-            var x509cert = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
 
             try
             {
-                x509cert.Open(OpenFlags.ReadOnly);
-                var enumerator = x509cert.Certificates.GetEnumerator();
+                store.Open(OpenFlags.ReadOnly);
+                var enumerator = store.Certificates.GetEnumerator();
 
                 while (enumerator.MoveNext())
                 {
-                    var x509Certificate2 = enumerator.Current;
+                    var certificate = enumerator.Current;
                     // The issuer is compared as the full distinguished name, so a certificate
                     // whose issuer holds more fields than the common name never matches.
-                    if (x509Certificate2.HasPrivateKey && x509Certificate2.Issuer == CanonicalRootSubjectName)
+                    if (certificate.HasPrivateKey && certificate.Issuer == CanonicalRootSubjectName)
                     {
-                        return x509Certificate2;
+                        return certificate;
                     }
                 }
             }
             finally
             {
-                x509cert.Close();
+                store.Close();
             }
 
             return null;
@@ -84,24 +84,24 @@ namespace Renrilio.Torravo.WebCaptureInterfaces
         {
             bool ret = false;
 
-            var x509cert = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
 
             try
             {
-                x509cert.Open(OpenFlags.ReadWrite);
+                store.Open(OpenFlags.ReadWrite);
                 // Subject-name search is a substring match and the true flag keeps only
                 // certificates that validate, so an invalid or expired root is never removed here.
-                var enumerator = x509cert.Certificates.Find(X509FindType.FindBySubjectName, RootSubjectName, true).GetEnumerator();
+                var enumerator = store.Certificates.Find(X509FindType.FindBySubjectName, RootSubjectName, true).GetEnumerator();
                 while (enumerator.MoveNext())
                 {
-                    var x509Certificate2 = enumerator.Current;
-                    x509cert.Remove(x509Certificate2);
+                    var certificate = enumerator.Current;
+                    store.Remove(certificate);
                     ret = true;
                 }
             }
             finally
             {
-                x509cert.Close();
+                store.Close();
             }
 
             return ret;
@@ -115,25 +115,25 @@ namespace Renrilio.Torravo.WebCaptureInterfaces
         {
             bool ret = false;
 
-            var x509cert = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             try
             {
-                x509cert.Open(OpenFlags.ReadWrite);
-                var enumerator = x509cert.Certificates.GetEnumerator();
+                store.Open(OpenFlags.ReadWrite);
+                var enumerator = store.Certificates.GetEnumerator();
 
                 while (enumerator.MoveNext())
                 {
-                    var x509Certificate2 = enumerator.Current;
-                    if (x509Certificate2.Issuer == CanonicalRootSubjectName)
+                    var certificate = enumerator.Current;
+                    if (certificate.Issuer == CanonicalRootSubjectName)
                     {
-                        x509cert.Remove(x509Certificate2);
+                        store.Remove(certificate);
                         ret = true;
                     }
                 }
             }
             finally
             {
-                x509cert.Close();
+                store.Close();
             }
 
             return ret;
@@ -149,22 +149,22 @@ namespace Renrilio.Torravo.WebCaptureInterfaces
         {
             bool ret = true;
 
-            var x509cert = new X509Store((StoreName)storeName, StoreLocation.LocalMachine);
+            var store = new X509Store((StoreName)storeName, StoreLocation.LocalMachine);
             
             try
             {
-                x509cert.Open(OpenFlags.ReadWrite);
+                store.Open(OpenFlags.ReadWrite);
 
                 // The find only narrows candidates; only certificates whose issuer equals the old
                 // name exactly are removed, and the true flag skips ones that do not validate.
-                var enumerator = x509cert.Certificates.Find(X509FindType.FindByIssuerName, name, true).GetEnumerator();
+                var enumerator = store.Certificates.Find(X509FindType.FindByIssuerName, name, true).GetEnumerator();
 
                 while (enumerator.MoveNext())
                 {
-                    var x509Certificate2 = enumerator.Current;
-                    if (x509Certificate2.Issuer == OldCNIssuerName)
+                    var certificate = enumerator.Current;
+                    if (certificate.Issuer == OldCNIssuerName)
                     {
-                        x509cert.Remove(x509Certificate2);
+                        store.Remove(certificate);
                     }
                 }
             }
@@ -174,7 +174,7 @@ namespace Renrilio.Torravo.WebCaptureInterfaces
             }
             finally
             {
-                x509cert.Close();
+                store.Close();
             }
 
             return ret;
@@ -187,31 +187,31 @@ namespace Renrilio.Torravo.WebCaptureInterfaces
         public static bool RemoveRootCertificatePrivateKey()
         {
             var ret = false;
-            var x509cert = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
 
             try
             {
-                x509cert.Open(OpenFlags.ReadWrite);
-                var enumerator = x509cert.Certificates.Find(X509FindType.FindBySubjectName, RootSubjectName, true).GetEnumerator();
+                store.Open(OpenFlags.ReadWrite);
+                var enumerator = store.Certificates.Find(X509FindType.FindBySubjectName, RootSubjectName, true).GetEnumerator();
                 while (enumerator.MoveNext())
                 {
-                    var x509Certificate2 = enumerator.Current;
+                    var certificate = enumerator.Current;
 
-                    if (x509Certificate2.HasPrivateKey)
+                    if (certificate.HasPrivateKey)
                     {
                         // Remove must come before Add: both copies have the same thumbprint, so
                         // adding first would leave the store unchanged before the removal.
-                        x509cert.Remove(x509Certificate2);
+                        store.Remove(certificate);
                         // Exporting as Cert keeps only the public part, which drops the private
                         // key from the copy.
-                        x509cert.Add(new X509Certificate2(x509Certificate2.Export(X509ContentType.Cert)));
+                        store.Add(new X509Certificate2(certificate.Export(X509ContentType.Cert)));
                         ret = true;
                     }
                 }
             }
             finally
             {
-                x509cert.Close();
+                store.Close();
             }
 
             return ret;
@@ -222,16 +222,16 @@ namespace Renrilio.Torravo.WebCaptureInterfaces
         /// </summary>
         public static X509Certificate2 LoadOldRootCertificate()
         {
-            var x509cert = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
 
             try
             {
-                x509cert.Open(OpenFlags.ReadOnly);
-                return x509cert.Certificates.Cast<X509Certificate2>().Where(cert => cert.IssuerName.Name == OldCNIssuerName).FirstOrDefault();
+                store.Open(OpenFlags.ReadOnly);
+                return store.Certificates.Cast<X509Certificate2>().Where(cert => cert.IssuerName.Name == OldCNIssuerName).FirstOrDefault();
             }
             finally
             {
-                x509cert.Close();
+                store.Close();
             }
         }
 
