@@ -158,8 +158,7 @@ namespace Renrilio.Torravo.WebToolkit
         {
             // base.ToString() is object's, so the output starts with the full type name before the
             // brace block.
-            string json = base.ToString();
-            return string.Format("{0} {{ Rendering: {1}, Resolution: {2}, DetectPageResolution: {3} }}", json, this.Rendering, this.Resolution, this.DetectPageResolution);
+            return string.Format("{0} {{ Rendering: {1}, Resolution: {2}, DetectPageResolution: {3} }}", base.ToString(), this.Rendering, this.Resolution, this.DetectPageResolution);
         }
 	}
 	
