@@ -534,7 +534,7 @@ namespace Renrilio.Torravo.WebToolkit
             return base.ToString() + string.Format("UpdateStatusResult:\nNewVersion = {0}\nDescription = {1}\nChecksum = {2}\nUpdateAvailable = {3}\n", 
                 this.NewVersion ?? string.Empty, 
                 this.Description, 
-                string.IsNullOrEmpty(this.Checksum) ? string.Empty : this.Checksum.ToString(), 
+                string.IsNullOrEmpty(this.Checksum) ? string.Empty : this.Checksum, 
                 this.UpdateAvailable.ToString());
         }
 	}

@@ -64,7 +64,7 @@ namespace Renrilio.Torravo.WebToolkit
                                        "Status = {2}\n" +
                                        "StatusMessage = {3}\n",
                                        Version.ToString(),
-                                       string.IsNullOrEmpty(SessionID) ? string.Empty : SessionID.ToString(),
+                                       string.IsNullOrEmpty(SessionID) ? string.Empty : SessionID,
                                        Status.ToString(), 
                                        StatusMessage
                                        );
