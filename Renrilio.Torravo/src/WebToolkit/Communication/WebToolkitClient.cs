@@ -3,7 +3,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 
-namespace Renrilio.Torravo.WebToolkit.Comunication
+namespace Renrilio.Torravo.WebToolkit.Communication
 {
     /// <summary>
     /// The Web Toolkit class.
@@ -67,14 +67,14 @@ namespace Renrilio.Torravo.WebToolkit.Comunication
             Process expl = explorer;
             if (expl == null)
             {
-                Process[] clients = Process.GetProcessesByName("explorer");
+                Process[] explorers = Process.GetProcessesByName("explorer");
                 // With no explorer process there is no desktop session to launch into, so creation
                 // fails with ArgumentException before anything is started.
-                if (clients == null || clients.Length < 1)
+                if (explorers == null || explorers.Length < 1)
                     throw new ArgumentException("'Explorer' process is not launched in the system");
                 // The order of the returned array decides which session is picked when several
                 // explorer processes are running.
-                expl = clients[0];
+                expl = explorers[0];
                 explorer = expl;
             }
             // A GUID is 16 bytes, which Base64 encodes as 24 characters ending in "=="; stripping
@@ -92,9 +92,9 @@ namespace Renrilio.Torravo.WebToolkit.Comunication
                     appDirPath, 
                     GetProcessID("winlogon",expl.SessionId),
                     expl.Id,
-                    _InProcOpenComunicationTimeout,
-                    _InProcComunicationTimeout,
-                    _InProcComunicationTimeout,
+                    _InProcOpenCommunicationTimeout,
+                    _InProcCommunicationTimeout,
+                    _InProcCommunicationTimeout,
                     testMode,
                     userSid
                     )
@@ -564,7 +564,7 @@ namespace Renrilio.Torravo.WebToolkit.Comunication
             // A null client means no pipe was opened, so there is nothing to release.
             if (this._client != null)
             {
-                ((IDisposable)this._client).Dispose();
+                this._client.Dispose();
             }
         }
         /// <summary>
@@ -976,13 +976,13 @@ namespace Renrilio.Torravo.WebToolkit.Comunication
         /// <summary>
         /// Passed to LaunchAndConnect as the timeout for opening the connection.
         /// </summary>
-        private const int _InProcOpenComunicationTimeout = 120;
+        private const int _InProcOpenCommunicationTimeout = 120;
 
         /// <summary>
         /// Passed twice to LaunchAndConnect, after the open timeout, as the two communication
         /// timeouts.
         /// </summary>
-        private const int _InProcComunicationTimeout = 120;
+        private const int _InProcCommunicationTimeout = 120;
         /// <summary>
         /// remote access client field
         /// </summary>
