@@ -20,7 +20,7 @@ namespace Renrilio.Torravo.WebCaptureService
       /// <summary>
       /// Removes the root of the older issuer name from the Firefox profiles.
       /// </summary>
-      public static void RemoveOldCertitficate()
+      public static void RemoveOldCertificate()
       {
          X509Certificate2 oldRoot = SSLSupportBase.LoadOldRootCertificate();
          if (oldRoot != null)
@@ -32,7 +32,7 @@ namespace Renrilio.Torravo.WebCaptureService
       /// <summary>
       /// Adds the service root to the Firefox profiles as trusted for TLS servers.
       /// </summary>
-      public static void RegisterCertitficate()
+      public static void RegisterCertificate()
       {
          X509Certificate2 root = SSLSupportBase.LoadRootCertificate();
          if (root != null)

@@ -486,8 +486,8 @@ namespace Renrilio.Torravo.WebCaptureService
                // when FirefoxSupportEnabled is set.
                if (sslServiceHost != null && _firefoxEnabled)
                {
-                  FirefoxSupport.RemoveOldCertitficate();
-                  FirefoxSupport.RegisterCertitficate();
+                  FirefoxSupport.RemoveOldCertificate();
+                  FirefoxSupport.RegisterCertificate();
                }
             }
             // Ends the log through the DLL that matches the process bitness, the same choice as in
