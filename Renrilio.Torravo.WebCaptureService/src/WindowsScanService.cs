@@ -462,7 +462,7 @@ namespace Renrilio.Torravo.WebCaptureService
             // End of HTTP
 
             // HTTPS support
-            X509Certificate2 svcCertificate, caCertificate;
+            X509Certificate2 rootCertificate, endEntityCertificate;
             try
             {   
                // Only an XmlException from reading the config is caught. In that case the SSL
@@ -479,9 +479,9 @@ namespace Renrilio.Torravo.WebCaptureService
             }
             // HTTPS is set up only when old service certificates were removed and current ones
             // obtained. Otherwise the service serves HTTP alone.
-            if (SSLSupport.RemoveOldServiceCertificates() && SSLSupport.GetServiceCertificates(out svcCertificate, out caCertificate))
+            if (SSLSupport.RemoveOldServiceCertificates() && SSLSupport.GetServiceCertificates(out rootCertificate, out endEntityCertificate))
             {
-               sslServiceHost = GetSSLServiceHost(_httpsPortNumbers, svcCertificate);
+               sslServiceHost = GetSSLServiceHost(_httpsPortNumbers, rootCertificate);
                // Firefox certificates are registered only after an HTTPS host actually opened and
                // when FirefoxSupportEnabled is set.
                if (sslServiceHost != null && _firefoxEnabled)
