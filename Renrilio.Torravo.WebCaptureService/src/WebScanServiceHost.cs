@@ -1033,17 +1033,17 @@ namespace Renrilio.Torravo.WebCaptureService
                 }
 
                 var host = (WindowsScanService._ServiceHost)OperationContext.Current.Host;
-                var _closeExisting = Convert.ToBoolean(closeexisting);
+                var closeExisting = Convert.ToBoolean(closeexisting);
                 var connInfo = WebToolkitManager.Instance.LaunchHost(host.TestMode, userSid);
                 // Closing an existing session drops its reservation before the toolkit replaces
                 // it, so a scanner never stays reserved by a dead session.
-                if (_closeExisting && !string.IsNullOrEmpty(connInfo.Session))
+                if (closeExisting && !string.IsNullOrEmpty(connInfo.Session))
                 {
                     removeSessionAssociatedScannerFromBusyList(connInfo.Session);
                 }
                 // Convert.ToUInt32 of a null timeout gives 0, while a non-numeric value throws and
                 // is turned into an error Result.
-                var result = connInfo.Connection.CreateSession(license, app, _closeExisting, locale, Convert.ToUInt32(timeout), customize, warnOption, AuthenticationManager.CheckIfRemoteRequest());
+                var result = connInfo.Connection.CreateSession(license, app, closeExisting, locale, Convert.ToUInt32(timeout), customize, warnOption, AuthenticationManager.CheckIfRemoteRequest());
 
                 // The host's current session changes only when a new id comes back, so a failed
                 // create leaves the previous session recorded.

@@ -427,9 +427,9 @@ namespace Renrilio.Torravo.WebCaptureService
             .Behaviors.Add(new WebHttpBehavior());
 
          // add authenticated endpoint for Remote ScanEngine 
-         CustomBinding bindingWithAuthentification;
-         bindingWithAuthentification = ssl ? GetJSONBinding<HttpsTransportBindingElement>(true) : GetJSONBinding<HttpTransportBindingElement>(true);
-         host.AddServiceEndpoint(typeof(IAuthenticatedScanService), bindingWithAuthentification, "scanservice/v2/auth")
+         CustomBinding bindingWithAuthentication;
+         bindingWithAuthentication = ssl ? GetJSONBinding<HttpsTransportBindingElement>(true) : GetJSONBinding<HttpTransportBindingElement>(true);
+         host.AddServiceEndpoint(typeof(IAuthenticatedScanService), bindingWithAuthentication, "scanservice/v2/auth")
              .Behaviors.Add(new WebHttpBehavior());
 
          host.Description.Behaviors.Add(new IPBlockerBehavior(_remoteAccessGroup));
@@ -569,11 +569,11 @@ namespace Renrilio.Torravo.WebCaptureService
                            string fileNameWithoutExtension = sharedListenerElements.Select(r => r.Attribute("initializeData")).FirstOrDefault()?.Value;
                            if (fileNameWithoutExtension != null)
                            {
-                              var indexOfSeperator = fileNameWithoutExtension.LastIndexOf("\\", StringComparison.InvariantCultureIgnoreCase);
-                              if (indexOfSeperator != -1)
+                              var indexOfSeparator = fileNameWithoutExtension.LastIndexOf("\\", StringComparison.InvariantCultureIgnoreCase);
+                              if (indexOfSeparator != -1)
                               {
                                  // trace file path
-                                 string traceFileName = fileNameWithoutExtension.Substring(0, indexOfSeperator);
+                                 string traceFileName = fileNameWithoutExtension.Substring(0, indexOfSeparator);
                                  // trace file name
                                  traceFileName += "\\SSLSupport.log";
                                  if (Environment.Is64BitProcess)
