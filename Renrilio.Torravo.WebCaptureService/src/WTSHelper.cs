@@ -133,20 +133,20 @@ namespace Renrilio.Torravo.WebCaptureService
       /// </summary>
       private static UserInfo GetUserInfo(WTS_SESSION_INFO sessionInfo)
       {
-         System.IntPtr buff1 = System.IntPtr.Zero;
-         System.IntPtr buff2 = System.IntPtr.Zero;
+         System.IntPtr userNameBuffer = System.IntPtr.Zero;
+         System.IntPtr domainNameBuffer = System.IntPtr.Zero;
          UserInfo ui = null;
          try
          {
-            uint size;
-            uint size1;
+            uint userNameSize;
+            uint domainNameSize;
             if (WTSQuerySessionInformationW(System.IntPtr.Zero, sessionInfo.SessionId, WTS_INFO_CLASS.WTSUserName,
-               out buff1, out size) != 0 && size > 0 &&
-               WTSQuerySessionInformationW(System.IntPtr.Zero, sessionInfo.SessionId, WTS_INFO_CLASS.WTSDomainName, out buff2, out size1) != 0 && size1 > 0)
+               out userNameBuffer, out userNameSize) != 0 && userNameSize > 0 &&
+               WTSQuerySessionInformationW(System.IntPtr.Zero, sessionInfo.SessionId, WTS_INFO_CLASS.WTSDomainName, out domainNameBuffer, out domainNameSize) != 0 && domainNameSize > 0)
             {
-               string userName = Marshal.PtrToStringUni(buff1);
+               string userName = Marshal.PtrToStringUni(userNameBuffer);
                userName = userName.Trim('\0');
-               string domainName = Marshal.PtrToStringUni(buff2);
+               string domainName = Marshal.PtrToStringUni(domainNameBuffer);
                domainName = domainName.Trim('\0');
                if ((sessionInfo.SessionId != 0) && (sessionInfo.State == WTS_CONNECTSTATE_CLASS.WTSActive))
                {
@@ -170,15 +170,15 @@ namespace Renrilio.Torravo.WebCaptureService
          {
             // Each buffer is freed on its own, since the first query can succeed while the second
             // fails.
-            if (buff1 != System.IntPtr.Zero)
+            if (userNameBuffer != System.IntPtr.Zero)
             {
-               WTSFreeMemory(buff1);
-               buff1 = System.IntPtr.Zero;
+               WTSFreeMemory(userNameBuffer);
+               userNameBuffer = System.IntPtr.Zero;
             }
-            if (buff2 != System.IntPtr.Zero)
+            if (domainNameBuffer != System.IntPtr.Zero)
             {
-               WTSFreeMemory(buff2);
-               buff2 = System.IntPtr.Zero;
+               WTSFreeMemory(domainNameBuffer);
+               domainNameBuffer = System.IntPtr.Zero;
             }
          }
          return ui;
