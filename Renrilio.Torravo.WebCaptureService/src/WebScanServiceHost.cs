@@ -320,8 +320,7 @@ namespace Renrilio.Torravo.WebCaptureService
         /// </summary>
         private string GetSessionIDFromJobID(string jobID)
         {
-            var session = jobID.Split('_')[0];
-            return session;
+            return jobID.Split('_')[0];
         }
 
         /// <summary>

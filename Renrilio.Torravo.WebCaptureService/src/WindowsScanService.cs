@@ -105,10 +105,7 @@ namespace Renrilio.Torravo.WebCaptureService
          transport.ManualAddressing = true;
          transport.MaxReceivedMessageSize = maxMessageSize;
          
-         JSONPBindingElement jpbe = new JSONPBindingElement();
-         
-         CustomBinding jbe = new CustomBinding(jpbe, transport);
-         return jbe;
+         return new CustomBinding(new JSONPBindingElement(), transport);
       }
 
       #endregion
