@@ -969,7 +969,7 @@ namespace Renrilio.Torravo.WebCaptureService
             }
             catch (Renrilio.InputAccel.RemoteAccess.RemoteCallFailedException re)
             {
-                result = GetErrorResult<T>(-25, ISISWebException.GetErrorDescription(ISISWebErrorCode.WebToolkitCrash), re);
+                result = GetErrorResult<T>((int)ISISWebErrorCode.WebToolkitCrash, ISISWebException.GetErrorDescription(ISISWebErrorCode.WebToolkitCrash), re);
             }
             catch (ISISWebException isisWeb)
             {
@@ -978,7 +978,7 @@ namespace Renrilio.Torravo.WebCaptureService
             catch (Exception e)
             {
                 Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, 1, e.Message);
-                result = GetErrorResult<T>(-1, "", e); 
+                result = GetErrorResult<T>((int)ISISWebErrorCode.UnknownError, "", e); 
             }
 
             return result;
