@@ -7,6 +7,7 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Web;
 using System.Text;
+using Renrilio.Torravo.WebCaptureInterfaces.Event;
 
 namespace Renrilio.Torravo.WebCaptureService
 {
@@ -77,7 +78,7 @@ namespace Renrilio.Torravo.WebCaptureService
          }
          catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
          {
-            Program.WebScanServiceTracer.TraceEvent(TraceEventType.Warning, 1, "Windows logon is not available on this system: {0}", ex.Message);
+            Program.WebScanServiceTracer.TraceEvent(TraceEventType.Warning, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, "Windows logon is not available on this system: {0}", ex.Message);
             return null;
          }
          try

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Renrilio.Torravo.WebCaptureInterfaces;
+using Renrilio.Torravo.WebCaptureInterfaces.Event;
 
 namespace Renrilio.Torravo.WebCaptureService
 {
@@ -76,10 +77,10 @@ namespace Renrilio.Torravo.WebCaptureService
 			try
 			{
 				rootCert = SSLSupportBase.LoadRootCertificate();
-				Program.WebScanServiceTracer.TraceEvent(TraceEventType.Information, 1, string.Format("Root certificate was {0}found in the store.", rootCert == null ? "not " : string.Empty));
+				Program.WebScanServiceTracer.TraceEvent(TraceEventType.Information, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, string.Format("Root certificate was {0}found in the store.", rootCert == null ? "not " : string.Empty));
 
 				endEntityCert = SSLSupportBase.LoadEndEntityCertificate();
-				Program.WebScanServiceTracer.TraceEvent(TraceEventType.Information, 1, string.Format("EE certificate was {0}found in the store.", endEntityCert == null ? "not " : string.Empty));
+				Program.WebScanServiceTracer.TraceEvent(TraceEventType.Information, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, string.Format("EE certificate was {0}found in the store.", endEntityCert == null ? "not " : string.Empty));
 
 				/* Bug 1264256 Getting OpenSSLError code 20 "Unable to verify first certificate" if Remote Capture Service and Server are installed on the same machine.
 				 * RootCA certificate takes priority, but it cannot be used to check EE certificates, and the EE certificate alone cannot check the server's self-signed one.
@@ -91,7 +92,7 @@ namespace Renrilio.Torravo.WebCaptureService
 					// under a new root. If removal fails, the old certificate is kept and reused.
 					if (SSLSupportBase.RemoveEndEntityCertificate())
 					{
-						Program.WebScanServiceTracer.TraceEvent(TraceEventType.Information, 1, string.Format("Removed EE certificate from the store."));
+						Program.WebScanServiceTracer.TraceEvent(TraceEventType.Information, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, string.Format("Removed EE certificate from the store."));
 						endEntityCert = null;
 					}
 				}
@@ -114,7 +115,7 @@ namespace Renrilio.Torravo.WebCaptureService
 						iRes = CreateRootCertificate("CN=AlraVia CCTService");
 					}
 
-					Program.WebScanServiceTracer.TraceEvent(TraceEventType.Information, 1, string.Format("CreateRootCertificate returns {0}", iRes));
+					Program.WebScanServiceTracer.TraceEvent(TraceEventType.Information, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, string.Format("CreateRootCertificate returns {0}", iRes));
 					// Any nonzero result leaves rootCert null, so no machine certificate is
 					// created and the method returns false.
 					if (iRes == 0) // success
@@ -137,7 +138,7 @@ namespace Renrilio.Torravo.WebCaptureService
 							SSLSupportBase.GetHostName(), SSLSupportBase.GetIPAddress());
 					}
 
-					Program.WebScanServiceTracer.TraceEvent(TraceEventType.Information, 1, $"CreateEndEntityCertificate returns {iRes}");
+					Program.WebScanServiceTracer.TraceEvent(TraceEventType.Information, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, $"CreateEndEntityCertificate returns {iRes}");
 					if (iRes == 0) // success
 					{
 						endEntityCert = SSLSupportBase.LoadEndEntityCertificate();
@@ -150,12 +151,12 @@ namespace Renrilio.Torravo.WebCaptureService
 				if (rootCert != null && endEntityCert != null)
 				{
 					bool bPvtKeyRemoved = SSLSupportBase.RemoveRootCertificatePrivateKey();
-					Program.WebScanServiceTracer.TraceEvent(TraceEventType.Information, 1, "Private key for the root certificate {0} removed", bPvtKeyRemoved ? "was" : "was not");
+					Program.WebScanServiceTracer.TraceEvent(TraceEventType.Information, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, "Private key for the root certificate {0} removed", bPvtKeyRemoved ? "was" : "was not");
 				}
 			}
 			catch (CryptographicException ce)
 			{
-				Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, 1, ce.Message);
+				Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, ce.Message);
 			}
 
 			return rootCert != null && endEntityCert != null;
@@ -181,7 +182,7 @@ namespace Renrilio.Torravo.WebCaptureService
 			}
 
 
-			Program.WebScanServiceTracer.TraceEvent(TraceEventType.Information, 1, string.Format("RegisterPort returns {0}", iRes));
+			Program.WebScanServiceTracer.TraceEvent(TraceEventType.Information, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, string.Format("RegisterPort returns {0}", iRes));
 			// Zero from the native call means the port was bound.
 			return iRes == 0;
 		}
@@ -199,7 +200,7 @@ namespace Renrilio.Torravo.WebCaptureService
 			}
 
 
-			Program.WebScanServiceTracer.TraceEvent(TraceEventType.Information, 1, $"UnRegisterPort returns {iRes}");
+			Program.WebScanServiceTracer.TraceEvent(TraceEventType.Information, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, $"UnRegisterPort returns {iRes}");
 
 			return iRes == 0;
 		}
@@ -219,18 +220,18 @@ namespace Renrilio.Torravo.WebCaptureService
 			try
 			{
 				bRet = SSLSupportBase.RemoveCertificateByIssuerName((int)StoreName.My, "CCTService");
-				Program.WebScanServiceTracer.TraceEvent(TraceEventType.Information, 1, $"Remove old Personal certificate returns {bRet}");
+				Program.WebScanServiceTracer.TraceEvent(TraceEventType.Information, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, $"Remove old Personal certificate returns {bRet}");
 				// The Root store is only cleaned when the Personal store removal reports true.
 				// Otherwise the method returns false without touching it.
 				if (bRet)
 				{
 					bRet = SSLSupportBase.RemoveCertificateByIssuerName((int)StoreName.Root, "CCTService");
-					Program.WebScanServiceTracer.TraceEvent(TraceEventType.Information, 1, $"Remove old Root CA certificate returns {bRet}");
+					Program.WebScanServiceTracer.TraceEvent(TraceEventType.Information, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, $"Remove old Root CA certificate returns {bRet}");
 				}
 			}
 			catch (CryptographicException ce)
 			{
-				Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, 1, ce.Message);
+				Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, ce.Message);
 			}
 
 			return bRet;

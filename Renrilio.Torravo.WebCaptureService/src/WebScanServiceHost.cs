@@ -12,6 +12,7 @@ using System.ServiceModel.Channels;
 using System.ServiceModel.Web;
 using System.Web;
 using Renrilio.Torravo.WebCaptureInterfaces;
+using Renrilio.Torravo.WebCaptureInterfaces.Event;
 using Renrilio.Torravo.WebToolkit;
 using Renrilio.Torravo.WebToolkit.Json;
 
@@ -935,8 +936,8 @@ namespace Renrilio.Torravo.WebCaptureService
         {
             var result = new T();
 
-            Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, 1, e.ToString());
-            Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, 1, message);
+            Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, e.ToString());
+            Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, message);
             result.Status = error;
             result.StatusMessage = message;
 
@@ -977,7 +978,7 @@ namespace Renrilio.Torravo.WebCaptureService
             }
             catch (Exception e)
             {
-                Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, 1, e.Message);
+                Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, e.Message);
                 result = GetErrorResult<T>((int)ISISWebErrorCode.UnknownError, "", e); 
             }
 
@@ -1083,7 +1084,7 @@ namespace Renrilio.Torravo.WebCaptureService
         /// </summary>
         void UpdateResponse(Exception e)
         {
-            Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, 1, e.ToString());
+            Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, e.ToString());
             WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
             WebOperationContext.Current.OutgoingResponse.StatusDescription = e.Message;
         }

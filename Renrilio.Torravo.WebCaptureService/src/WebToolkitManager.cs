@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Renrilio.Torravo.WebCaptureInterfaces;
+using Renrilio.Torravo.WebCaptureInterfaces.Event;
 using Renrilio.Torravo.WebToolkit;
 using Renrilio.Torravo.WebToolkit.Comunication;
 
@@ -188,7 +189,7 @@ namespace Renrilio.Torravo.WebCaptureService
          }
          catch (Exception ex)
          {
-            Program.WebScanServiceTracer.TraceEvent(TraceEventType.Warning, 1, ex.Message);
+            Program.WebScanServiceTracer.TraceEvent(TraceEventType.Warning, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, ex.Message);
             return false;
          }
       }
@@ -203,7 +204,7 @@ namespace Renrilio.Torravo.WebCaptureService
          }
          catch (Exception ex)
          {
-            Program.WebScanServiceTracer.TraceEvent(TraceEventType.Warning, 1, ex.Message);
+            Program.WebScanServiceTracer.TraceEvent(TraceEventType.Warning, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, ex.Message);
          }
          if (host.Process != null)
             Kill(host.Process);
@@ -218,7 +219,7 @@ namespace Renrilio.Torravo.WebCaptureService
          }
          catch (Exception ex)
          {
-            Program.WebScanServiceTracer.TraceEvent(TraceEventType.Warning, 1, ex.Message);
+            Program.WebScanServiceTracer.TraceEvent(TraceEventType.Warning, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, ex.Message);
          }
       }
 
