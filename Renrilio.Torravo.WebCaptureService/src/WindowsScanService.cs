@@ -252,8 +252,7 @@ namespace Renrilio.Torravo.WebCaptureService
          RequestAdditionalTime(50000);
          // Let's disable the timer, first.
          _timer.Enabled = false;
-         LoopbackManager lbManager = new LoopbackManager(Program.WebScanServiceTracer);
-         lbManager.DisableLoopback();
+         new LoopbackManager(Program.WebScanServiceTracer).DisableLoopback();
          // Stopping all WebToolkit Host processes
          WebToolkitManager.Instance.KillHosts();
          
@@ -452,9 +451,8 @@ namespace Renrilio.Torravo.WebCaptureService
          try
          {
             // HTTP support
-            LoopbackManager lbManager = new LoopbackManager(Program.WebScanServiceTracer);
             // Loopback is enabled before any host opens and disabled again in StopService.
-            lbManager.EnableLoopback();
+            new LoopbackManager(Program.WebScanServiceTracer).EnableLoopback();
             serviceHost = GetServiceHost(_httpPortNumbers);
             // End of HTTP
 
