@@ -12,6 +12,7 @@ using System.ServiceModel.Channels;
 using System.ServiceModel.Web;
 using System.Web;
 using Renrilio.Torravo.WebCaptureInterfaces;
+using Renrilio.Torravo.WebCaptureInterfaces.Event;
 using Renrilio.Torravo.WebToolkit;
 using Renrilio.Torravo.WebToolkit.Json;
 
@@ -320,8 +321,7 @@ namespace Renrilio.Torravo.WebCaptureService
         /// </summary>
         private string GetSessionIDFromJobID(string jobID)
         {
-            var session = jobID.Split('_')[0];
-            return session;
+            return jobID.Split('_')[0];
         }
 
         /// <summary>
@@ -936,8 +936,8 @@ namespace Renrilio.Torravo.WebCaptureService
         {
             var result = new T();
 
-            Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, 1, e.ToString());
-            Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, 1, message);
+            Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, e.ToString());
+            Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, message);
             result.Status = error;
             result.StatusMessage = message;
 
@@ -970,7 +970,7 @@ namespace Renrilio.Torravo.WebCaptureService
             }
             catch (Renrilio.InputAccel.RemoteAccess.RemoteCallFailedException re)
             {
-                result = GetErrorResult<T>(-25, ISISWebException.GetErrorDescription(ISISWebErrorCode.WebToolkitCrash), re);
+                result = GetErrorResult<T>((int)ISISWebErrorCode.WebToolkitCrash, ISISWebException.GetErrorDescription(ISISWebErrorCode.WebToolkitCrash), re);
             }
             catch (ISISWebException isisWeb)
             {
@@ -978,8 +978,8 @@ namespace Renrilio.Torravo.WebCaptureService
             }
             catch (Exception e)
             {
-                Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, 1, e.Message);
-                result = GetErrorResult<T>(-1, "", e); 
+                Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, e.Message);
+                result = GetErrorResult<T>((int)ISISWebErrorCode.UnknownError, "", e); 
             }
 
             return result;
@@ -1033,17 +1033,17 @@ namespace Renrilio.Torravo.WebCaptureService
                 }
 
                 var host = (WindowsScanService._ServiceHost)OperationContext.Current.Host;
-                var _closeExisting = Convert.ToBoolean(closeexisting);
+                var closeExisting = Convert.ToBoolean(closeexisting);
                 var connInfo = WebToolkitManager.Instance.LaunchHost(host.TestMode, userSid);
                 // Closing an existing session drops its reservation before the toolkit replaces
                 // it, so a scanner never stays reserved by a dead session.
-                if (_closeExisting && !string.IsNullOrEmpty(connInfo.Session))
+                if (closeExisting && !string.IsNullOrEmpty(connInfo.Session))
                 {
                     removeSessionAssociatedScannerFromBusyList(connInfo.Session);
                 }
                 // Convert.ToUInt32 of a null timeout gives 0, while a non-numeric value throws and
                 // is turned into an error Result.
-                var result = connInfo.Connection.CreateSession(license, app, _closeExisting, locale, Convert.ToUInt32(timeout), customize, warnOption, AuthenticationManager.CheckIfRemoteRequest());
+                var result = connInfo.Connection.CreateSession(license, app, closeExisting, locale, Convert.ToUInt32(timeout), customize, warnOption, AuthenticationManager.CheckIfRemoteRequest());
 
                 // The host's current session changes only when a new id comes back, so a failed
                 // create leaves the previous session recorded.
@@ -1084,7 +1084,7 @@ namespace Renrilio.Torravo.WebCaptureService
         /// </summary>
         void UpdateResponse(Exception e)
         {
-            Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, 1, e.ToString());
+            Program.WebScanServiceTracer.TraceEvent(TraceEventType.Error, (int)WebScanServiceTraceEvents.WebScanServiceTracerEvent, e.ToString());
             WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
             WebOperationContext.Current.OutgoingResponse.StatusDescription = e.Message;
         }

@@ -105,10 +105,7 @@ namespace Renrilio.Torravo.WebCaptureService
          transport.ManualAddressing = true;
          transport.MaxReceivedMessageSize = maxMessageSize;
          
-         JSONPBindingElement jpbe = new JSONPBindingElement();
-         
-         CustomBinding jbe = new CustomBinding(jpbe, transport);
-         return jbe;
+         return new CustomBinding(new JSONPBindingElement(), transport);
       }
 
       #endregion
@@ -255,8 +252,7 @@ namespace Renrilio.Torravo.WebCaptureService
          RequestAdditionalTime(50000);
          // Let's disable the timer, first.
          _timer.Enabled = false;
-         LoopbackManager lbManager = new LoopbackManager(Program.WebScanServiceTracer);
-         lbManager.DisableLoopback();
+         new LoopbackManager(Program.WebScanServiceTracer).DisableLoopback();
          // Stopping all WebToolkit Host processes
          WebToolkitManager.Instance.KillHosts();
          
@@ -427,9 +423,9 @@ namespace Renrilio.Torravo.WebCaptureService
             .Behaviors.Add(new WebHttpBehavior());
 
          // add authenticated endpoint for Remote ScanEngine 
-         CustomBinding bindingWithAuthentification;
-         bindingWithAuthentification = ssl ? GetJSONBinding<HttpsTransportBindingElement>(true) : GetJSONBinding<HttpTransportBindingElement>(true);
-         host.AddServiceEndpoint(typeof(IAuthenticatedScanService), bindingWithAuthentification, "scanservice/v2/auth")
+         CustomBinding bindingWithAuthentication;
+         bindingWithAuthentication = ssl ? GetJSONBinding<HttpsTransportBindingElement>(true) : GetJSONBinding<HttpTransportBindingElement>(true);
+         host.AddServiceEndpoint(typeof(IAuthenticatedScanService), bindingWithAuthentication, "scanservice/v2/auth")
              .Behaviors.Add(new WebHttpBehavior());
 
          host.Description.Behaviors.Add(new IPBlockerBehavior(_remoteAccessGroup));
@@ -455,14 +451,13 @@ namespace Renrilio.Torravo.WebCaptureService
          try
          {
             // HTTP support
-            LoopbackManager lbManager = new LoopbackManager(Program.WebScanServiceTracer);
             // Loopback is enabled before any host opens and disabled again in StopService.
-            lbManager.EnableLoopback();
+            new LoopbackManager(Program.WebScanServiceTracer).EnableLoopback();
             serviceHost = GetServiceHost(_httpPortNumbers);
             // End of HTTP
 
             // HTTPS support
-            X509Certificate2 svcCertificate, caCertificate;
+            X509Certificate2 rootCertificate, endEntityCertificate;
             try
             {   
                // Only an XmlException from reading the config is caught. In that case the SSL
@@ -479,15 +474,15 @@ namespace Renrilio.Torravo.WebCaptureService
             }
             // HTTPS is set up only when old service certificates were removed and current ones
             // obtained. Otherwise the service serves HTTP alone.
-            if (SSLSupport.RemoveOldServiceCertificates() && SSLSupport.GetServiceCertificates(out svcCertificate, out caCertificate))
+            if (SSLSupport.RemoveOldServiceCertificates() && SSLSupport.GetServiceCertificates(out rootCertificate, out endEntityCertificate))
             {
-               sslServiceHost = GetSSLServiceHost(_httpsPortNumbers, svcCertificate);
+               sslServiceHost = GetSSLServiceHost(_httpsPortNumbers, rootCertificate);
                // Firefox certificates are registered only after an HTTPS host actually opened and
                // when FirefoxSupportEnabled is set.
                if (sslServiceHost != null && _firefoxEnabled)
                {
-                  FirefoxSupport.RemoveOldCertitficate();
-                  FirefoxSupport.RegisterCertitficate();
+                  FirefoxSupport.RemoveOldCertificate();
+                  FirefoxSupport.RegisterCertificate();
                }
             }
             // Ends the log through the DLL that matches the process bitness, the same choice as in
@@ -569,11 +564,11 @@ namespace Renrilio.Torravo.WebCaptureService
                            string fileNameWithoutExtension = sharedListenerElements.Select(r => r.Attribute("initializeData")).FirstOrDefault()?.Value;
                            if (fileNameWithoutExtension != null)
                            {
-                              var indexOfSeperator = fileNameWithoutExtension.LastIndexOf("\\", StringComparison.InvariantCultureIgnoreCase);
-                              if (indexOfSeperator != -1)
+                              var indexOfSeparator = fileNameWithoutExtension.LastIndexOf("\\", StringComparison.InvariantCultureIgnoreCase);
+                              if (indexOfSeparator != -1)
                               {
                                  // trace file path
-                                 string traceFileName = fileNameWithoutExtension.Substring(0, indexOfSeperator);
+                                 string traceFileName = fileNameWithoutExtension.Substring(0, indexOfSeparator);
                                  // trace file name
                                  traceFileName += "\\SSLSupport.log";
                                  if (Environment.Is64BitProcess)
