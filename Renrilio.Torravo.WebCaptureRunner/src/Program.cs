@@ -66,7 +66,7 @@ namespace Renrilio.Torravo.WebCaptureRunner
         {
             // Validate started by valid host
             // Get host process id from  -parentid: argument
-            string parentArg = ((args.Where(x => x.ToLower().StartsWith("-parentid:")).FirstOrDefault()));
+            string parentArg = args.Where(x => x.ToLower().StartsWith("-parentid:")).FirstOrDefault();
             if (string.IsNullOrWhiteSpace(parentArg))
             {
                 throw new Exception("WebCaptureRunner [Fatal]: Missing -parentID: argument.");
@@ -96,7 +96,7 @@ namespace Renrilio.Torravo.WebCaptureRunner
             }
 
             // The parent's name is lowercased before comparing, so the check ignores case.
-            if (!validName.Equals((process.ProcessName).ToLower()))
+            if (!validName.Equals(process.ProcessName.ToLower()))
             {
                 throw new Exception(string.Format("WebCaptureRunner [Fatal]: started by unknown host: ({0}) {1}", parentProcessID, process.ProcessName));
             }
