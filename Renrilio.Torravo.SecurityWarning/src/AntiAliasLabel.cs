@@ -126,18 +126,18 @@ namespace Renrilio.Torravo.SecurityWarning
                                 // the space at the end
                                 string textToPrint = word + " ";
                                 // Get the size of the text 
-                                SizeF nextChar = pe.Graphics.MeasureString(textToPrint, this.Font, this.Width, textFormat);
+                                SizeF wordSize = pe.Graphics.MeasureString(textToPrint, this.Font, this.Width, textFormat);
 
-                                // If the next character length is greater than the  
+                                // If the next word's width is greater than the  
                                 // available width then start the next line
-                                if (startingXCoordinate > 0 && nextChar.Width + startingXCoordinate >= this.Width)
+                                if (startingXCoordinate > 0 && wordSize.Width + startingXCoordinate >= this.Width)
                                 {
                                     // The test uses the width including the trailing space. A line
                                     // advances by the height of the word that triggered the wrap.
                                     // A word wider than the whole label still starts a new line,
                                     // unless the line is empty, and is not broken further.
                                     startingXCoordinate = 0;
-                                    startingYCoordinate += nextChar.Height;
+                                    startingYCoordinate += wordSize.Height;
                                 }
                                 // The word is drawn without its trailing space, which only
                                 // reserves room. Each step advances by that measured space plus
@@ -145,7 +145,7 @@ namespace Renrilio.Torravo.SecurityWarning
                                 pe.Graphics.DrawString(word, this.Font, brush, startingXCoordinate, startingYCoordinate);
                                 // Increase the starting 
                                 // Cordinate by the text width
-                                startingXCoordinate += nextChar.Width + RightSpace;
+                                startingXCoordinate += wordSize.Width + RightSpace;
                             }
                         }
                         // Reducing the gap space introduced at last
