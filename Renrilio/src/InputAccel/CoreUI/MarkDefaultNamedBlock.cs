@@ -56,20 +56,20 @@ namespace Renrilio.InputAccel.CoreUI
 							BinaryReader reader = new BinaryReader(memoryStream);
 							// Each resolution is stored as a numerator and a divisor; a divisor of
 							// 0 is treated as 1, so 300 and 0 give 300.
-							int horisontalResolution = reader.ReadInt32();
-							int horisontalDivider = reader.ReadInt32();
-							int vertocalResolution = reader.ReadInt32();
+							int horizontalResolution = reader.ReadInt32();
+							int horizontalDivider = reader.ReadInt32();
+							int verticalResolution = reader.ReadInt32();
 							int verticalDivider = reader.ReadInt32();
-							if (horisontalDivider == 0)
+							if (horizontalDivider == 0)
 							{
-								horisontalDivider = 1;
+								horizontalDivider = 1;
 							}
 							if (verticalDivider == 0)
 							{
 								verticalDivider = 1;
 							}
 							// Integer division truncates, so 301 over 2 gives 150.
-							return new Point { X = horisontalResolution / horisontalDivider, Y = vertocalResolution / verticalDivider };
+							return new Point { X = horizontalResolution / horizontalDivider, Y = verticalResolution / verticalDivider };
 						}
 
 					case TypeOfDefaultBlocks.PXImageSize:

@@ -56,9 +56,9 @@ namespace Renrilio.InputAccel.CoreUI
 				return null;
 			}
 
-			BinaryReader readerEvidence = new BinaryReader(new MemoryStream(data));
-			readerEvidence.ReadInt32();
-			if (readerEvidence.ReadInt32() != 1)
+			BinaryReader reader = new BinaryReader(new MemoryStream(data));
+			reader.ReadInt32();
+			if (reader.ReadInt32() != 1)
 			{
 				return null;
 			}
@@ -66,11 +66,11 @@ namespace Renrilio.InputAccel.CoreUI
 			List<MarkBlock> marks = new List<MarkBlock>();
 			MarkAttributes attributes = null;
 
-			while (!readerEvidence.EndOfStream())
+			while (!reader.EndOfStream())
 			{
 				try
 				{
-					MarkBlock markBlock = MarkBlock.Read(readerEvidence);
+					MarkBlock markBlock = MarkBlock.Read(reader);
 					// An attribute block sets the mark type for the named blocks that follow it,
 					// up to the next attribute block.
 					if (markBlock is MarkAttributes)
