@@ -167,15 +167,15 @@ namespace Renrilio.InputAccel.CoreUI
 			writer.Write(Color2.G);
 			writer.Write(Color2.R);
 			writer.Write((Byte)((Color2.A == 0) ? 1 : Color2.A));
-			writer.Write((Int32)((Highlighting == false) ? 0 : 1));
-			writer.Write((Int32)((Transparent == false) ? 0 : 1));
+			writer.Write((Highlighting == false) ? 0 : 1);
+			writer.Write((Transparent == false) ? 0 : 1);
 			writer.Write(LineSize);
 			writer.Write(0);
 			writer.Write(0);
 			Font.Write(writer);
 			writer.Write(0);
 			writer.Write((int)((Time.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks) / TimeSpan.TicksPerSecond));
-			writer.Write((Int32)((Visible == false) ? 0 : 1));
+			writer.Write((Visible == false) ? 0 : 1);
 			writer.Write(0);
 			writer.Write((long)0);
 			writer.Write((long)0);

@@ -83,7 +83,7 @@ namespace Renrilio.InputAccel.CoreUI
 					size = MarkNamedBlock.SizeOf;
 					break;
 			}
-			writer.Write((Int32)size);
+			writer.Write(size);
 			WriteBlock(writer);
 		}
 	}
