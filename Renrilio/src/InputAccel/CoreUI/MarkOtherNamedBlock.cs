@@ -73,16 +73,16 @@ namespace Renrilio.InputAccel.CoreUI
 
                         // Point list layout: the count is at offset 4, and the points start at
                         // offset 8 as 8-byte (x, y) Int32 pairs.
-                        var npnts = UnpackInt32(4);
+                        var pointCount = UnpackInt32(4);
                         // This rejects counts the buffer cannot hold. A 24-byte block fits (24 -
                         // 8) / 8 = 2 points. A negative count passes the check, but the loop then
                         // yields an empty list.
-                        if (npnts > (BlockData.Length - 8) / 8)
+                        if (pointCount > (BlockData.Length - 8) / 8)
                         {
                             throw new ArgumentException("Point count exceeds the annotation data length.");
                         }
                         var listPoints = new List<Point>();
-                        for (var i = 0; i < npnts; i++)
+                        for (var i = 0; i < pointCount; i++)
                         {
                             var p = new Point();
                             p.X = UnpackInt32(8 + 8 * i); // x
@@ -104,10 +104,9 @@ namespace Renrilio.InputAccel.CoreUI
                             ms.Seek(0, SeekOrigin.Begin);
                             // OnLoad decodes the pixels before the stream is disposed. The
                             // returned frame stays usable after the using block closes.
-                            var bmpBD = new BmpBitmapDecoder(ms, BitmapCreateOptions.PreservePixelFormat,
+                            var decoder = new BmpBitmapDecoder(ms, BitmapCreateOptions.PreservePixelFormat,
                                 BitmapCacheOption.OnLoad);
-                            var bmpBS = bmpBD.Frames[0];
-                            return bmpBS;
+                            return decoder.Frames[0];
                         }
                     case TypeOfOtherBlocks.OiGroup:
                         return MarkHelper.BytesToString(BlockData, Encoding.Default);
@@ -115,13 +114,13 @@ namespace Renrilio.InputAccel.CoreUI
                     {
                         // The leading Int32 is the length of a single-byte copy of the text. The
                         // Unicode text starts right after that copy, at 4 + count.
-                        var unsignedCnt = UnpackInt32(0);
+                        var singleByteCount = UnpackInt32(0);
                         // A count that is negative or longer than the data yields an empty string
                         // instead of an exception.
-                        if (unsignedCnt >= 0 && unsignedCnt <= BlockData.Length - 4)
+                        if (singleByteCount >= 0 && singleByteCount <= BlockData.Length - 4)
                         {
-                            byte[] data = new byte[BlockData.Length - 4 - unsignedCnt];
-                            Array.Copy(BlockData, 4 + unsignedCnt, data, 0, data.Length);
+                            byte[] data = new byte[BlockData.Length - 4 - singleByteCount];
+                            Array.Copy(BlockData, 4 + singleByteCount, data, 0, data.Length);
                             return MarkHelper.BytesToString(data, Encoding.Unicode);
                         }
                         return string.Empty;
@@ -144,9 +143,9 @@ namespace Renrilio.InputAccel.CoreUI
                         {
                             throw new ArgumentException("Text length exceeds the annotation data length.");
                         }
-                        var fntBytes = new byte[n];
-                        Array.Copy(BlockData, 16, fntBytes, 0, n);
-                        data[1] = MarkHelper.BytesToString(fntBytes, Encoding.ASCII);
+                        var textBytes = new byte[n];
+                        Array.Copy(BlockData, 16, textBytes, 0, n);
+                        data[1] = MarkHelper.BytesToString(textBytes, Encoding.ASCII);
                         return data;
                     }
                     case TypeOfOtherBlocks.OIUText:
@@ -448,12 +447,12 @@ namespace Renrilio.InputAccel.CoreUI
                             var s = value as string;
                             // The ASCII byte count becomes the prefix. The getter uses it to find
                             // where the UTF-16 bytes start.
-                            var cnt = MarkHelper.StringToBytes(s, Encoding.ASCII, 0);
-                            var b = MarkHelper.StringToBytes(s, Encoding.Unicode, 0);
-                            BlockData = new byte[4 + cnt.Length + b.Length];
-                            PackInt32(cnt.Length, 0);
-                            Array.Copy(cnt, 0, BlockData, 4, cnt.Length);
-                            Array.Copy(b, 0, BlockData, 4 + cnt.Length, b.Length);
+                            var asciiBytes = MarkHelper.StringToBytes(s, Encoding.ASCII, 0);
+                            var unicodeBytes = MarkHelper.StringToBytes(s, Encoding.Unicode, 0);
+                            BlockData = new byte[4 + asciiBytes.Length + unicodeBytes.Length];
+                            PackInt32(asciiBytes.Length, 0);
+                            Array.Copy(asciiBytes, 0, BlockData, 4, asciiBytes.Length);
+                            Array.Copy(unicodeBytes, 0, BlockData, 4 + asciiBytes.Length, unicodeBytes.Length);
                             break;
                         }
 
