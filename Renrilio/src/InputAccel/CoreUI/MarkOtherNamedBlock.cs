@@ -163,8 +163,7 @@ namespace Renrilio.InputAccel.CoreUI
                         var unicodeBytes = new byte[2 * nCount];
                         Array.Copy(BlockData, 4 + nCount, unicodeBytes, 0, unicodeBytes.Length);
 
-                        var s = MarkHelper.BytesToString(unicodeBytes, Encoding.Unicode);
-                        return s;
+                        return MarkHelper.BytesToString(unicodeBytes, Encoding.Unicode);
                     }
 
                     case TypeOfOtherBlocks.PXRoundRect:
@@ -281,8 +280,7 @@ namespace Renrilio.InputAccel.CoreUI
                         // values. Only the first 24 bytes are read.
                         var data = new object[6];
 
-                        var arrussize = UnpackInt32(0);
-                        data[0] = arrussize;
+                        data[0] = UnpackInt32(0);
                         data[1] = UnpackColor(4);
                         data[2] = UnpackColor(8);
                         data[3] = UnpackInt32(12);
@@ -940,7 +938,7 @@ namespace Renrilio.InputAccel.CoreUI
 
             public int BmpFileSize
             {
-                get { return (int)bfsize; }
+                get { return bfsize; }
             }
 
             /// <summary>
@@ -953,7 +951,7 @@ namespace Renrilio.InputAccel.CoreUI
                 UInt16 bfType = 19778;
                 w.Write(bfType);
                 w.Write(bfsize);
-                w.Write((int)0);
+                w.Write(0);
                 w.Write(bfoffBits);
             }
         }
