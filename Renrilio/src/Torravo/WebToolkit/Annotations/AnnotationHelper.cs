@@ -179,27 +179,27 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
         private static AnnotationItem GetImageAnnotationItem(BitmapSource imageSource, List<MarkBlock> marks, IAnnotationMarkHandler markHandler)
         {
             AnnotationItem item = new ImageAnnotation();
-            ((IAnnotationMarkProcesser)markHandler).ProcessMarks(item, marks);
+            ((IAnnotationMarkProcessor)markHandler).ProcessMarks(item, marks);
             return item;
         }
 
         private static AnnotationItem GetArrowAnnotationItem(BitmapSource imageSource, List<MarkBlock> marks, IAnnotationMarkHandler markHandler)
         {
             AnnotationItem item = new ArrowAnnotation();
-            ((IAnnotationMarkProcesser)markHandler).ProcessMarks(item, marks);
+            ((IAnnotationMarkProcessor)markHandler).ProcessMarks(item, marks);
             return item;
         }
         private static AnnotationItem GetPopupAnnotationItem(BitmapSource imageSource, List<MarkBlock> marks, IAnnotationMarkHandler markHandler)
         {
             AnnotationItem item = new PopupAnnotation();
-            ((IAnnotationMarkProcesser)markHandler).ProcessMarks(item, marks);
+            ((IAnnotationMarkProcessor)markHandler).ProcessMarks(item, marks);
             return item;
         }
 
         private static AnnotationItem GetTextAnnotationItem(BitmapSource imageSource, List<MarkBlock> marks, IAnnotationMarkHandler markHandler)
         {
             AnnotationItem item = new TextAnnotation();
-            ((IAnnotationMarkProcesser)markHandler).ProcessMarks(item, marks);
+            ((IAnnotationMarkProcessor)markHandler).ProcessMarks(item, marks);
             return item;
         }
 
@@ -219,7 +219,7 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
                 item = new RedactAnnotation();
             }
 
-            ((IAnnotationMarkProcesser)markHandler).ProcessMarks(item, marks);
+            ((IAnnotationMarkProcessor)markHandler).ProcessMarks(item, marks);
             return item;
         }
     }

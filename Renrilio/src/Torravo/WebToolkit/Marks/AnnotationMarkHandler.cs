@@ -47,7 +47,7 @@ namespace Renrilio.Torravo.WebToolkit.Marks
     /// <summary>
     /// Applies a group of mark blocks, starting with its MarkAttributes, to an annotation item.
     /// </summary>
-    interface IAnnotationMarkProcesser
+    interface IAnnotationMarkProcessor
     {
         void ProcessMarks(AnnotationItem annotation, IEnumerable<MarkBlock> markBlocks);
     }

@@ -15,7 +15,7 @@ namespace Renrilio.Torravo.WebToolkit.Marks
     /// sequence describes the mark itself and every later block adds one attribute. Subclasses
     /// override the hooks they support.
     /// </summary>
-    internal class AnnotationMarkHandlerBase : IAnnotationMarkHandler, IAnnotationMarkProcesser
+    internal class AnnotationMarkHandlerBase : IAnnotationMarkHandler, IAnnotationMarkProcessor
     {
         private AnnotationItem _annotation;
 
