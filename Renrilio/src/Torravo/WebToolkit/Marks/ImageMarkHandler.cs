@@ -30,16 +30,16 @@ namespace Renrilio.Torravo.WebToolkit.Marks
         /// </summary>
         private System.Drawing.Bitmap BitmapFromSource(BitmapSource bitmapsource)
         {
-            FormatConvertedBitmap formatedBitmap = new FormatConvertedBitmap();
+            FormatConvertedBitmap formattedBitmap = new FormatConvertedBitmap();
 
-            formatedBitmap.BeginInit();
-            formatedBitmap.Source = bitmapsource;
-            formatedBitmap.DestinationFormat = PixelFormats.Bgra32;
-            formatedBitmap.EndInit();
+            formattedBitmap.BeginInit();
+            formattedBitmap.Source = bitmapsource;
+            formattedBitmap.DestinationFormat = PixelFormats.Bgra32;
+            formattedBitmap.EndInit();
 
             // copy to a drawing bitmap
-            System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(formatedBitmap.PixelWidth, 
-                                                               formatedBitmap.PixelHeight, 
+            System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(formattedBitmap.PixelWidth, 
+                                                               formattedBitmap.PixelHeight, 
                                                                System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
             System.Drawing.Imaging.BitmapData data = bitmap.LockBits(new System.Drawing.Rectangle(System.Drawing.Point.Empty, bitmap.Size),
@@ -48,7 +48,7 @@ namespace Renrilio.Torravo.WebToolkit.Marks
 
             // Int32Rect.Empty copies the whole image. The buffer size is Height × Stride of the
             // locked data, for example 100 rows × 400 bytes = 40000 for a 100×100 image.
-            formatedBitmap.CopyPixels(Int32Rect.Empty, data.Scan0, data.Height * data.Stride, data.Stride);
+            formattedBitmap.CopyPixels(Int32Rect.Empty, data.Scan0, data.Height * data.Stride, data.Stride);
             bitmap.UnlockBits(data);
 
             return bitmap;

@@ -94,8 +94,8 @@ namespace Renrilio.Torravo.WebToolkit.Marks
         /// </summary>
         public override void OnPXNoFrame(object values)
         {
-            bool nf = (bool)values;
-            _border.Visible = !nf;
+            bool noFrame = (bool)values;
+            _border.Visible = !noFrame;
         }
     }
 }

@@ -28,7 +28,7 @@ namespace Renrilio.Torravo.WebToolkit.Marks
 
         public override void OnPXNoFrame(object values)
         {
-            bool nf = (bool)values;
+            bool noFrame = (bool)values;
         }
 
         public override void OnOIText(object values)
