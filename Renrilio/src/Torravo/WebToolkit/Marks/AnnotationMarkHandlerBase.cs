@@ -33,10 +33,8 @@ namespace Renrilio.Torravo.WebToolkit.Marks
         {
             Mark = (MarkAttributes)values;
 
-            var r = new System.Drawing.RectangleF(Mark.Bounds.X, Mark.Bounds.Y,
+            Annotation.Bounds = new System.Drawing.RectangleF(Mark.Bounds.X, Mark.Bounds.Y,
                                                     Mark.Bounds.Width, Mark.Bounds.Height);
-
-            Annotation.Bounds = r;
 
             Annotation.BackColor = System.Drawing.Color.FromArgb(Mark.Color1.A, Mark.Color1.R, Mark.Color1.G, Mark.Color1.B);
 
@@ -323,8 +321,7 @@ namespace Renrilio.Torravo.WebToolkit.Marks
 
         public System.Drawing.Color MediaColorToDrawingColor(System.Windows.Media.Color fromColor)
         {
-            var result = System.Drawing.Color.FromArgb(fromColor.A, fromColor.R, fromColor.G, fromColor.B);
-            return result;
+            return System.Drawing.Color.FromArgb(fromColor.A, fromColor.R, fromColor.G, fromColor.B);
         }
     }
 }

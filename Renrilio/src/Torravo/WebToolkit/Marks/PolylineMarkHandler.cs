@@ -82,9 +82,7 @@ namespace Renrilio.Torravo.WebToolkit.Marks
         public override void OnPXFrameDash(object values)
         {
             // 0 = solid, 1 = dashed, 2 = dotted, 3 = dashed and dotted
-            int dashStyle = (int)values;
-
-            switch (dashStyle)
+            switch ((int)values)
             {
                 case 0:
                     _line.DashStyle = System.Drawing.Drawing2D.DashStyle.Solid;
@@ -103,8 +101,7 @@ namespace Renrilio.Torravo.WebToolkit.Marks
 
         public override void OnPtLineClosed(object values)
         {
-            bool closedLine = (bool)values;
-            _points.Closed = closedLine;
+            _points.Closed = (bool)values;
         }
 
         /// <summary>

@@ -57,8 +57,7 @@ namespace Renrilio.Torravo.WebToolkit.Marks
         {
             object[] vals = (object[])values;
 
-            var color = (System.Drawing.Color)vals[0];
-            _border.Color = color;
+            _border.Color = (System.Drawing.Color)vals[0];
 
             var lineWidth = (int)vals[1];
 
@@ -71,8 +70,7 @@ namespace Renrilio.Torravo.WebToolkit.Marks
         public override void OnPXFrameDash(object values)
         {
             // 0 = solid, 1 = dashed, 2 = dotted, 3 = dashed and dotted
-            var dashStyle = (int)values;
-            switch (dashStyle)
+            switch ((int)values)
             {
                 case 0:
                     _border.DashStyle = DashStyle.Solid;
