@@ -61,16 +61,16 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
 
             if (marks != null)
             {
-                var eachMarks = new List<MarkBlock>();
+                var groupMarks = new List<MarkBlock>();
 
-                foreach (var seg in marks)
+                foreach (var block in marks)
                 {
-                    if (seg is MarkDefaultNamedBlock)
+                    if (block is MarkDefaultNamedBlock)
                     {
-                        var defaulBlock = (MarkDefaultNamedBlock)seg;
-                        if (defaulBlock.DefaultBlockType == TypeOfDefaultBlocks.OIGroup)
+                        var defaultBlock = (MarkDefaultNamedBlock)block;
+                        if (defaultBlock.DefaultBlockType == TypeOfDefaultBlocks.OIGroup)
                         {
-                            var val = (string)defaulBlock.Value;
+                            var val = (string)defaultBlock.Value;
                             // The flag is overwritten by each OIGroup block, so the last one wins.
                             // Default blocks are never added to any annotation group.
                             isNvcAnnotations = val.Equals(AnnotationPtConverter.NvcOiGroup);
@@ -81,33 +81,33 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
                         // Blocks that come before the first MarkAttributes are grouped with it,
                         // not dropped: the MarkAttributes block goes first in its group, because
                         // the converter casts the group's first block to MarkAttributes.
-                        if (seg is MarkAttributes && eachMarks.Count > 0 && eachMarks[0] is MarkAttributes)
+                        if (block is MarkAttributes && groupMarks.Count > 0 && groupMarks[0] is MarkAttributes)
                         {
-                            var annot = AnnotationPtConverter.ExtractAnnotationFromPixTool(imageSource, eachMarks);
+                            var annot = AnnotationPtConverter.ExtractAnnotationFromPixTool(imageSource, groupMarks);
 
                             if (annot != null)
                             {
                                 ret.Add(annot);
                             }
 
-                            eachMarks.Clear();
+                            groupMarks.Clear();
                         }
-                        eachMarks.Insert(seg is MarkAttributes ? 0 : eachMarks.Count, seg);
+                        groupMarks.Insert(block is MarkAttributes ? 0 : groupMarks.Count, block);
                     }
                 }
 
                 // The last group has no MarkAttributes after it, so it is flushed here; blocks
                 // with no MarkAttributes at all make no annotation.
-                if (eachMarks.Count > 0 && eachMarks[0] is MarkAttributes)
+                if (groupMarks.Count > 0 && groupMarks[0] is MarkAttributes)
                 {
-                    var annot = AnnotationPtConverter.ExtractAnnotationFromPixTool(imageSource, eachMarks);
+                    var annot = AnnotationPtConverter.ExtractAnnotationFromPixTool(imageSource, groupMarks);
 
                     if (annot != null)
                     {
                         ret.Add(annot);
                     }
 
-                    eachMarks.Clear();
+                    groupMarks.Clear();
                 }
             }
 
