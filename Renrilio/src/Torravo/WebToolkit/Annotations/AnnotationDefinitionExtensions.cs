@@ -56,8 +56,7 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
             // annotations.
             var allData = new byte[2][];
             GetImageInfo(imageStream, AnnotationHelper.GetAnnotationTagIds(), out imageSource, allData);
-            var items = AnnotationHelper.FromPixTool(imageSource, allData[0]);
-            return items;
+            return AnnotationHelper.FromPixTool(imageSource, allData[0]);
         }
 
     }
