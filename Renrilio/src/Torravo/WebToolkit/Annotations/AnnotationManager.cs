@@ -259,8 +259,8 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
                     // name can then be deleted and rewritten from the loaded copy.
                     string filenameOrig = filename + ".orig";
                     File.Copy(filename, filenameOrig, true);
-                    var sesssionId = (string)Properties[AnnotationManager.SessionId];
-                    var obfuscateIO = new ObfuscateIO(sesssionId);
+                    var sessionId = (string)Properties[AnnotationManager.SessionId];
+                    var obfuscateIO = new ObfuscateIO(sessionId);
                     var annotationDocument = PixImageAnnotationStorage.Load(filenameOrig, 0, obfuscateIO);
                     annotationDocument.ReferencedDpi = new PointF((float)image.XResolution,
                         (float)image.YResolution);
@@ -296,8 +296,8 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
                 {
                     string filenameOrig = filename + ".orig";
                     File.Copy(filename, filenameOrig, true);
-                    var sesssionId = (string)Properties[AnnotationManager.SessionId];
-                    var obfuscateIO = new ObfuscateIO(sesssionId);
+                    var sessionId = (string)Properties[AnnotationManager.SessionId];
+                    var obfuscateIO = new ObfuscateIO(sessionId);
                     var annotationDocument = PixImageAnnotationStorage.Load(filenameOrig, 0, obfuscateIO);
                     // With no items, nothing is rewritten and the file stays as it was.
                     if (annotationDocument.Items != null && annotationDocument.Items.Count > 0)
