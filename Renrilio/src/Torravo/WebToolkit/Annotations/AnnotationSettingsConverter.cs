@@ -193,8 +193,8 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
       {
         foreach (var item in settings.Annotations)
         {
-          var t = ToAnnotationItem(item, out var type);
-          if(t == null)
+          var annotation = ToAnnotationItem(item, out var type);
+          if(annotation == null)
           {
             if(!string.IsNullOrEmpty(invalidTypes))
             {

@@ -113,10 +113,10 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
 		private static void CreateAnnotationItemSettingsInternal(AnnotationItem annotation,
 			ref AnnotationItemSettings settings)
 		{
-		    AnnotationTypeKey itActualType;
+		    AnnotationTypeKey typeKey;
 
 			var annotationType = annotation.GetType();
-		    if (_knownTypes.TryGetValue(annotationType, out itActualType))
+		    if (_knownTypes.TryGetValue(annotationType, out typeKey))
 		    {
 				// The type name minus "Annotation" is the default, e.g. "HighlightAnnotation"
 				// becomes "Highlight". The Image and Popup cases below replace it with "Stamp" and
@@ -134,7 +134,7 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
 		        settings.Visible = annotation.Visible;
 		        settings.Metadata = GetMetadataSettings(annotation);
 
-		        switch (itActualType)
+		        switch (typeKey)
 		        {
 		            case AnnotationTypeKey.Image:
 		                settings.Type = "Stamp";
@@ -339,13 +339,13 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
 			settings.Points = new PointAnnotationSettings[points.Points.Count];
 			// The points are copied to an array once, so indexed access does not depend on the
 			// collection type.
-			var point_array = points.Points.ToArray();
+			var pointArray = points.Points.ToArray();
 
 			for (int index = 0; index < points.Points.Count; index++)
 			{
 				var curPointSettings = new PointAnnotationSettings();
-				curPointSettings.X = point_array[index].X;
-				curPointSettings.Y = point_array[index].Y;
+				curPointSettings.X = pointArray[index].X;
+				curPointSettings.Y = pointArray[index].Y;
 				settings.Points[index] = curPointSettings;
 			}
 
@@ -382,11 +382,11 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
 
 			        if (annotation.PersistentUserData.TryGetValue("date", out text))
 			        {
-				        var data = (string) text;
+				        var date = (string) text;
 						// An empty value, "now" or "auto" is replaced by the local time at
 						// conversion, e.g. "2024-01-31 14:05:09". Any other value is passed
 						// through unchanged.
-						if (data == "" || (string) text == "now" || (string) text == "auto")
+						if (date == "" || (string) text == "now" || (string) text == "auto")
 						{
 							settings.Date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 						}
