@@ -403,7 +403,7 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
       points.Points.Clear();
       foreach (var p in settings.Points.Points)
       {
-        points.Points.Add(new PointF((float)p.X, (float)p.Y));
+        points.Points.Add(new PointF(p.X, p.Y));
       }
       return points;
     }
@@ -486,7 +486,7 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
           OkIf((int)v >= 0 && (int)v <= 3, AnnotationError.InvalidCaptionValue));
         if(settings.Caption.Offset != null)
         {
-          caption.Offset = new PointF((float)settings.Caption.Offset.X, (float)settings.Caption.Offset.Y);
+          caption.Offset = new PointF(settings.Caption.Offset.X, settings.Caption.Offset.Y);
         }
       }
       return caption;
@@ -536,7 +536,7 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
         tip.FrameColor = ColorHelper.FromName(settings.FrameColor);
         // Angle must lie strictly between 0 and 90, so 45 passes and 90 fails; a fractional angle
         // is truncated first.
-        tip.FrameWidth = ValidateSetting<float>((float)settings.FrameWidth, v => 
+        tip.FrameWidth = ValidateSetting<float>(settings.FrameWidth, v => 
           FailIf(v == 0, AnnotationError.InvalidArrowValue));
         tip.Angle = ValidateSetting<int>((int)settings.Angle, v =>
           OkIf(0 < v && v < 90, AnnotationError.InvalidArrowValue));

@@ -123,10 +123,10 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
 				// "Comment".
 				settings.Type = annotationType.Name.Replace("Annotation", ""); 
 
-		        settings.X = (float) annotation.Location.X;
-		        settings.Y = (float) annotation.Location.Y;
-		        settings.Width = (float) annotation.Size.Width;
-		        settings.Height = (float) annotation.Size.Height;
+		        settings.X = annotation.Location.X;
+		        settings.Y = annotation.Location.Y;
+		        settings.Width = annotation.Size.Width;
+		        settings.Height = annotation.Size.Height;
 
 		        // Colors are written as 8 hex digits in ARGB order. For example, opaque red
 		        // becomes "ffff0000".
