@@ -209,13 +209,13 @@ namespace Renrilio.Torravo.WebToolkit {
 			message.Text = string.Format(System.Threading.Thread.CurrentThread.CurrentUICulture, message.Text, application, licensedScanners);
 
 			// Red font is appropriate for invalid usage.
-			int indexOfSeparator = message.Text.IndexOf(Properties.Resources.SecurityUIUnlicensedApplicationText);
+			int indexOfAppName = message.Text.IndexOf(Properties.Resources.SecurityUIUnlicensedApplicationText);
 			// Highlights only when no scanners are licensed. The red bold run starts where the
 			// unlicensed-application text begins and spans as many characters as the application
 			// name.
-			if (indexOfSeparator != -1) {
+			if (indexOfAppName != -1) {
 				if (string.IsNullOrEmpty(licensedScanners)) {
-					message.Select(indexOfSeparator, application.Length);
+					message.Select(indexOfAppName, application.Length);
 					message.SelectionColor = System.Drawing.Color.Red;
 					message.SelectionFont = new System.Drawing.Font(message.SelectionFont, System.Drawing.FontStyle.Bold);
 				}
@@ -223,11 +223,11 @@ namespace Renrilio.Torravo.WebToolkit {
 
 			// Insets the text area 25 px left and right and 10 px top and bottom: a 400x200 box
 			// gives a 350x180 area at (25, 10).
-			System.Drawing.Rectangle rc = new System.Drawing.Rectangle(LeftRightTextMargin, TopBottomTextMargin, message.Size.Width - LeftRightTextMargin * 2, message.Size.Height - TopBottomTextMargin * 2);
-			RECT rc2 = new RECT(rc);
+			System.Drawing.Rectangle messageRect = new System.Drawing.Rectangle(LeftRightTextMargin, TopBottomTextMargin, message.Size.Width - LeftRightTextMargin * 2, message.Size.Height - TopBottomTextMargin * 2);
+			RECT showRect = new RECT(messageRect);
 
 			// Send the SetRect event to the rich text box to set the bounds of the text allowed to edit in the rich text box.
-			SendMessageRefRect(message.Handle, EMSETRECT, 0, ref rc2);
+			SendMessageRefRect(message.Handle, EMSETRECT, 0, ref showRect);
 
 			// Simulate an allow buttom click when running test mode.
 			if (testMode) {
