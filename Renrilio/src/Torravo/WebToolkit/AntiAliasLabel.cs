@@ -39,22 +39,22 @@ namespace Renrilio.Torravo.WebToolkit {
 
 			// Each '®' splits the text, and the mark is drawn between segments in a smaller font:
 			// "A® B" gives "A" and " B".
-			string[] lines = Text.Split('®');
+			string[] segments = Text.Split('®');
 
 			// The mark's font is 60% of the label font, truncated to whole points: 10pt gives 6pt.
-			System.Drawing.Font otherFont = new System.Drawing.Font(
+			System.Drawing.Font trademarkFont = new System.Drawing.Font(
 				Font.Name,
 				(int)(Font.Size * .6)
 			);
 			System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(ForeColor);
 
-			System.Drawing.SizeF trademarkSize = pe.Graphics.MeasureString("®", otherFont, Width, textFormat);
+			System.Drawing.SizeF trademarkSize = pe.Graphics.MeasureString("®", trademarkFont, Width, textFormat);
 
 			float x = 0;
 			float y = 0;
 
-			for (int i = 0; i < lines.Length; i ++) {
-				string[] words = lines[i].Split(' ');
+			for (int i = 0; i < segments.Length; i ++) {
+				string[] words = segments[i].Split(' ');
 
 				foreach (string word in words) {
 					if (word.Length == 0) {
@@ -77,15 +77,15 @@ namespace Renrilio.Torravo.WebToolkit {
 				// Takes back the last 5 px gap so the mark sits against the preceding word.
 				x -= 5;
 
-				if (i != lines.Length - 1) {
-					pe.Graphics.DrawString("®", otherFont, brush, x, y);
+				if (i != segments.Length - 1) {
+					pe.Graphics.DrawString("®", trademarkFont, brush, x, y);
 				}
 
 				x += trademarkSize.Width + 5;
 			}
 
 			brush.Dispose();
-			otherFont.Dispose();
+			trademarkFont.Dispose();
 		}
 
 		/// <summary>
