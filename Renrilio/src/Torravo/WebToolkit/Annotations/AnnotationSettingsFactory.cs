@@ -81,9 +81,9 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
             using (var inFile = File.OpenRead(filename))
             {
                 // The buffer is sized to the whole file length, so the file is read in one pass.
-                var temp = new byte[inFile.Length];
-                new ObfuscateIO(obfuscationKey).Read(inFile, temp, temp.Length);
-                settingsString = System.Text.Encoding.UTF8.GetString(temp);
+                var buffer = new byte[inFile.Length];
+                new ObfuscateIO(obfuscationKey).Read(inFile, buffer, buffer.Length);
+                settingsString = System.Text.Encoding.UTF8.GetString(buffer);
                 inFile.Close();
             }
 
@@ -207,8 +207,7 @@ namespace Renrilio.Torravo.WebToolkit.Annotations
                     using (MemoryStream ms = new MemoryStream())
                     {
                         image.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-                        string base64 = Convert.ToBase64String(ms.ToArray());
-                        imageBase64String = "data:image/png;base64," + base64;
+                        imageBase64String = "data:image/png;base64," + Convert.ToBase64String(ms.ToArray());
                     }
                 }
                 catch (OutOfMemoryException exc)
