@@ -925,7 +925,7 @@ namespace Renrilio.InputAccel.CoreUI
                 }
 
                 // The file size is the header plus the DIB. A 1000-byte DIB gives 1014.
-                bfsize = 14 + bmpinfo.Length;
+                bfsize = SizeOf + bmpinfo.Length;
                 // The pixel offset is 14 (file header) plus 40 (info header) plus 4 bytes per
                 // palette entry. An 8-bit image with 256 entries gives 54 + 1024 = 1078.
                 bfoffBits = 54 + bfclrusedRGB * 4;
