@@ -73,16 +73,16 @@ namespace Renrilio.InputAccel.CoreUI
 
                         // Point list layout: the count is at offset 4, and the points start at
                         // offset 8 as 8-byte (x, y) Int32 pairs.
-                        var npnts = UnpackInt32(4);
+                        var pointCount = UnpackInt32(4);
                         // This rejects counts the buffer cannot hold. A 24-byte block fits (24 -
                         // 8) / 8 = 2 points. A negative count passes the check, but the loop then
                         // yields an empty list.
-                        if (npnts > (BlockData.Length - 8) / 8)
+                        if (pointCount > (BlockData.Length - 8) / 8)
                         {
                             throw new ArgumentException("Point count exceeds the annotation data length.");
                         }
                         var listPoints = new List<Point>();
-                        for (var i = 0; i < npnts; i++)
+                        for (var i = 0; i < pointCount; i++)
                         {
                             var p = new Point();
                             p.X = UnpackInt32(8 + 8 * i); // x
@@ -104,10 +104,9 @@ namespace Renrilio.InputAccel.CoreUI
                             ms.Seek(0, SeekOrigin.Begin);
                             // OnLoad decodes the pixels before the stream is disposed. The
                             // returned frame stays usable after the using block closes.
-                            var bmpBD = new BmpBitmapDecoder(ms, BitmapCreateOptions.PreservePixelFormat,
+                            var decoder = new BmpBitmapDecoder(ms, BitmapCreateOptions.PreservePixelFormat,
                                 BitmapCacheOption.OnLoad);
-                            var bmpBS = bmpBD.Frames[0];
-                            return bmpBS;
+                            return decoder.Frames[0];
                         }
                     case TypeOfOtherBlocks.OiGroup:
                         return MarkHelper.BytesToString(BlockData, Encoding.Default);
@@ -115,13 +114,13 @@ namespace Renrilio.InputAccel.CoreUI
                     {
                         // The leading Int32 is the length of a single-byte copy of the text. The
                         // Unicode text starts right after that copy, at 4 + count.
-                        var unsignedCnt = UnpackInt32(0);
+                        var singleByteCount = UnpackInt32(0);
                         // A count that is negative or longer than the data yields an empty string
                         // instead of an exception.
-                        if (unsignedCnt >= 0 && unsignedCnt <= BlockData.Length - 4)
+                        if (singleByteCount >= 0 && singleByteCount <= BlockData.Length - 4)
                         {
-                            byte[] data = new byte[BlockData.Length - 4 - unsignedCnt];
-                            Array.Copy(BlockData, 4 + unsignedCnt, data, 0, data.Length);
+                            byte[] data = new byte[BlockData.Length - 4 - singleByteCount];
+                            Array.Copy(BlockData, 4 + singleByteCount, data, 0, data.Length);
                             return MarkHelper.BytesToString(data, Encoding.Unicode);
                         }
                         return string.Empty;
@@ -144,9 +143,9 @@ namespace Renrilio.InputAccel.CoreUI
                         {
                             throw new ArgumentException("Text length exceeds the annotation data length.");
                         }
-                        var fntBytes = new byte[n];
-                        Array.Copy(BlockData, 16, fntBytes, 0, n);
-                        data[1] = MarkHelper.BytesToString(fntBytes, Encoding.ASCII);
+                        var textBytes = new byte[n];
+                        Array.Copy(BlockData, 16, textBytes, 0, n);
+                        data[1] = MarkHelper.BytesToString(textBytes, Encoding.ASCII);
                         return data;
                     }
                     case TypeOfOtherBlocks.OIUText:
@@ -164,8 +163,7 @@ namespace Renrilio.InputAccel.CoreUI
                         var unicodeBytes = new byte[2 * nCount];
                         Array.Copy(BlockData, 4 + nCount, unicodeBytes, 0, unicodeBytes.Length);
 
-                        var s = MarkHelper.BytesToString(unicodeBytes, Encoding.Unicode);
-                        return s;
+                        return MarkHelper.BytesToString(unicodeBytes, Encoding.Unicode);
                     }
 
                     case TypeOfOtherBlocks.PXRoundRect:
@@ -282,8 +280,7 @@ namespace Renrilio.InputAccel.CoreUI
                         // values. Only the first 24 bytes are read.
                         var data = new object[6];
 
-                        var arrussize = UnpackInt32(0);
-                        data[0] = arrussize;
+                        data[0] = UnpackInt32(0);
                         data[1] = UnpackColor(4);
                         data[2] = UnpackColor(8);
                         data[3] = UnpackInt32(12);
@@ -448,12 +445,12 @@ namespace Renrilio.InputAccel.CoreUI
                             var s = value as string;
                             // The ASCII byte count becomes the prefix. The getter uses it to find
                             // where the UTF-16 bytes start.
-                            var cnt = MarkHelper.StringToBytes(s, Encoding.ASCII, 0);
-                            var b = MarkHelper.StringToBytes(s, Encoding.Unicode, 0);
-                            BlockData = new byte[4 + cnt.Length + b.Length];
-                            PackInt32(cnt.Length, 0);
-                            Array.Copy(cnt, 0, BlockData, 4, cnt.Length);
-                            Array.Copy(b, 0, BlockData, 4 + cnt.Length, b.Length);
+                            var asciiBytes = MarkHelper.StringToBytes(s, Encoding.ASCII, 0);
+                            var unicodeBytes = MarkHelper.StringToBytes(s, Encoding.Unicode, 0);
+                            BlockData = new byte[4 + asciiBytes.Length + unicodeBytes.Length];
+                            PackInt32(asciiBytes.Length, 0);
+                            Array.Copy(asciiBytes, 0, BlockData, 4, asciiBytes.Length);
+                            Array.Copy(unicodeBytes, 0, BlockData, 4 + asciiBytes.Length, unicodeBytes.Length);
                             break;
                         }
 
@@ -928,7 +925,7 @@ namespace Renrilio.InputAccel.CoreUI
                 }
 
                 // The file size is the header plus the DIB. A 1000-byte DIB gives 1014.
-                bfsize = 14 + bmpinfo.Length;
+                bfsize = SizeOf + bmpinfo.Length;
                 // The pixel offset is 14 (file header) plus 40 (info header) plus 4 bytes per
                 // palette entry. An 8-bit image with 256 entries gives 54 + 1024 = 1078.
                 bfoffBits = 54 + bfclrusedRGB * 4;
@@ -941,7 +938,7 @@ namespace Renrilio.InputAccel.CoreUI
 
             public int BmpFileSize
             {
-                get { return (int)bfsize; }
+                get { return bfsize; }
             }
 
             /// <summary>
@@ -954,7 +951,7 @@ namespace Renrilio.InputAccel.CoreUI
                 UInt16 bfType = 19778;
                 w.Write(bfType);
                 w.Write(bfsize);
-                w.Write((int)0);
+                w.Write(0);
                 w.Write(bfoffBits);
             }
         }
