@@ -13,7 +13,7 @@ namespace Renrilio.Torravo.WebToolkit
         /// <summary>
         /// Once finalized, later Save calls would append after the closing boundary.
         /// </summary>
-        bool _finilizedStream = false;
+        bool _finalizedStream = false;
 
         public MultiPartFormData(Dictionary<string, string> parameters, string boundary)
         {
@@ -29,13 +29,13 @@ namespace Renrilio.Torravo.WebToolkit
         {
             get
             {
-                if (!_finilizedStream)
+                if (!_finalizedStream)
                 {
                     string closingBoundary = "\r\n--" + _boundary + "--\r\n";
                     // The byte count equals the character count only because the boundary text is
                     // ASCII.
                     _multiPartFormDataStream.Write(_encoding.GetBytes(closingBoundary), 0, closingBoundary.Length);
-                    _finilizedStream = true;
+                    _finalizedStream = true;
                 }
                 // Rewinds on every read, so the property may be read more than once; reading it
                 // before any Save throws.
@@ -55,7 +55,7 @@ namespace Renrilio.Torravo.WebToolkit
             if (this._multiPartFormDataStream == null)
             {
                 this._multiPartFormDataStream = new MemoryStream();
-                _finilizedStream = false;
+                _finalizedStream = false;
 
                 WriteParameters();
                 string fileHeader = string.Format("--{0}\r\nContent-Disposition: form-data; name=\"file\"; filename=\"file\";\r\nContent-Type: application/octet-stream\r\n\r\n", _boundary);

@@ -555,7 +555,7 @@ namespace Renrilio.Torravo.WebToolkit
                }
                else if (state is Session.LoadScannerAsyncState)
                {
-                  return GetLoadScanerStatus(sessionID, tokenID, state as Session.LoadScannerAsyncState);
+                  return GetLoadScannerStatus(sessionID, tokenID, state as Session.LoadScannerAsyncState);
                }
                else if (state is Session.ScannerListAsyncState)
                {
@@ -619,7 +619,7 @@ namespace Renrilio.Torravo.WebToolkit
                }
 
                // The model and connection are read right after the load starts. They may describe
-               // the previously loaded scanner until the task completes; GetLoadScanerStatus
+               // the previously loaded scanner until the task completes; GetLoadScannerStatus
                // reports them again.
                result.TokenID = currentSession.LoadScanner(loadScannerOption);
                result.ScannerModel = currentSession.ScannerModel;
@@ -1541,7 +1541,7 @@ namespace Renrilio.Torravo.WebToolkit
          return result;
       }
 
-      LoadScannerResult GetLoadScanerStatus(string sessionID, string tokenID, Session.LoadScannerAsyncState state)
+      LoadScannerResult GetLoadScannerStatus(string sessionID, string tokenID, Session.LoadScannerAsyncState state)
       {
          LoadScannerResult result = new LoadScannerResult { Version = ToolkitVersion };
          result.SessionID = sessionID;
