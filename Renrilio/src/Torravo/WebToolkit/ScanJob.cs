@@ -421,7 +421,7 @@ namespace Renrilio.Torravo.WebToolkit
             return closestMatchedMode;
         }
 
-        private bool CheckValidToggle(PixTools.ColorFormat driverFormat, PixTools.ColorFormat imageFormat)
+        private bool IsInvalidToggle(PixTools.ColorFormat driverFormat, PixTools.ColorFormat imageFormat)
         {
             bool invalidToggle = false;
             if (ColorGray.Value.Contains(driverFormat) && BlackNWhite.Value.Contains(imageFormat) ||
@@ -458,7 +458,7 @@ namespace Renrilio.Torravo.WebToolkit
                     bool invalidToggle = false;
                     if (togglePatchEffectEnabled == true)
                     {
-                        invalidToggle = CheckValidToggle(scanDriver.ColorFormat, image.ColorFormat);
+                        invalidToggle = IsInvalidToggle(scanDriver.ColorFormat, image.ColorFormat);
                     }
 
                     bool success = false;
