@@ -236,7 +236,7 @@ namespace Renrilio.Torravo.WebToolkit
                     ITag tag = scanDriver.GetTag(TagId.ISIS_DTID_DHF_PAGESCANNED);
                     if (tag != null)
                     {
-                        tag.Values[0] = (int)(scanImageQty);
+                        tag.Values[0] = scanImageQty;
                         scanDriver.SetTag(tag);
                     }
                 }
