@@ -27,9 +27,9 @@ namespace Renrilio.Torravo.WebToolkit
                     {
                         Directory.Delete(childDir.FullName, true /*recursive*/);
                     }
-                    catch (IOException ow)
+                    catch (IOException ex)
                     {
-                        WebToolkit.WebToolkitTracer.TraceEvent(System.Diagnostics.TraceEventType.Error, 1, ow.ToString());                        
+                        WebToolkit.WebToolkitTracer.TraceEvent(System.Diagnostics.TraceEventType.Error, 1, ex.ToString());                        
                     }
                 }
             }
@@ -59,9 +59,9 @@ namespace Renrilio.Torravo.WebToolkit
                         // path resolved from an unexpected id is left alone.
                         Directory.Delete(Path.GetFullPath(Common.GetSessionStorageDirectory(sessionID)), true /*recursive*/);
                     }
-                    catch (IOException ow)
+                    catch (IOException ex)
                     {
-                        WebToolkit.WebToolkitTracer.TraceEvent(System.Diagnostics.TraceEventType.Error, 1, ow.ToString());
+                        WebToolkit.WebToolkitTracer.TraceEvent(System.Diagnostics.TraceEventType.Error, 1, ex.ToString());
                     }
                 }
             }
