@@ -168,12 +168,12 @@ namespace Renrilio.Torravo.WebToolkit
 			byte[] buffer = new byte[count];
 			stream.Seek(0, SeekOrigin.Begin);
 			ms.Seek(0, SeekOrigin.Begin);
-			int k;
-			while ((k = stream.Read(buffer, 0, count)) > 0)
+			int bytesRead;
+			while ((bytesRead = stream.Read(buffer, 0, count)) > 0)
 			{
 				ObfuscateBytes(buffer, offset);
-				offset += k;
-				ms.Write(buffer, 0, k);
+				offset += bytesRead;
+				ms.Write(buffer, 0, bytesRead);
 			}
 			stream.Position = 0;
 			ms.Position = 0;
