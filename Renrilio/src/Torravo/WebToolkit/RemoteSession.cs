@@ -12,9 +12,9 @@ namespace Renrilio.Torravo.WebToolkit
 		/// <summary>
 		/// RemoteSession object
 		/// </summary>
-		/// <param name="loc">locale value of current client</param>
-		public RemoteSession(string loc, uint idle, bool testMode, string userSid)
-			: base(loc, idle, true, userSid, string.Empty, WarnOption.NoDisableOption, null)
+		/// <param name="locale">locale value of current client</param>
+		public RemoteSession(string locale, uint idleTimeoutMinutes, bool testMode, string userSid)
+			: base(locale, idleTimeoutMinutes, true, userSid, string.Empty, WarnOption.NoDisableOption, null)
 		{
 
 		}
