@@ -304,7 +304,7 @@ namespace Renrilio.Torravo.WebToolkit
 				// its own, a failure here loses the annotations, not the import.
 				try
 				{
-					CreateAnnotationFilesThread(storage);
+					CreateAnnotationFiles(storage);
 				}
 				catch (Exception exc)
 				{
@@ -362,7 +362,7 @@ namespace Renrilio.Torravo.WebToolkit
 			this.NumberOfProcessedImages++;
 		}
 
-		private void CreateAnnotationFilesThread(PixImageStorage imageStorage)
+		private void CreateAnnotationFiles(PixImageStorage imageStorage)
 		{
 			int pageIndex = 0;
 			foreach (var image in imageStorage.Images)
