@@ -797,9 +797,7 @@ namespace Renrilio.Torravo.WebToolkit
 
             var imageInfo = new ImageInformation { ImageUrl = imageId };
 
-            imageInfo = AnnotationManager.GetAnnotations(SessionID, JobID, imageNumber, imageInfo);
-
-            return imageInfo;
+            return AnnotationManager.GetAnnotations(SessionID, JobID, imageNumber, imageInfo);
         }
 
         public ImageInformation EditAnnotations(int imageNumber, string imageId, AnnotationSettings settings)

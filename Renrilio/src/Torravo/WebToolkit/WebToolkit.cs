@@ -947,8 +947,7 @@ namespace Renrilio.Torravo.WebToolkit
             // choices are the formats the session makes available.
             tagResult.Value = new TagValue { IntegerValue = (int)currentSession.ColorFormat };
 
-            var formats = currentSession.AvailableColorFormats;
-            var formatsValues = formats.Select(color => (int)color).ToArray();
+            var formatsValues = currentSession.AvailableColorFormats.Select(color => (int)color).ToArray();
 
             tagResult.Choices = new TagChoices
             {
@@ -1993,14 +1992,12 @@ namespace Renrilio.Torravo.WebToolkit
          // This needs no session: the session ID is echoed back and the default filter settings
          // are returned.
          IPProcessor ipProc = new IPProcessor();
-         FiltersConfigurationResult ret = new FiltersConfigurationResult
+         return new FiltersConfigurationResult
          {
             Version = this.ToolkitVersion,
             SessionID = session,
             FilterSettings = ipProc.GetDefaultFiltersSettings(),
          };
-
-         return ret;
       }
 
       #region IAutoUpdateManager methods
