@@ -555,7 +555,7 @@ namespace Renrilio.Torravo.WebToolkit
                }
                else if (state is Session.LoadScannerAsyncState)
                {
-                  return GetLoadScanerStatus(sessionID, tokenID, state as Session.LoadScannerAsyncState);
+                  return GetLoadScannerStatus(sessionID, tokenID, state as Session.LoadScannerAsyncState);
                }
                else if (state is Session.ScannerListAsyncState)
                {
@@ -619,7 +619,7 @@ namespace Renrilio.Torravo.WebToolkit
                }
 
                // The model and connection are read right after the load starts. They may describe
-               // the previously loaded scanner until the task completes; GetLoadScanerStatus
+               // the previously loaded scanner until the task completes; GetLoadScannerStatus
                // reports them again.
                result.TokenID = currentSession.LoadScanner(loadScannerOption);
                result.ScannerModel = currentSession.ScannerModel;
@@ -947,8 +947,7 @@ namespace Renrilio.Torravo.WebToolkit
             // choices are the formats the session makes available.
             tagResult.Value = new TagValue { IntegerValue = (int)currentSession.ColorFormat };
 
-            var formats = currentSession.AvailableColorFormats;
-            var formatsValues = formats.Select(color => (int)color).ToArray();
+            var formatsValues = currentSession.AvailableColorFormats.Select(color => (int)color).ToArray();
 
             tagResult.Choices = new TagChoices
             {
@@ -1541,7 +1540,7 @@ namespace Renrilio.Torravo.WebToolkit
          return result;
       }
 
-      LoadScannerResult GetLoadScanerStatus(string sessionID, string tokenID, Session.LoadScannerAsyncState state)
+      LoadScannerResult GetLoadScannerStatus(string sessionID, string tokenID, Session.LoadScannerAsyncState state)
       {
          LoadScannerResult result = new LoadScannerResult { Version = ToolkitVersion };
          result.SessionID = sessionID;
@@ -1993,14 +1992,12 @@ namespace Renrilio.Torravo.WebToolkit
          // This needs no session: the session ID is echoed back and the default filter settings
          // are returned.
          IPProcessor ipProc = new IPProcessor();
-         FiltersConfigurationResult ret = new FiltersConfigurationResult
+         return new FiltersConfigurationResult
          {
             Version = this.ToolkitVersion,
             SessionID = session,
             FilterSettings = ipProc.GetDefaultFiltersSettings(),
          };
-
-         return ret;
       }
 
       #region IAutoUpdateManager methods
