@@ -151,7 +151,7 @@ namespace Renrilio.Tests
             string remote = _toolkit.CreateSession("", "tests", true, "en-US", 0, "", WarnOption.NoDisableOption, true).SessionID;
             string token = _toolkit.GetScannerList(remote).TokenID;
             typeof(WebToolkit).GetMethod("DialogMonitor_DialogShown", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(_toolkit, new object[] { null, new DialogShownEventAgrs(new DialogInformation(IntPtr.Zero)) });
+                .Invoke(_toolkit, new object[] { null, new DialogShownEventArgs(new DialogInformation(IntPtr.Zero)) });
             Assert.Equal((int)ISISWebErrorCode.DialogHasBeenShown, _toolkit.GetStatus(remote, token).Status);
         }
     }

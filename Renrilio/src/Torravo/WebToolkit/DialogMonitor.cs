@@ -23,7 +23,7 @@ namespace Renrilio.Torravo.WebToolkit
         /// <summary>
         /// Raised on the UI thread when a dialog is shown there
         /// </summary>
-        public event EventHandler<DialogShownEventAgrs> DialogShown;
+        public event EventHandler<DialogShownEventArgs> DialogShown;
 
         /// <summary>
         /// Starts watching; must be called on the UI thread.
@@ -68,7 +68,7 @@ namespace Renrilio.Torravo.WebToolkit
             shown.IntersectWith(dialogs);
             foreach (Form dialog in dialogs.Where(shown.Add))
             {
-                DialogShown?.Invoke(this, new DialogShownEventAgrs(new DialogInformation(dialog.Handle)));
+                DialogShown?.Invoke(this, new DialogShownEventArgs(new DialogInformation(dialog.Handle)));
             }
         }
     }

@@ -77,12 +77,12 @@ namespace Renrilio.Torravo.WebToolkit
             throw new Exception("PixTools registration failed.");
 
          // The handler is subscribed before the UI thread is started with this monitor.
-         _dialogMonitor.DialogShown += new EventHandler<DialogShownEventAgrs>(DialogMonitor_DialogShown);
+         _dialogMonitor.DialogShown += new EventHandler<DialogShownEventArgs>(DialogMonitor_DialogShown);
          Common.InitUIThread(_dialogMonitor);
       }
 
       /// <summary>
-      /// Handles <see cref="DialogShownEventAgrs"/>.
+      /// Handles <see cref="DialogShownEventArgs"/>.
       /// Both parameters are ignored. In the future if WebToolkit is able
       /// to determine the path of the dialog box opened it will use this
       /// information to produce better error messages and maybe display
@@ -90,7 +90,7 @@ namespace Renrilio.Torravo.WebToolkit
       /// </summary>
       /// <param name="sender"></param>
       /// <param name="e"></param>
-      private void DialogMonitor_DialogShown(object sender, DialogShownEventAgrs e)
+      private void DialogMonitor_DialogShown(object sender, DialogShownEventArgs e)
       {
          // Only remote sessions react to dialogs. For a local session the event is ignored.
          if (currentSession is RemoteSession)

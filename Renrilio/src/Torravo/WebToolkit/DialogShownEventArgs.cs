@@ -5,14 +5,14 @@ namespace Renrilio.Torravo.WebToolkit
 	/// <summary>
 	/// Provides information about a dialog is shown event
 	/// </summary>
-	public class DialogShownEventAgrs : EventArgs
+	public class DialogShownEventArgs : EventArgs
     {
         /// <summary>
         /// Initialize the instance
         /// </summary>
-        public DialogShownEventAgrs(DialogInformation dialogIformation)
+        public DialogShownEventArgs(DialogInformation dialogInformation)
         {
-            DialogInformation = dialogIformation;
+            DialogInformation = dialogInformation;
         }
 
         /// <summary>
