@@ -140,10 +140,10 @@ namespace Renrilio.Torravo.WebToolkit.Imprinter
 			// them.
 			if (driver.TagExists(TagId.TAG_ENDORSER_SOURCE) == true)
 			{
-				ITag choice = driver.GetTag(TagId.TAG_ENDORSER_SOURCE);
-				if (choice != null)
+				ITag endorserSource = driver.GetTag(TagId.TAG_ENDORSER_SOURCE);
+				if (endorserSource != null)
 				{
-					int value = (int)choice.Value;
+					int value = (int)endorserSource.Value;
 
 					// Endorser source 2 selects the physical imprinter; 3 also requires the print side to be reset.
 					switch (value)
@@ -155,8 +155,8 @@ namespace Renrilio.Torravo.WebToolkit.Imprinter
 						case 3:
 							if (driver.TagExists(TagId.TAG_ENDORSER_PRINTSIDE) == true)
 							{
-								ITag endorserSource = driver.GetTag(TagId.TAG_ENDORSER_PRINTSIDE);
-								if (endorserSource != null)
+								ITag printSide = driver.GetTag(TagId.TAG_ENDORSER_PRINTSIDE);
+								if (printSide != null)
 								{
 									driver.SetTag(new TagInt(TagId.TAG_ENDORSER_PRINTSIDE, PRINT_NEGATIVE));
 									driver.SetTag(new TagInt(TagId.TAG_ENDORSER_INDEX, 0));
