@@ -10,11 +10,11 @@ namespace Renrilio.Torravo.WebToolkit.Imprinter
 		/// Constructor chains to this() so the auto-property backing fields are assigned before
 		/// use.
 		/// </summary>
-		private CounterDigits(int l, int h)
+		private CounterDigits(int low, int high)
 			: this()
 		{
-			this.Low = l;
-			this.High = h;
+			this.Low = low;
+			this.High = high;
 		}
 		public int Low { get; set; }
 		public int High { get; set; }

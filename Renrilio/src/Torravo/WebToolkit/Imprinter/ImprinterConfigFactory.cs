@@ -36,8 +36,8 @@ namespace Renrilio.Torravo.WebToolkit.Imprinter
         {
             try
             {
-                var config = RegDict.First(x => x.Key.IsMatch(driverName)).Value;
-                return (IImprinterConfig)Activator.CreateInstance(config);
+                var configType = RegDict.First(x => x.Key.IsMatch(driverName)).Value;
+                return (IImprinterConfig)Activator.CreateInstance(configType);
             }
             catch (Exception ex)
             {
