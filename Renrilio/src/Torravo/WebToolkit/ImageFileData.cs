@@ -62,12 +62,12 @@ namespace Renrilio.Torravo.WebToolkit
     int IComparable<ImageFileData>.CompareTo(ImageFileData other)
     {
       // Generally speaking the ImageID is a string with the following format: "I_1111"
-      var _iString = "I_";
+      var prefix = "I_";
 
-      var _thisID = int.Parse(this.ImageID.Replace(_iString, ""));
-      var _otherID = int.Parse(other.ImageID.Replace(_iString, ""));
+      var thisID = int.Parse(this.ImageID.Replace(prefix, ""));
+      var otherID = int.Parse(other.ImageID.Replace(prefix, ""));
 
-      return (_thisID - _otherID);
+      return (thisID - otherID);
     }
   }
 }

@@ -290,9 +290,9 @@ namespace Renrilio.Torravo.WebToolkit
       {
         var imageFiles = new List<ImageFileData>();
 
-        foreach (string i in imageIDs)
+        foreach (string imageID in imageIDs)
         {
-          imageFiles.Add(fileMapping[i]);
+          imageFiles.Add(fileMapping[imageID]);
         }
 
         result = imageFiles.ToArray();
