@@ -26,17 +26,17 @@ namespace Renrilio.Torravo.WebToolkit
         public DialogInformation(IntPtr windowHandle)
         {
             Handle = windowHandle;
-            StringBuilder s = new StringBuilder(256);
+            StringBuilder title = new StringBuilder(256);
             try
             {
-                GetWindowText(Handle, s, s.Capacity);
+                GetWindowText(Handle, title, title.Capacity);
             }
             catch (EntryPointNotFoundException)
             {
                 // Mono's user32 has no GetWindowText: the title is read from the WinForms window.
-                s.Append(System.Windows.Forms.Control.FromHandle(Handle)?.Text);
+                title.Append(System.Windows.Forms.Control.FromHandle(Handle)?.Text);
             }
-            DialogTitle = s.ToString();
+            DialogTitle = title.ToString();
         }
 
         /// <summary>
