@@ -52,7 +52,7 @@ namespace Renrilio.Torravo.WebToolkit
             ManualResetEvent uiThreadStarted = new ManualResetEvent(false);
             TopMostForm topForm = new TopMostForm();
 
-            Thread UIThread = new Thread(() =>
+            Thread uiThread = new Thread(() =>
                 {
                     try
                     {
@@ -82,10 +82,10 @@ namespace Renrilio.Torravo.WebToolkit
 
             // STA is required for Windows Forms and common dialogs; a background thread does not
             // keep the process alive.
-            UIThread.SetApartmentState(ApartmentState.STA);
-            UIThread.IsBackground = true;
+            uiThread.SetApartmentState(ApartmentState.STA);
+            uiThread.IsBackground = true;
 
-            UIThread.Start();
+            uiThread.Start();
             // Waits until the form exists; if setup throws first, the event is never set and this
             // wait never returns.
             uiThreadStarted.WaitOne();
