@@ -181,14 +181,13 @@ namespace Renrilio.Torravo.WebToolkit
         private static void ConvertIfNeeded(XmlDocument doc, string userSid)
         {
 
-            var path = string.Format("//toolkitversion");
-            XmlNode xlmConfigVersion = doc.SelectSingleNode(path);
+            XmlNode xmlConfigVersion = doc.SelectSingleNode("//toolkitversion");
             Version newVersion = new Version("16.6.0.0");
             // Assumes a toolkitversion element is present; both read paths and the empty document
             // always provide one.
-            Version fileVersion = new Version(xlmConfigVersion.InnerText);
+            Version fileVersion = new Version(xmlConfigVersion.InnerText);
 
-            if (fileVersion < Version.Parse(newVersion.ToString()))
+            if (fileVersion < newVersion)
             {
                 XmlNodeList nodeApplications = doc.SelectNodes("//web_toolkit_settings/application_setting");
                 foreach (XmlNode nodeApp in nodeApplications)
@@ -207,7 +206,7 @@ namespace Renrilio.Torravo.WebToolkit
                     nodeApp.AppendChild(nodeUser);
                 }
 
-                xlmConfigVersion.InnerText = newVersion.ToString();
+                xmlConfigVersion.InnerText = newVersion.ToString();
             }
         }
 
