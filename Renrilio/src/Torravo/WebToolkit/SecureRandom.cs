@@ -43,15 +43,15 @@ namespace Renrilio.Torravo.WebToolkit
         {
             int result = 0;
             byte[] buffer = new byte[sizeof(uint)];
-            long diff = ((long)high) - ((long)low);
-            long rmax = ((((long)uint.MaxValue) / diff) * diff);
+            long diff = (long)high - low;
+            long rmax = uint.MaxValue / diff * diff;
             uint num;
             do
             {
                 _rng.GetBytes(buffer);
                 num = BitConverter.ToUInt32(buffer, 0);
             } while (num >= rmax);
-            result = (int)(low + (long)(num % diff));
+            result = (int)(low + num % diff);
             return result;
         }
 
