@@ -447,8 +447,8 @@ namespace Renrilio.Torravo.WebToolkit
                   CloseCurrentSession();
                }
 
-               // The license is refreshed and set before the session is created, so the check at
-               // 415 reflects this call's key.
+               // The license is refreshed and set before the session is created, so the check
+               // below reflects this call's key.
                CCL ccl = CCL.Instance;
                ccl.Refresh();
                ccl.SetApplicationLicense(applicationName, licenseKey);
