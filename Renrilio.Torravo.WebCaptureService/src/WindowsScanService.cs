@@ -476,7 +476,7 @@ namespace Renrilio.Torravo.WebCaptureService
             // obtained. Otherwise the service serves HTTP alone.
             if (SSLSupport.RemoveOldServiceCertificates() && SSLSupport.GetServiceCertificates(out rootCertificate, out endEntityCertificate))
             {
-               sslServiceHost = GetSSLServiceHost(_httpsPortNumbers, rootCertificate);
+               sslServiceHost = GetSSLServiceHost(_httpsPortNumbers, endEntityCertificate);
                // Firefox certificates are registered only after an HTTPS host actually opened and
                // when FirefoxSupportEnabled is set.
                if (sslServiceHost != null && _firefoxEnabled)
