@@ -60,6 +60,9 @@ namespace Renrilio.Tests
                     Assert.Equal(typeof(TimeoutException).FullName, Assert.Throws<RemoteCallFailedException>(() => client.CallRemote(null, 3, "late")).TargetExceptionClassName);
                     System.Threading.Thread.Sleep(3000);
                     Assert.Equal("next1", client.CallRemote(null, 1, "next"));
+                    // A call that times out on a server that is then gone fails the same way.
+                    new System.Threading.Thread(() => { System.Threading.Thread.Sleep(300); server.Dispose(); }).Start();
+                    Assert.Equal(typeof(TimeoutException).FullName, Assert.Throws<RemoteCallFailedException>(() => client.CallRemote(null, 3, "late")).TargetExceptionClassName);
                 }
             }
         }

@@ -85,7 +85,14 @@ namespace Renrilio.InputAccel.RemoteAccess
                 catch (TimeoutException e)
                 {
                     // Under Mono the channel stays open and would give the late reply to the next call: a new one is made.
-                    _remoteServer = CreateProxyServer();
+                    try
+                    {
+                        _remoteServer = CreateProxyServer();
+                    }
+                    catch (Exception)
+                    {
+                        // A server that is gone takes no new channel; the old one is closed all the same.
+                    }
                     throw new RemoteCallFailedException(RemoteCallFailedKind.TransportError, e.GetType().FullName, e.Message);
                 }
                 catch (Exception e)
